@@ -1,0 +1,780 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Data;
+using System.Data.Common;
+using System.Text;
+using System.IO;
+using System.Data.SqlClient;
+using System.Xml;
+using System.Diagnostics;
+
+using Mimer.Mpm.Data;
+
+using GDoc;
+
+public partial class GeoPointBaseAdapter : IDisposable
+{
+	/*Row state return codes.*/
+	private const int DTS_REC_UNCHANGED	= 0;
+	private const int DTS_REC_MODIFIED	= 1;
+	private const int DTS_REC_EOF		= 2;
+	private const int DTS_REC_DELETED	= 3;
+	/*Marks an empty numeric value.*/
+	private const double DBL_MIN		= 2.2250738585072014e-308;
+
+	/*Protected member variables.*/
+	protected GeoPointBase				mpDatabase;
+	protected GeoPointBaseQuery			mpQuery;
+	/*Generic .NET Database objects.*/
+	protected IDbDataAdapter			mpDbAdapter;
+	/*.NET Database objects.*/
+	protected DataSet					mpPoints;
+	protected DataRow					mpEditRow;
+	/*Query string*/
+	protected StringBuilder				msSELECT;
+	protected StringBuilder				msTableName;
+	protected StringBuilder				msColumns;
+	/*Output table*/
+	protected int						miTableIndex;
+	/*Database type*/
+	protected Geo_DB_PointType			mDbType;
+
+	public GeoPointBaseAdapter(Geo_DB_PointType dbType)
+	{
+		mDbType = dbType;
+		miTableIndex = 0;
+		mpQuery = new GeoPointBaseQuery();
+	}
+
+	private void ReleaseResources()
+	{
+	}
+
+	public void SetDatabase(GeoPointBase pDatabase)
+	{		
+		mpDatabase = pDatabase;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool SetDescription(sbyte* pszDescription)
+	{
+		mpQuery.Description = new string(pszDescription);
+
+		GC.KeepAlive(this);
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool AddCondition(string sColumn, _GeoPointBaseCondition icond, _GeoPointBaseType idatatype, string sItem1, string sItem2, [MarshalAs(UnmanagedType.U1)] bool fnumeric)
+	{
+		mpQuery.AddCondition(sColumn, icond, idatatype, sItem1, sItem2, fnumeric);
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool AddCondition(string sColumn, _GeoPointBaseCondition icond, _GeoPointBaseType idatatype, sbyte* pszItem1, sbyte* pszItem2, [MarshalAs(UnmanagedType.U1)] bool fnumeric)
+	{
+		string	sItem1;
+		string	sItem2;
+
+		sItem1 = Marshal.PtrToStringAnsi(new IntPtr(pszItem1));
+		sItem2 = Marshal.PtrToStringAnsi(new IntPtr(pszItem2));
+
+		/*
+		 * sColumn	Specifies the data column to apply to the condition to.
+		 * icond	The type of condition.
+		 * sItme1	First item of the condition (constant like, <, >, <=, >=, between).
+		 * sItem2	Second item of the condition (constant like between).
+		 */
+		mpQuery.AddCondition(sColumn, icond, idatatype, sItem1, sItem2, fnumeric);
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool AddPolygonCondition(string sColumn, _GeoPointBaseCondition icond, _GeoPointBaseType idatatype, string sItem1, string sItem2, [MarshalAs(UnmanagedType.U1)] bool fnumeric)
+	{
+		/*
+		 * sColumn	Specifies the data column to apply to the condition to.
+		 * icond	The type of condition.
+		 * sItme1	First item of the condition (constant like, <, >, <=, >=, between).
+		 * sItem2	Second item of the condition (constant like between).
+		 */
+		mpQuery.AddPolygonCondition(sColumn, icond, idatatype, sItem1, sItem2, fnumeric);
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool SetUseWHEREClause(int fuse)
+	{
+		mpQuery.UseWHERE = (fuse != 0) ? true : false;
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool GetUseWHEREClause()
+	{
+		bool fuse = mpQuery.UseWHERE;
+
+		GC.KeepAlive(this);
+		return(fuse);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool SetWHEREClause(sbyte* pszWHERE)
+	{
+		mpQuery.WHERE = new string(pszWHERE);
+		
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool SetUseANDConditions(int fuse)
+	{
+		mpQuery.UseANDConditions = (fuse != 0) ? true : false;
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool GetUseANDConditions()
+	{
+		bool fuse = mpQuery.UseANDConditions;
+
+		GC.KeepAlive(this);
+		return(fuse);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool ClearConditions()
+	{
+		mpQuery.ClearConditions();
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	public int GetConditionCount()
+	{
+		int iCnt = mpQuery.Condition.Count;
+
+		GC.KeepAlive(this);
+		return(iCnt);
+	}
+
+	public void SetPolygonName(string pszpolygon, [MarshalAs(UnmanagedType.U1)] bool fInvert)
+	{
+		mpQuery.PolygonName = pszpolygon;
+		mpQuery.InvertPolygon = fInvert;
+
+		GC.KeepAlive(this);
+	}
+
+	public int Select(string sQuery, string sTable)
+	{
+		int	iRetCode;
+		int	i;  
+		IDbDataAdapter	lpAdapter;
+		DbCommand lpQCommand;
+		String		s;
+		StringBuilder sWHERE;
+
+		msColumns = new StringBuilder();
+
+		msColumns.Append(sQuery);
+
+		msTableName = new StringBuilder();
+
+		msTableName.Append(sTable);
+
+		msSELECT = null;
+
+		msSELECT = new StringBuilder();
+		msSELECT.Append("SELECT");
+		msSELECT.Append(" ");
+		msSELECT.Append(msColumns);
+		msSELECT.Append(" ");
+		msSELECT.Append("FROM");
+		msSELECT.Append(" ");
+		msSELECT.Append(msTableName);
+
+		if(mpQuery.UseWHERE)
+		{
+			msSELECT.Append(" ");
+			msSELECT.Append("WHERE");
+			msSELECT.Append(" ");
+			msSELECT.Append(mpQuery.WHERE);
+		}
+		else
+		{
+			sWHERE = mpQuery.GetConditionList();
+			if(sWHERE.Length > 0)
+			{
+				msSELECT.Append(" ");
+				msSELECT.Append("WHERE");
+				msSELECT.Append(" ");
+				msSELECT.Append(sWHERE);
+			}			
+		}
+
+		mpPoints = new DataSet();
+
+		lpQCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", mpDatabase.GetConnection());
+		lpQCommand.CommandText = msSELECT.ToString();
+		
+		s = String.Format("Fill dataset by: {0} ", msSELECT.ToString());
+		mpDatabase.LogMessageLine(s);
+		
+		iRetCode = 0;
+
+		try
+		{    
+			lpAdapter = GeoPointBaseConnectionFactory.CreateDbDataAdapter(mDbType);
+			mpDbAdapter = lpAdapter;
+			((IDbDataAdapter)lpAdapter).SelectCommand = lpQCommand;
+
+			GeoPointBaseConnectionFactory.CreateDbCommandBuilder(mDbType, lpAdapter);
+			iRetCode = mpDbAdapter.Fill(mpPoints);
+
+			switch(mDbType)
+			{
+				case Geo_DB_PointType.GEO_DB_POINT_MIMER:
+					((MpmDataAdapter)((IDataAdapter)lpAdapter)).RowUpdated += new MpmRowUpdatedEventHandler(MpmRow_Updated);
+					break;
+				case Geo_DB_PointType.GEO_DB_POINT_MSTSQL:
+					SqlDataAdapter lpSQLAdapter = (SqlDataAdapter)((IDataAdapter)lpAdapter);
+					lpSQLAdapter.RowUpdated += new SqlRowUpdatedEventHandler(SQLServerRow_Updated);
+					break;
+			}
+
+			s = String.Format("Selected {0} rows", iRetCode.ToString());
+			mpDatabase.LogMessageLine(s);
+
+			mpPoints.Tables[miTableIndex].RowChanged	+= new DataRowChangeEventHandler(Row_Changed);
+			mpPoints.Tables[miTableIndex].RowChanging += new DataRowChangeEventHandler(Row_Changing);
+			mpPoints.Tables[miTableIndex].RowDeleted += new DataRowChangeEventHandler(Row_Deleted);
+			mpPoints.Tables[miTableIndex].RowDeleting += new DataRowChangeEventHandler(Row_Deleting);
+
+			if(iRetCode > 0)
+			{
+				DataRow lpRow = mpPoints.Tables[miTableIndex].Rows[0];
+
+				for (i = 0; i < mpPoints.Tables[miTableIndex].Columns.Count; i++)
+				{ 
+					s = String.Format("Sample column ({0}): {1}, {2}", mpPoints.Tables[miTableIndex].Columns[i].DataType.ToString(), i.ToString(), lpRow[i].ToString());
+					mpDatabase.LogMessageLine(s);
+				}
+			}
+		}
+      
+		catch (MpmException e)
+		{
+			mpDatabase.ReportOdbcException(e);
+			iRetCode = -1;
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+			iRetCode = -1;
+		}
+
+		GC.KeepAlive(this);
+		return(iRetCode);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool ReadXml(sbyte* pszxml)
+	{
+		string strXMLFILE;
+		XmlTextReader lpReader;
+
+		if(mpPoints == null)
+		{
+			mpPoints = new DataSet();
+		}
+
+		strXMLFILE = Marshal.PtrToStringAnsi(new IntPtr(pszxml));
+		if (pszxml != null)
+		{
+			lpReader = new XmlTextReader(new FileStream(strXMLFILE, FileMode.Open));
+			lpReader.XmlResolver = null;
+			try
+			{
+				mpPoints.ReadXml(lpReader, XmlReadMode.ReadSchema);
+			}
+			catch (Exception e)
+			{
+				mpDatabase.ReportException(e);
+				GC.KeepAlive(this);
+				return(false);
+			}
+
+			lpReader.Close();
+		}
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	public int GetRowCount()
+	{
+		int iCnt = mpPoints.Tables[miTableIndex].Rows.Count;
+
+		GC.KeepAlive(this);
+		return(iCnt);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public unsafe bool SetDataAsString(int itype, int icol, sbyte* pszvalue)
+	{
+        IndexOutOfRangeException lpException    = null;
+
+		try
+		{
+            if (pszvalue != null && *pszvalue != 0)
+			{
+				string szValue = Marshal.PtrToStringAnsi(new IntPtr(pszvalue));
+				mpEditRow[icol] = szValue;
+			}
+			else
+			{
+				mpEditRow[icol] = System.DBNull.Value;
+			}
+		}
+		catch (IndexOutOfRangeException e)
+		{
+			lpException = e;
+			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", lpException.GetType()));
+			return(false);	
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+			return(false);
+		}
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool SetDataAsDouble(int itype, int icol, double dvalue)
+	{
+        IndexOutOfRangeException	lpException    = null;
+
+		try
+		{
+			switch (itype)
+			{
+                case 5:
+                case 16:
+                case 17:
+                {
+					int iDate;
+					int iYear, iMonth, iDay, iHour, iMin, iSec;
+					int iTime;
+					double		dTime;
+					double		dDate;
+					DateTime	lpDayTime;
+
+					iDate	= (int)dvalue;	/*Extract date*/
+					iYear	= iDate / 10000;
+					dDate	= dvalue - iYear * 10000.0;
+					iMonth	= (int)dDate / 100;
+					iDay	= (int)(dDate - iMonth * 100);
+					dTime	= dvalue - iDate;	/*Extract time*/
+					dTime = dTime * 1000000.0;
+					if(dTime < 0.0)
+						iTime = (int)(dTime - 0.5);
+					else
+						iTime = (int)(dTime + 0.5);
+					
+					iHour	= iTime / 10000;
+					iMin	= (iTime - iHour * 10000) / 100;	
+					iSec	= (iTime - (iHour * 100 + iMin) * 100);
+					lpDayTime = new DateTime(iYear, iMonth, iDay, iHour, iMin, iSec);
+					mpEditRow[icol] = lpDayTime;
+					break;
+                }
+                case 6:
+					if(dvalue != DBL_MIN)
+					{
+						Decimal lpDecimal = (decimal)dvalue;
+						mpEditRow[icol] = lpDecimal;
+					}
+					else
+					{
+						mpEditRow[icol] = System.DBNull.Value;
+					}
+					break;
+				case 7:
+					if(dvalue != DBL_MIN)
+					{
+						mpEditRow[icol] = dvalue;
+					}
+					else
+					{
+						mpEditRow[icol] = System.DBNull.Value;
+					}
+					break;
+			}
+		}
+		catch (IndexOutOfRangeException e)
+		{
+			lpException = e;
+			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", lpException.GetType()));
+			return(false);	
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+			return(false);
+		}
+		
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	public int GetRowState(int irow)
+	{		
+		DataRowState iState = mpPoints.Tables[miTableIndex].Rows[irow].RowState;
+
+		switch (iState)
+		{
+			case DataRowState.Detached:
+				mpDatabase.LogMessageLine("Row Detached.!?");
+				GC.KeepAlive(this);
+				return(DTS_REC_DELETED);
+			case DataRowState.Unchanged:
+				GC.KeepAlive(this);
+				return(DTS_REC_UNCHANGED);
+			case DataRowState.Added:
+				GC.KeepAlive(this);
+				return(DTS_REC_EOF);
+			case DataRowState.Deleted:
+				GC.KeepAlive(this);
+				return(DTS_REC_DELETED);
+			case DataRowState.Modified:
+				GC.KeepAlive(this);
+				return(DTS_REC_MODIFIED);
+		}
+
+		return(DTS_REC_EOF);
+	}
+
+	/* Data (row) operations */
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool StartInsertRow()
+	{
+		try
+		{
+			mpEditRow = mpPoints.Tables[miTableIndex].NewRow();
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+		}
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+  
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool EndInsertRow()
+	{
+		try
+		{
+			mpPoints.Tables[miTableIndex].Rows.Add(mpEditRow);
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+		}
+		finally
+		{
+			mpEditRow = null;
+		}
+
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool StartUpdateRow(int irow)
+	{
+		try
+		{
+			mpEditRow = mpPoints.Tables[miTableIndex].Rows[irow];
+			mpEditRow.BeginEdit();
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+		}
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool EndUpdateRow()
+	{
+		try
+		{
+			mpEditRow.EndEdit();
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+		}
+		finally
+		{
+			mpEditRow = null;
+		}
+
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool DeleteRow(int row)
+	{
+		try
+		{
+			mpPoints.Tables[miTableIndex].Rows[row].Delete();
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+			return(false);
+		}
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool RemoveRow(int row)
+	{
+		try
+		{
+			DataRow lpRow = mpPoints.Tables[miTableIndex].Rows[row];
+			mpPoints.Tables[miTableIndex].Rows.Remove(lpRow);
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+			return false;
+		}
+
+		GC.KeepAlive(this);
+		return(true);
+	}
+    
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool AcceptChanges()
+	{
+		string	s;
+
+		try
+		{    
+			mpDbAdapter.Update(mpPoints);
+			mpPoints.AcceptChanges();
+		}
+		catch (MpmException e)
+		{
+			mpDatabase.ReportOdbcException(e);
+			return(false);
+		}
+    	catch (DBConcurrencyException e)
+		{
+			EventLog lpEvent = new EventLog();
+			lpEvent.Source = "Geo";
+			lpEvent.WriteEntry( e.Message);
+			s = e.Message;
+			mpDatabase.LogMessageLine(s);
+			s = e.Row.ToString();
+			mpDatabase.LogMessageLine(s);
+			if(e.InnerException != null)
+			{
+				s = e.InnerException.Message;
+				mpDatabase.LogMessageLine(s);
+			}
+	        
+			/*Handle the conflict.*/
+			HandleConcurrencyException(e);
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+			return(false);
+		}
+	
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool RejectChanges()
+	{
+		string	s;
+
+		try
+		{    
+			mpPoints.RejectChanges();
+		}
+		catch (MpmException e)
+		{
+			mpDatabase.ReportOdbcException(e);
+			return(false);
+		}
+    	catch (DBConcurrencyException e)
+		{
+			EventLog lpEvent = new EventLog();
+			lpEvent.Source = "Geo";
+			lpEvent.WriteEntry( e.Message);
+			s = e.Message;
+			mpDatabase.LogMessageLine(s);
+			s = e.Row.ToString();
+			mpDatabase.LogMessageLine(s);
+			if(e.InnerException != null)
+			{
+				s = e.InnerException.Message;
+				mpDatabase.LogMessageLine(s);
+			}
+	        
+			/*Handle the conflict.*/
+			HandleConcurrencyException(e);
+		}
+		catch (Exception e)
+		{
+			mpDatabase.ReportException(e);
+			return(false);
+		}
+		
+		GC.KeepAlive(this);
+		return(true);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool SaveQuery(string pszfilename, string pszdatabasename)
+	{
+		return WriteQueryFile(pszfilename, pszdatabasename);
+	}
+
+//	Eventhandlers
+	protected void Row_Changed(object sender, DataRowChangeEventArgs e)
+	{
+
+	}
+
+	protected void Row_Changing(object sender, DataRowChangeEventArgs e)
+	{
+
+	}
+
+	protected void Row_Deleted(object sender, DataRowChangeEventArgs e)
+	{
+
+	}
+
+	protected void Row_Deleting(object sender, DataRowChangeEventArgs e)
+	{
+
+	}
+
+	protected void MpmRow_Updated(object sender, MpmRowUpdatedEventArgs e)
+	{
+		if(e.StatementType == System.Data.StatementType.Insert)
+		{
+			DataRow lpRow = e.Row;
+            StatementType type = e.StatementType;
+			RowUpdate(type, lpRow);
+		}
+
+		GC.KeepAlive(this);
+	}
+
+	protected void MpmRow_Updating(object sender, MpmRowUpdatingEventArgs e)
+	{
+	}
+
+	protected void SQLServerRow_Updated(object sender, SqlRowUpdatedEventArgs e)
+	{
+		if(e.StatementType == System.Data.StatementType.Insert)
+		{
+			DataRow lpRow = e.Row;
+            StatementType type = e.StatementType;
+			RowUpdate(type, lpRow);
+		}
+
+		GC.KeepAlive(this);
+	}
+
+	private void RowUpdate(StatementType type, DataRow row)
+	{
+		if(type == StatementType.Insert)
+		{
+		    StringBuilder       lpSelect;
+			string				s;	
+            DbCommand			lpCommand;
+			DbConnection		lpConnecton;
+			IDbDataAdapter		lpAdapter;
+
+            s = mpPoints.Tables[miTableIndex].Columns[(mpPoints.Tables[miTableIndex].Columns.Count -1)].Caption;
+
+            lpSelect = new StringBuilder();
+
+			lpSelect.Append("SELECT TOP 1 ");
+			lpSelect.Append(s);
+			lpSelect.Append(" FROM ");
+			lpSelect.Append(msTableName);
+			lpSelect.Append(" ORDER BY ");
+			lpSelect.Append(s);
+			lpSelect.Append(" DESC");
+
+			lpConnecton = mpDatabase.GetConnection();
+			lpCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", lpConnecton);
+			lpAdapter = GeoPointBaseConnectionFactory.CreateDbDataAdapter(mDbType);
+	        lpCommand.CommandText = lpSelect.ToString();
+            lpAdapter.SelectCommand = lpCommand;
+
+            row[s] = lpCommand.ExecuteScalar();
+        }
+
+		GC.KeepAlive(this);
+    }
+
+	/*
+	'Summary' Implementing IDisposable.
+	*/
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+	{     
+		if (disposing == true)
+		{
+			ReleaseResources();
+		}
+	}
+
+	/*
+	 * Summary
+	 *	Implementing IDisposable.
+	*/ 
+	public void Dispose() 
+	{
+		Dispose(true);
+		// Take yourself off the Finalization queue 
+		// to prevent finalization code for this object
+		// from executing a second time.
+		GC.SuppressFinalize(this);
+
+		GC.KeepAlive(this);
+	}   
+}

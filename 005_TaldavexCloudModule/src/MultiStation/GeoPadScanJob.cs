@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Taldavex.CloudModule.MultiStation
+{
+    public class GeoPadScanJob : ScanJob
+    {
+        /// <summary>
+        /// Invalid input is logged, not thrown, and leaves the collections as ClearCollections left
+        /// them.
+        /// </summary>
+        public void Import(string sdbFilePath, Dictionary<string, StationInfo> stationInfo,
+                                Dictionary<int, List<string>> stationToScanMap)
+        {
+            SLog.Info("Enter GeoPadScanJob::Import().");
+
+            ClearCollections();
+
+            if (stationInfo != null && stationInfo.Count > 0 && stationToScanMap != null
+                && stationToScanMap.Count > 0 && !string.IsNullOrEmpty(sdbFilePath))
+            {
+                // Capacities are sized from stationInfo while the loop below walks
+                // stationToScanMap keys.
+                StationIndexToScanFilePathsMap = new Dictionary<int, List<string>>(stationInfo.Count);
+                StationIndexToTransformationMap = new Dictionary<int, DataHolders.CMTransformations>(stationInfo.Count);
+                StationIndexToStationInfoMap = new Dictionary<int, StationInfo>(stationInfo.Count);
+
+                StationIndexToScanFilePathsMap = new Dictionary<int, List<string>>(stationInfo.Count);
+                StationScansSelectionMap = new Dictionary<int, List<string>>(stationInfo.Count);
+
+                // Stores the caller's dictionary itself, so later changes by the caller show
+                // through this job.
+                StationIndexToScanNamesMap = stationToScanMap;
+
+                foreach (int stationIndex in stationToScanMap.Keys)
+                {
+                    List<string> scansInStations = stationToScanMap[stationIndex];
+                    if (scansInStations != null && scansInStations.Count > 0)
+                    {
+                        List<string> scanFilePaths = new List<string>();
+                        foreach (string sdbFileName in scansInStations)
+                        {
+                            string scanFile = string.Empty;
+                            // Joins folder and name by hand; a trailing backslash is kept so the
+                            // path never holds a doubled separator.
+                            if (sdbFilePath.EndsWith("\\"))
+                            {
+                                 scanFile = sdbFilePath + sdbFileName + ".sdb";                                
+                            }
+                            else
+                            {
+                                 scanFile = sdbFilePath + "\\" + sdbFileName + ".sdb";
+                            }
+                            scanFilePaths.Add(scanFile);
+                        }
+
+                        // Looks up stationInfo by position, not by key, so station index N must be
+                        // the Nth entry of stationInfo; an index past its end throws.
+                        StationIndexToStationInfoMap.Add(stationIndex, stationInfo.ElementAt(stationIndex).Value);
+                        StationIndexToScanFilePathsMap.Add(stationIndex, scanFilePaths);
+                    }
+                    else
+                    {
+                        // Stations without scans get no entries in the info or path maps, so those
+                        // maps can skip indices.
+                        string log = string.Format("There are No scans for the Station:{0}", stationIndex);
+                        SLog.Error(log);
+                    }
+                }
+            }
+            else
+            {
+                SLog.Error("InputData is Invalid");
+            }
+            SLog.Info("Exit GeoPadScanJob::Import().");
+        }
+    }
+}
