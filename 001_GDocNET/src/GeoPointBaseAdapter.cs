@@ -11,6 +11,7 @@ using System.Diagnostics;
 using Mimer.Mpm.Data;
 
 using GDoc;
+using GDocNET;
 
 public partial class GeoPointBaseAdapter : IDisposable
 {

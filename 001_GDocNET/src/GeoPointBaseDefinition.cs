@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
+using GDoc;
 using System.Collections;
 using System.Globalization;
 using System.Runtime.InteropServices;

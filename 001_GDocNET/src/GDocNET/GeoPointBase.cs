@@ -270,12 +270,13 @@ namespace GDocNET
                     msQuery.Append(String.Format("{0} ", dItem2.ToString()));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Not_Between:
+                    msQuery.Insert(msQuery.Length - pbcol.Name.Length, "(");
                     msQuery.Append(" < ");
                     msQuery.Append(String.Format("{0} ", dItem1.ToString()));
                     msQuery.Append("OR ");
                     msQuery.Append(pbcol.Name);
                     msQuery.Append(" > ");
-                    msQuery.Append(String.Format("{0} ", dItem2.ToString()));
+                    msQuery.Append(String.Format("{0}) ", dItem2.ToString()));
                     break;
                 default:
                     break;
@@ -716,7 +717,7 @@ namespace GDocNET
             {
                 MpmError error = e.Errors[idx];
 
-                sMsg = "Index #: " + idx + "\n" +
+                sMsg += "Index #: " + idx + "\n" +
                     "Message: " + error.Message + "\n" +
                     "NativeError: " + error.NativeError + "\n" +
                     "Source: " + error.Source + "\n" +
