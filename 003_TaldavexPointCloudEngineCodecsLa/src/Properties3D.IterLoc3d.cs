@@ -53,8 +53,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     double x = Deserializer.ReadInt32() * _scaleX + _offsetX;
                     double y = Deserializer.ReadInt32() * _scaleY + _offsetY;
                     double z = Deserializer.ReadInt32() * _scaleZ + _offsetZ;
-                    int location3DAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Location3D");
-                    temp[i].SetValueByIndex(location3DAttributeIndex, new NVDouble3D { X = x, Y = y, Z = z });
+                    temp[i].X = x;
+                    temp[i].Y = y;
+                    temp[i].Z = z;
                     NoOfPointsRead++;
                     // The 12 bytes are the three Int32 coordinates just read. The skip lands on
                     // the start of the next record.

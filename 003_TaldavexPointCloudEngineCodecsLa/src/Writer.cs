@@ -194,6 +194,64 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             }
         }
 
+        private NVPrimitiveNamedValues _streamRecord;
+
+        /// <summary>
+        /// Decodes one packed source record, each field at the position given for it, and writes it
+        /// as Write does. Fields that SetTypes did not find are not read.
+        /// </summary>
+        private void WritePacked(byte[] location, int locationAt, byte[] intensity, int intensityAt, byte[] classification, int classificationAt, byte[] color, int colorAt)
+        {
+            if (_streamRecord == null)
+            {
+                _streamRecord = NamedValuesBuilder.CreateDefaultPrimitiveNamedValues(_sourceType);
+            }
+            _streamRecord.SetValueByIndex(_locationInputIndex, new NVDouble3D { X = BitConverter.ToDouble(location, locationAt), Y = BitConverter.ToDouble(location, locationAt + 8), Z = BitConverter.ToDouble(location, locationAt + 16) });
+            if (-1 != _intensityInputIndex)
+            {
+                _streamRecord.SetValueByIndex(_intensityInputIndex, BitConverter.ToUInt16(intensity, intensityAt));
+            }
+            if (-1 != _classificationInputIndex)
+            {
+                _streamRecord.SetValueByIndex(_classificationInputIndex, BitConverter.ToInt32(classification, classificationAt));
+            }
+            if (-1 != _colorInputIndex)
+            {
+                _streamRecord.SetValueByIndex(_colorInputIndex, new NVRgb { Red = color[colorAt], Green = color[colorAt + 1], Blue = color[colorAt + 2] });
+            }
+            Write(_streamRecord);
+        }
+
+        /// <summary>
+        /// Writes the whole records packed in count bytes from offset on, in the layout of the type
+        /// given to SetTypes (_sourceSize bytes each, fields at the offsets SetTypes recorded).
+        /// </summary>
+        public void StreamItems(byte[] buffer, int offset, int count)
+        {
+            CheckAdd();
+            for (int record = offset; record + _sourceSize <= offset + count; record += _sourceSize)
+            {
+                WritePacked(buffer, record + _locationInputOffset, buffer, record + _intensityInputOffset,
+                            buffer, record + _classificationInputOffset, buffer, record + _colorInputOffset);
+            }
+        }
+
+        /// <summary>
+        /// Writes count points given as one buffer per field of the type given to SetTypes, in its
+        /// field order, each holding that field's packed values one after another.
+        /// </summary>
+        public void StreamFields(IList<FieldBuffer> fieldBuffers, int count)
+        {
+            CheckAdd();
+            Func<int, int, int> at = (field, i) => field < 0 ? 0 : fieldBuffers[field].Offset + i * _sourceType.Fields[field].Type.GetBytePackingSize();
+            Func<int, byte[]> of = field => field < 0 ? null : fieldBuffers[field].Buffer;
+            for (int i = 0; i < count; i++)
+            {
+                WritePacked(of(_locationInputIndex), at(_locationInputIndex, i), of(_intensityInputIndex), at(_intensityInputIndex, i),
+                            of(_classificationInputIndex), at(_classificationInputIndex, i), of(_colorInputIndex), at(_colorInputIndex, i));
+            }
+        }
+
         private void Write(NVPrimitiveNamedValues toAdd)
         {
             try
@@ -232,9 +290,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 // offset 100.0 and scale 0.00001, x = 100.5 gives (0.5 / 0.00001) = 50000. An int
                 // holds about ±2147483647 steps, which is about ±21474.8 units from the first
                 // point.
-                int iX = (int)((x - _offsetX) / _scaleFactor);
-                int iY = (int)((y - _offsetY) / _scaleFactor);
-                int iZ = (int)((z - _offsetZ) / _scaleFactor);
+                int iX = (int)Math.Round((x - _offsetX) / _scaleFactor);
+                int iY = (int)Math.Round((y - _offsetY) / _scaleFactor);
+                int iZ = (int)Math.Round((z - _offsetZ) / _scaleFactor);
 
 
                 // Record layout is 4+4+4 (XYZ), 2 (intensity), 1 (return bits), 1
@@ -261,7 +319,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
                 if (-1 != _classificationInputIndex)
                 {
-                    byte classification = (byte)toAdd.GetValueByIndex(_classificationInputIndex);
+                    byte classification = Convert.ToByte(toAdd.GetValueByIndex(_classificationInputIndex));
                     _binaryWriter.Write(classification);
                 }
                 else

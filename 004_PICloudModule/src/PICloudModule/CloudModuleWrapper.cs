@@ -14,7 +14,7 @@ namespace PICloudModule
 {
     /// <summary>
     /// Static facade over the point cloud library. All state lives in static fields, so every
-    /// instance and caller shares one cloud, one scan job and one deviation object.
+    /// instance and caller shares one cloud and one scan job.
     /// </summary>
     class CloudModuleWrapper
     {
@@ -28,7 +28,6 @@ namespace PICloudModule
         /// generate calls below must come after an import.
         /// </summary>
         public static ScanJob objScanJob;
-        public static Deviation objdeviation;
 
         public CloudModuleWrapper()
         {
@@ -53,6 +52,11 @@ namespace PICloudModule
         public static bool ValidatePCEInstallation()
         {
             return CloudModuleUtility.ValidatePCEInstallation();
+        }
+
+        public static bool Open(List<string> files, bool enableFilterByFile)
+        {
+            return objPC.Open(files, enableFilterByFile);
         }
         
         /// <summary>
@@ -421,8 +425,7 @@ namespace PICloudModule
             PointCloudXSection.Instance.AbortXSectionGeneration();
         }
         /// <summary>
-        /// Returns a boxed ValueType, so callers must cast to the concrete type. This is a static
-        /// call, so objdeviation is never used.
+        /// Returns a boxed ValueType, so callers must cast to the concrete type.
         /// </summary>
         public static ValueType ComputeDeviation(ref List<CMPointOH> xSecPoints, ref List<List<CMPointOH>> polylinePoints)
         {

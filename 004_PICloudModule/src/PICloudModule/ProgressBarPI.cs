@@ -17,5 +17,15 @@ namespace PICloudModule
         {
             m_progress = progress;
         }
+
+        public unsafe void Update(float fractionDone)
+        {
+            m_progress->Update(fractionDone);
+        }
+
+        public unsafe void Update(float fractionDone, string text)
+        {
+            m_progress->Update(fractionDone, text);
+        }
     };
 }

@@ -42,15 +42,15 @@ namespace Taldavex.CloudModule.MultiStation
                         foreach (string sdbFileName in scansInStations)
                         {
                             string scanFile = string.Empty;
-                            // Joins folder and name by hand; a trailing backslash is kept so the
-                            // path never holds a doubled separator.
-                            if (sdbFilePath.EndsWith("\\"))
+                            // A trailing separator is kept so the path never holds a doubled
+                            // separator.
+                            if (sdbFilePath.EndsWith(System.IO.Path.DirectorySeparatorChar))
                             {
                                  scanFile = sdbFilePath + sdbFileName + ".sdb";                                
                             }
                             else
                             {
-                                 scanFile = sdbFilePath + "\\" + sdbFileName + ".sdb";
+                                 scanFile = System.IO.Path.Combine(sdbFilePath, sdbFileName + ".sdb");
                             }
                             scanFilePaths.Add(scanFile);
                         }

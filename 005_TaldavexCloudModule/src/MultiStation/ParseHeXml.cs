@@ -173,9 +173,8 @@ namespace Taldavex.CloudModule.MultiStation
                                     string docName = docFileRefElement.Attribute("name").Value;
                                     string docLocation = docFileRefElement.Attribute("location").Value;
                                     // Example: location "D:\Job" and name "S01" give
-                                    // "D:\Job\S01.sdb". A location that ends in a backslash gets a
-                                    // doubled separator.
-                                    string scanFilePath = string.Format("{0}{1}{2}{3}", docLocation, "\\", docName, ".sdb");
+                                    // "D:\Job\S01.sdb".
+                                    string scanFilePath = Path.Combine(docLocation, docName + ".sdb");
                                     // Each scan starts with an empty panorama path, which the
                                     // mapping step may overwrite later.
                                     Scan scan = new Scan { ScanName = scanName, ScanFilePath = scanFilePath, PanoramaImageInfo = new PanoramaImageInfo { PanoImageFilePath = string.Empty } };
@@ -235,7 +234,7 @@ namespace Taldavex.CloudModule.MultiStation
         {
             List<string> resultantImageNames = new List<string>();
             // Looks in a folder named Images beside the XML file; no folder gives an empty list.
-            string imageFolderPath = Path.GetDirectoryName(_heXMLFilePath) + "\\" + "Images";
+            string imageFolderPath = Path.Combine(Path.GetDirectoryName(_heXMLFilePath), "Images");
             if (Directory.Exists(imageFolderPath))
             {
                 // Directory.GetFiles order is not guaranteed, and that order decides which image

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.IO;
 
 using Taldavex.CloudModule.DataHolders;
-using Taldavex.CloudModule.MultiStation.ModelAccess;
 using Taldavex.CloudModule.Interfaces;
 using Taldavex.CloudModule.Utilities;
 using Taldavex.CloudModule.PointCloud;
@@ -136,19 +135,18 @@ namespace Taldavex.CloudModule.MultiStation
             SLog.Info("Enter EnableStation.");
             if (null != StationScansSelectionMap)
             {
-                List<string> scanNames = GetScans(stationIndex);
+                List<string> scanNames = new List<string>(GetScans(stationIndex));
                 if (StationScansSelectionMap.ContainsKey(stationIndex))
                 {
                     if (enable)
                     {
-                        // This stores the same list instance as the scan-name map, so clearing it
-                        // later on disable would also empty the station's scan names.
+                        // Stores a copy of the station's scan names, so clearing it later on
+                        // disable leaves the station's scan names intact.
                         StationScansSelectionMap[stationIndex] = scanNames;
                     }
                     else
                     {
-                        // Clears in place; if the list is the shared scan-name list, those names
-                        // are lost as well.
+                        // Clears the selection in place.
                         StationScansSelectionMap[stationIndex].Clear();
                     }
                 }
@@ -289,7 +287,7 @@ namespace Taldavex.CloudModule.MultiStation
                                         // The converter's output is assumed to share the scan's
                                         // base name with a .pci extension in the scan's folder.
                                         string pciFileName = Path.GetFileNameWithoutExtension(scanFile) + ".pci";
-                                        string pciFilePath = string.Format("{0}{1}{2}", targetSubFolder, "\\", pciFileName);
+                                        string pciFilePath = Path.Combine(targetSubFolder, pciFileName);
                                         // Add throws on a duplicate path, so the same scan file
                                         // selected twice would abort Generate.
                                         filesTransformation.Add(pciFilePath, transformation);
@@ -312,9 +310,9 @@ namespace Taldavex.CloudModule.MultiStation
                             }
                         }
                         // Ensures a separator so folder and file name do not run together.
-                        if (false == targetFolder.EndsWith("\\"))
+                        if (false == targetFolder.EndsWith(Path.DirectorySeparatorChar))
                         {
-                            targetFolder = string.Format("{0}{1}", targetFolder, "\\");
+                            targetFolder = string.Format("{0}{1}", targetFolder, Path.DirectorySeparatorChar);
                         }
                         string filePath = string.Format("{0}{1}", targetFolder, fileName);
                         if (filesTransformation.Count > 0)

@@ -937,7 +937,7 @@ namespace Taldavex.CloudModule.PointCloud
                         // The output path is rebuilt as folder plus name with the extension
                         // replaced by .pci, so it must match where the converter writes. Replace
                         // affects every occurrence of the extension text within the name.
-                        var outputFilename = string.Format("{0}{1}{2}", folder, @"\", filename.Replace(Path.GetExtension(filename), ".pci"));
+                        var outputFilename = Path.Combine(folder, filename.Replace(Path.GetExtension(filename), ".pci"));
                         result.Add(outputFilename);
                     }
                 }

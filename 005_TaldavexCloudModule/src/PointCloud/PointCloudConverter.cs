@@ -7,6 +7,7 @@ using CloudUtility = LeicaGeosystems.PointCloudEngine.PointClouds.Utilities.Poin
 
 using LeicaGeosystems.ApiFramework.Core;
 using LeicaGeosystems.ApiFramework.Properties;
+using LeicaGeosystems.PointCloudEngine;
 using LeicaGeosystems.Exceptions;
 using System.Configuration;
 using System.Linq;
@@ -111,9 +112,9 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     // A trailing separator is added so the output path can be built by plain
                     // string joining below.
-                    if (!targetFolder.EndsWith("\\"))
+                    if (!targetFolder.EndsWith(IO.Path.DirectorySeparatorChar))
                     {
-                        targetFolder += "\\";
+                        targetFolder += IO.Path.DirectorySeparatorChar;
                     }
                 }
                 else

@@ -231,7 +231,7 @@ namespace Taldavex.CloudModule.PointCloud
         /// <summary>
         /// Finds points by grid dimensions.
         /// </summary>
-        /// <param name="heightType">heightType can be either CMHeightType.HighestPoint, CMHeightType.LowestPoint </param>
+        /// <param name="heightType">heightType can be either CMHeightType.Highest, CMHeightType.Lowest </param>
         /// <param name="position">Position of the top left corner of the top left cell of the grid.</param>
         /// <param name="cellHeight">Height of the cell</param>
         /// <param name="cellWidth">Width of the cell</param>
@@ -730,7 +730,7 @@ namespace Taldavex.CloudModule.PointCloud
                     if (faceCount > 0 && pointCount > 2)
                     {
                         CMTinSurfaceParameters tinFilterOptions = tins[tinIndex].TinSurfaceParameters;
-                        if (tinFilterOptions.VerticalExcludeSide == CMVerticalExcludeSide.Below)
+                        if (tinFilterOptions.VerticalExcludeSide == CMTinSurfaceParameters.CMVerticalExcludeSide.Below)
                         {
                             radialOffsetExclude = true;
                         }
@@ -1596,7 +1596,7 @@ namespace Taldavex.CloudModule.PointCloud
                            new BasicValueTypePropertyDataSource<CMPoint3D>(query, 10000)
                        )
                     {
-                        if (heightType == CMHeightType.HighestPoint)
+                        if (heightType == CMHeightType.Highest)
                         {
                             FindAndAddHighestPointInCell(dataSource, ref points, ref objLock);
                         }

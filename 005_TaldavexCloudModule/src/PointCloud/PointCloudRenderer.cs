@@ -9,7 +9,6 @@ using Taldavex.CloudModule.DataHolders;
 using Taldavex.CloudModule.Interfaces;
 using Taldavex.CloudModule.PointCloud.Exceptions;
 using Taldavex.CloudModule.Utilities;
-using Taldavex.CloudModule.Utilities.RenderingConstraints;
 using LeicaGeosystems.ApiFramework.Core;
 using LeicaGeosystems.Geometry;
 using LeicaGeosystems.LinearAlgebra;

@@ -397,14 +397,14 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     bool oblique = false;
                     var param = tinDefinition.TinSurfaceParameters;
-                    // Any exclusion side other than Below selects the oblique plane variant.
-                    if (param.VerticalExcludeSide == VerticalExcludeSide.Below)
+                    // Below keeps the points above the surface (normal up), as FilterByTin does.
+                    if (param.VerticalExcludeSide == CMTinSurfaceParameters.CMVerticalExcludeSide.Below)
                     {
-                        oblique = false;
+                        oblique = true;
                     }
                     else
                     {
-                        oblique = true;
+                        oblique = false;
                     }
 
                     foreach (var face in tinDefinition.TinSurface)
@@ -439,7 +439,7 @@ namespace Taldavex.CloudModule.PointCloud
                             // vertically.
                             frustum.Add(CloudModuleUtility.ObliquePlane(point0, point1, point2, oblique, param.Offset));
 
-                            FilterHalfSpaces faceFilter = CloudModuleUtility.CreateFilterHalfSpaces(frustum);
+                            FilterHalfspaces faceFilter = CloudModuleUtility.CreateFilterHalfSpaces(frustum);
 
                             unionFilter.Add(faceFilter);
                         }

@@ -65,9 +65,10 @@ namespace Taldavex.CloudModule.PointCloud
         /// Method to get the processor number.
         /// </summary>
         /// <returns>Processor or core number</returns>
-        [DllImport("Kernel32.dll")]
-        [SuppressUnmanagedCodeSecurity]
-        public static extern int GetCurrentProcessorNumber();
+        public static int GetCurrentProcessorNumber()
+        {
+            return Thread.GetCurrentProcessorId();
+        }
 
         /// <summary>
         /// private Constructor for singleton.

@@ -65,7 +65,7 @@ namespace Taldavex.CloudModule.Utilities
                 if (localTransform != null)
                 {
                     elementaryValuesEx = new NVElementaryNamedValuesEx();
-                    elementaryValuesEx.AddField(LeicaGeosystems.ApiFramework.Properties.WellKnownFields.TransformGeneral, localTransform);
+                    elementaryValuesEx.AddField(LeicaGeosystems.PointCloudEngine.WellKnownFields.TransformGeneral, localTransform);
                 }
                 var clouds3D = new NVAggregateMemberSpecification
                 {
@@ -1045,11 +1045,11 @@ namespace Taldavex.CloudModule.Utilities
                 // Both native libraries are looked up in the application base directory.
                 // FileVersionInfo.GetVersionInfo throws FileNotFoundException if either file is
                 // absent, so includeDependencies requires them to be deployed.
-                var mpir = FileVersionInfo.GetVersionInfo(String.Format("{0}{1}{2}", AppDomain.CurrentDomain.BaseDirectory,"\\","libmpfr-4.dll"));
+                var mpir = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libmpfr-4.dll"));
                 var mpirVersion = String.Format("{0}:{1}", "libmpfr-4.dll", mpir.FileVersion);
                 frameworkPluginVersions.Add(mpirVersion);
 
-                var gmp = FileVersionInfo.GetVersionInfo(String.Format("{0}{1}{2}", AppDomain.CurrentDomain.BaseDirectory, "\\", "libgmp-10.dll"));
+                var gmp = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libgmp-10.dll"));
                 var gmpVersion = String.Format("{0}:{1}", "libgmp-10.dll", gmp.FileVersion);
                 frameworkPluginVersions.Add(gmpVersion);
             }
@@ -1150,13 +1150,13 @@ namespace Taldavex.CloudModule.Utilities
         {
             // load pcg file
             XDocument document = XDocument.Load(pcgFilePath);
-            // The pcg path is split on backslashes while stored locations are split on forward
-            // slashes, so the two must use those separators respectively for the segments to line
+            // The pcg path is split on the directory separator while stored locations are split on
+            // forward slashes, so the two must use those separators respectively for the segments to line
             // up.
             if (document != null)
             {
                 // Initialize vars
-                var folders = pcgFilePath.Split('\\');
+                var folders = pcgFilePath.Split(Path.DirectorySeparatorChar);
 
                 // for each filepath compute a relative path 
                 foreach (var element in document.Elements("pointCloudGroup").Elements("pointClouds").Elements("pointCloud").Elements("location"))
@@ -1198,8 +1198,8 @@ namespace Taldavex.CloudModule.Utilities
                     var resultFilePath = output.ToString();
                     // Every segment is appended with a trailing separator, so the last one is
                     // removed before it is stored. Entries whose result does not end in a
-                    // backslash are left unchanged.
-                    if (resultFilePath.EndsWith("\\"))
+                    // separator are left unchanged.
+                    if (resultFilePath.EndsWith(System.IO.Path.DirectorySeparatorChar))
                     {
                         element.Value = resultFilePath.Substring(0, resultFilePath.Length - 1);
                     }

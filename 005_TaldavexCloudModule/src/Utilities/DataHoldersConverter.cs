@@ -29,7 +29,7 @@ namespace Taldavex.CloudModule.Utilities
 		/// </summary>
 		/// <param name="nvDouble3D">NVDouble3D to be converted.</param>
 		/// <returns>CMPoint3D equivalent to the NVDouble3D.</returns>
-		public static CMPoint3D NVDouble3DToCMPoint3D(NVDouble3D nvDouble3D)
+		public static CMPoint3D NVDouble3DToCMPoint3D(this NVDouble3D nvDouble3D)
 		{
 			// Takes the three coordinates as they are, without scaling or changing axes.
 			return new CMPoint3D() { X = nvDouble3D.X, Y = nvDouble3D.Y, Z = nvDouble3D.Z };

@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LeicaGeosystems.ApiFramework.Core;
+using LeicaGeosystems.ApiFramework.DataManagement;
+using LeicaGeosystems.ApiFramework.Properties.MutableTypes;
+using LeicaGeosystems.ApiFramework.Tuples;
+using LeicaGeosystems.Exceptions;
+using LeicaGeosystems.PointCloudEngine;
+using LeicaGeosystems.PointCloudEngine.Images;
+using LeicaGeosystems.PointCloudEngine.PointClouds;
+using Taldavex.PointCloudEngine.Codecs.Las;
+using Xunit;
+
+namespace Program.Tests.LasCodec
+{
+	public class LasServiceTests : IDisposable
+	{
+		readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "las-" + Guid.NewGuid().ToString("N"))).FullName;
+		readonly Service _service = new Service(new Identifier("LasService"), null);
+
+		public void Dispose() { Directory.Delete(_folder, true); }
+
+		Identifier At(string name) { return Identifier.FromFile(Path.Combine(_folder, name)); }
+
+		static TypeInfo RecordType(bool color)
+		{
+			TypeInfo classification = TypeInfoFactory.GetTypeInfo(typeof(ApiEnum));
+			classification.MaxValue = 255;
+			TypeInfo type = TypeInfoFactory.GetTypeInfo(typeof(NVPrimitiveNamedValuesEx));
+			type.AddField(WellKnownFields.Location3DProperty);
+			type.AddField(WellKnownFields.IntensityProperty);
+			type.AddField(new FieldDescription(new Identifier("ASPRSClassification"), classification, false));
+			if (color) type.AddField(WellKnownFields.ColorProperty);
+			return type;
+		}
+
+		static readonly double[][] Points = { new[] { 100.0, 200.0, 10.0, 1200, 2 }, new[] { 100.5, 200.25, 10.125, 3400, 5 }, new[] { 99.75, 201.0, 9.5, 60000, 6 } };
+
+		IRPropertyWriter StartWriter(Identifier location, bool color)
+		{
+			TypeInfo type = RecordType(color);
+			TypeInfo listType = TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<NVPrimitiveNamedValuesEx>));
+			listType.Parameter = type;
+			IUniformValuesList<NVPrimitiveNamedValuesEx> list = ValueTypeCollectionBuilder.CreateCollection(listType);
+			foreach (double[] p in Points)
+			{
+				var record = (NVPrimitiveNamedValuesEx)NamedValuesBuilder.CreateDefaultPrimitiveNamedValues(type);
+				record.SetValueByIndex(0, new NVDouble3D { X = p[0], Y = p[1], Z = p[2] });
+				record.SetValueByIndex(1, (ushort)p[3]);
+				record.SetValueByIndex(2, (int)p[4]);
+				if (color) record.SetValueByIndex(3, new NVRgb { Red = 10, Green = (byte)p[4], Blue = 250 });
+				list.Add(record);
+			}
+			IRPropertyWriter writer = _service.CreatePropertyWriter(location);
+			writer.SetTypes(type, type.Fields, new List<FieldDescription>(), null);
+			writer.Begin();
+			writer.AddItems(list);
+			return writer;
+		}
+
+		IRProperties3D Write(Identifier location, bool color = false)
+		{
+			using (IRPropertyWriter writer = StartWriter(location, color))
+			using (IVProgressMonitor monitor = writer.End())
+			{
+				((IDisposable)monitor.GetResult()).Dispose();
+			}
+			return (IRProperties3D)_service.Read(location, null);
+		}
+
+		static List<NVPrimitiveNamedValuesEx> ReadAll(IRProperties3D cloud)
+		{
+			var records = new List<NVPrimitiveNamedValuesEx>();
+			using (var iterator = cloud.GetProperties())
+				while (iterator.HasNext) records.Add(iterator.GetNext());
+			return records;
+		}
+
+		static double[] Flat(NVPrimitiveNamedValuesEx r)
+		{
+			var p = (NVDouble3D)r.GetValueByIndex(0);
+			return new[] { p.X, p.Y, p.Z, (ushort)r.GetValueByIndex(1), (int)r.GetValueByIndex(2) };
+		}
+
+		[Fact]
+		public void DescribesLasFormatAndMatchesOnlyLasLocations()
+		{
+			var description = (NVDataManagementServiceDescription)_service.RemotableServiceDescription;
+			Assert.Equal("las", description.WritableFormats.Single().FormatName.ToString());
+			Assert.True(_service.CanRead(At("a.las")));
+			Assert.True(_service.CanRead(At("b.LAS")));
+			Assert.False(_service.CanRead(At("a.txt")));
+			Assert.False(_service.CanRead(null));
+		}
+
+		[Fact]
+		public void WrittenPointsReadBackWithHeaderAndExactCoordinates()
+		{
+			using (IRProperties3D cloud = Write(At("w.las")))
+			{
+				Assert.Equal(3L, cloud.IntrinsicMetadata.GetValueByName("Standard.Metadata.RecordCount"));
+				var box = (NVBox3D)cloud.IntrinsicMetadata.GetValueByName("PointCloudEngine.Metadata.BoundingBox");
+				Assert.Equal(new[] { 99.75, 200.0, 9.5, 100.5, 201.0, 10.125 }, new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z });
+				Assert.Equal(Points, ReadAll(cloud).Select(Flat).ToArray());
+			}
+		}
+
+		[Fact]
+		public void LocationIteratorGivesPointsByGetNextAndFillNext()
+		{
+			using (IRProperties3D cloud = Write(At("l.las")))
+			using (var iterator = cloud.GetLocation3DIterator())
+			{
+				NVDouble3D first = iterator.GetNext();
+				Assert.Equal(new[] { 100.0, 200.0, 10.0 }, new[] { first.X, first.Y, first.Z });
+				IUniformValuesList<NVDouble3D> blanks = ValueTypeCollectionBuilder.CreateCollection(TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<NVDouble3D>)));
+				for (int i = 0; i < 5; i++) blanks.Add(new NVDouble3D());
+				Assert.Equal(2, iterator.FillNext(blanks));
+				Assert.Equal(new[] { 100.5, 200.25, 10.125, 99.75, 201.0, 9.5 }, blanks.Take(2).SelectMany(p => new[] { p.X, p.Y, p.Z }));
+				Assert.False(iterator.HasNext);
+				Assert.Throws<IteratorOutOfRangeException>(() => iterator.GetNext());
+			}
+		}
+
+		[Fact]
+		public void CopyPropertiesEndsDoneWithAnEqualCopy()
+		{
+			using (IRProperties3D source = Write(At("s.las")))
+			{
+				var running = _service.CopyProperties(source, At("c.las"));
+				using (IVProgressMonitor monitor = running.Monitor)
+				using (var copy = (IRProperties3D)monitor.GetResult())
+				{
+					Assert.Equal(ProgressState.Done, monitor.GetState());
+					Assert.Equal(ReadAll(source).Select(Flat), ReadAll(copy).Select(Flat));
+				}
+			}
+		}
+
+		[Fact]
+		public void ColoursSurviveWriteAndRead()
+		{
+			using (IRProperties3D cloud = Write(At("rgb.las"), true))
+			{
+				Assert.True(cloud.PropertyType.Fields.Contains(WellKnownFields.ColorProperty));
+				var colours = ReadAll(cloud).Select(r => (NVRgb)r.GetValueByIndex(3)).Select(c => new[] { c.Red, c.Green, c.Blue });
+				Assert.Equal(new[] { new byte[] { 10, 2, 250 }, new byte[] { 10, 5, 250 }, new byte[] { 10, 6, 250 } }, colours);
+			}
+		}
+
+		[Fact]
+		public void StreamedFieldsAreWrittenAsPoints()
+		{
+			TypeInfo type = RecordType(false);
+			byte[] location = Points.SelectMany(p => p.Take(3).SelectMany(BitConverter.GetBytes)).ToArray();
+			byte[] intensity = Points.SelectMany(p => BitConverter.GetBytes((ushort)p[3])).ToArray();
+			byte[] classification = Points.SelectMany(p => BitConverter.GetBytes((int)p[4])).ToArray();
+			using (IRPropertyWriter writer = _service.CreatePropertyWriter(At("f.las")))
+			{
+				writer.SetTypes(type, type.Fields, new List<FieldDescription>(), null);
+				writer.Begin();
+				writer.StreamFields(new[] { new FieldBuffer(location, 0), new FieldBuffer(intensity, 0), new FieldBuffer(classification, 0) }, 3);
+				writer.End().Dispose();
+			}
+			using (var cloud = (IRProperties3D)_service.Read(At("f.las"), null))
+			{
+				Assert.Equal(Points, ReadAll(cloud).Select(Flat).ToArray());
+			}
+		}
+
+		[Fact]
+		public void ReadingAMissingFileThrows()
+		{
+			var error = Assert.Throws<DataManagementException>(() => _service.Read(At("missing.las"), null));
+			Assert.StartsWith("Cannot find data", error.Message);
+			Assert.Throws<DataManagementException>(() => _service.Read(At("missing.txt"), null));
+		}
+
+		[Fact]
+		public void CancelDeletesTheFile()
+		{
+			using (IRPropertyWriter writer = StartWriter(At("x.las"), false))
+			{
+				Assert.True(File.Exists(Path.Combine(_folder, "x.las")));
+				writer.Cancel();
+			}
+			Assert.False(File.Exists(Path.Combine(_folder, "x.las")));
+		}
+	}
+}
