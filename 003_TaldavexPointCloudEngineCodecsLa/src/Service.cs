@@ -218,12 +218,13 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
         /// <summary>
         /// Turns a file URI into an absolute local path. A location that is not a valid absolute
-        /// URI throws UriFormatException.
+        /// URI throws UriFormatException. A Unix full path after "file:///" reads as a UNC host, so
+        /// it is taken as written.
         /// </summary>
         private static string UrlToFileName(Identifier location)
         {
             var uri = new Uri(location.ToString());
-            return Path.GetFullPath(uri.LocalPath);
+            return Path.GetFullPath(uri.IsUnc && location.ToString().StartsWith("file:////") ? location.ToString().Substring(8) : uri.LocalPath);
         }
 
         /// <summary>

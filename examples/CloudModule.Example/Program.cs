@@ -81,6 +81,8 @@ unsafe class Program
 		Console.WriteLine($"point set: spacing {PointSetProcessing.AverageSpacingOfPointSet(cloud, 4):0.###}, smoothed {PointSetProcessing.SmoothingOfPointSet(cloud, 4).Count}, " +
 			$"outliers removed {PointSetProcessing.OutlierRemoval(cloud, 4, 10).Count}, random {PointSetProcessing.RandomSimplifyingOfPointSet(cloud, 50).Count}, grid {PointSetProcessing.GridSimplifyingOfPointSet(cloud, 2).Count}");
 
+		Rendering.Run();
+		DataJobs.Run();
 		CloudModuleWrapper.Exit();
 		Directory.Delete(dir, true);
 	}

@@ -328,8 +328,9 @@ namespace Taldavex.CloudModule.Utilities
 
             double maxRight = 0;
             double maxLeft = 0;
-            // Lateral extent falls back to 1 on each side only when both MaxRight and MaxLeft are
-            // zero. A single zero alongside a nonzero value is kept as zero.
+            // The cell's width falls back to 1 on each side only when both MaxRight and MaxLeft are
+            // zero (it then only orients the slab faces; no lateral plane is added). A single zero
+            // alongside a nonzero value is kept as zero.
             if (0 != creationPoint.MaxRight || 0 != creationPoint.MaxLeft)
             {
                 maxRight = creationPoint.MaxRight;
@@ -360,17 +361,17 @@ namespace Taldavex.CloudModule.Utilities
 
             // 2D boundaries should be from left to right
          
-            // Left
-            planesList.Add(PlanePerpendicularToXy(boundariesList[2], boundariesList[3]));
-            // Right
-            planesList.Add(PlanePerpendicularToXy(boundariesList[0], boundariesList[1]));
+            // Top
+            planesList.Add(PlanePerpendicularToXy(boundariesList[3], boundariesList[0]));
+            // Bottom
+            planesList.Add(PlanePerpendicularToXy(boundariesList[1], boundariesList[2]));
             // If Max left and right are not zero , then we have valid filters in lateral direction
             if (0 != creationPoint.MaxRight || 0 != creationPoint.MaxLeft)
             {
-                // Top
-                planesList.Add(PlanePerpendicularToXy(boundariesList[3], boundariesList[0]));
-                // Bottom
-                planesList.Add(PlanePerpendicularToXy(boundariesList[1], boundariesList[2]));
+                // Left
+                planesList.Add(PlanePerpendicularToXy(boundariesList[2], boundariesList[3]));
+                // Right
+                planesList.Add(PlanePerpendicularToXy(boundariesList[0], boundariesList[1]));
             }
             // Add min height, if specified
             if (2.2250738585072014e-308 != creationPoint.MinHeight && Double.MinValue != creationPoint.MinHeight)

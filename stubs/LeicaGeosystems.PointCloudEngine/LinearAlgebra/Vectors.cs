@@ -3,19 +3,17 @@ using System;
 
 namespace LeicaGeosystems.LinearAlgebra
 {
-    public struct Point2D : ICloneable
+    public struct Point2D
     {
         public double X { get; set; }
         public double Y { get; set; }
-        public object Clone() { return this; }
     }
 
-    public struct Vector2D : ICloneable
+    public struct Vector2D
     {
         public Vector2D(double x, double y) : this() { X = x; Y = y; }
         public double X { get; set; }
         public double Y { get; set; }
-        public object Clone() { return this; }
     }
 
     public struct Point3D : ICloneable

@@ -182,7 +182,7 @@ namespace Program.Tests.CloudModule
 			Assert.Empty(PointSetProcessing.GridSimplifyingOfPointSet(new List<CMPoint3D>(), 2));
 		}
 
-		[Fact(Skip = "Open question of issue 8: with MaxLeft = MaxRight = 0 the always-added planes are the lateral ends, so the section is a band along the whole corridor; decide there whether to swap which pair is conditional.")]
+		[Fact]
 		public void ASectionWithoutLateralExtentsStaysWithinTheCorridorWidth()
 		{
 			var creation = new CMCrossSecCreationPoint { PointXYZD = new CMPointXYZD(0, 0, 0, 0), CorridorWidth = 0.5, MinHeight = double.MinValue };

@@ -10,8 +10,8 @@ namespace LeicaGeosystems.ApiFramework.Core
 
         public string Id { get; }
 
-        /// <summary>A file location: "file:///" followed by the full path (a Unix path without its leading '/').</summary>
-        public static Identifier FromFile(string path) { return new Identifier("file:///" + Path.GetFullPath(path).TrimStart('/')); }
+        /// <summary>A file location: "file:///" followed by the full path.</summary>
+        public static Identifier FromFile(string path) { return new Identifier("file:///" + Path.GetFullPath(path)); }
 
         public static implicit operator Identifier(string id) { return id == null ? null : new Identifier(id); }
 

@@ -21,7 +21,7 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Data
         internal static string PathOf(Identifier location)
         {
             var id = location.ToString();
-            return id.StartsWith("file:///", StringComparison.OrdinalIgnoreCase) ? new Uri(id).LocalPath : id;
+            return id.StartsWith("file:///", StringComparison.OrdinalIgnoreCase) ? id.Substring(8) : id;
         }
 
         internal static bool Is(string path, string extension) { return path.EndsWith(extension, StringComparison.OrdinalIgnoreCase); }

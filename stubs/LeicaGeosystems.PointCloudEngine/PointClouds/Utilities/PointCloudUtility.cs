@@ -49,7 +49,7 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Utilities
                 }
             }
             var container = PointFiles.Open(location);
-            container.Table.ToString();
+            _ = container.Table; // reads the records now, so that a broken file fails here
             return container;
         }
 

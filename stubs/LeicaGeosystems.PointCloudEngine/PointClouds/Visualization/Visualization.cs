@@ -64,7 +64,6 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Visualization
     public class NVBlockDescriptionEx
     {
         public IList<byte> BlockId { get; set; }
-        public long RecordCount { get; set; }
     }
 
     /// <summary>A block's records (requested fields, packed) and the transform to apply to their locations.</summary>
@@ -134,7 +133,7 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Visualization
                 foreach (var block in BlockLevels.Split(rows, BlockSize))
                 {
                     _blocks[blocks.Count] = block;
-                    blocks.Add(new NVBlockDescriptionEx { BlockId = BitConverter.GetBytes(blocks.Count), RecordCount = block.Count });
+                    blocks.Add(new NVBlockDescriptionEx { BlockId = BitConverter.GetBytes(blocks.Count) });
                 }
             }
             return TableIterator.Create(table, Enumerable.Range(0, blocks.Count).Select(i => (long)i).ToList(), row => blocks[(int)row]);
