@@ -83,6 +83,7 @@ unsafe class Program
 
 		Rendering.Run();
 		DataJobs.Run();
+		CrossSection.Run();
 		CloudModuleWrapper.Exit();
 		Directory.Delete(dir, true);
 	}
