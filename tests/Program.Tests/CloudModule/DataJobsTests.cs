@@ -72,6 +72,8 @@ namespace Program.Tests.CloudModule
 		public void ALasExportOpensWithItsCountBoundsIntensityAndClassification()
 		{
 			Grid();
+			// The configured LAS service adds its format to the module's read filter.
+			Assert.Contains("*.las", Taldavex.CloudModule.PointCloud.PointCloud.GetReadFileFormatsFilter());
 			string las = Path.Combine(dir, "grid.las");
 			Assert.True(CloudModuleWrapper.Export(las, 0, false, 0, CMReduceType.KeepLowest, true, null));
 			Assert.True(Reopen(las, 10201));
