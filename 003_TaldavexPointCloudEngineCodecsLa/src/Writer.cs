@@ -319,7 +319,8 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
                 if (-1 != _classificationInputIndex)
                 {
-                    byte classification = Convert.ToByte(toAdd.GetValueByIndex(_classificationInputIndex));
+                    object value = toAdd.GetValueByIndex(_classificationInputIndex);
+                    byte classification = Convert.ToByte(value is ApiEnum ? ((ApiEnum)value).Value : value);
                     _binaryWriter.Write(classification);
                 }
                 else

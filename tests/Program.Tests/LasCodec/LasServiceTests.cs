@@ -1,9 +1,13 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using LeicaGeosystems.ApiFramework.Core;
+using LeicaGeosystems.ApiFramework.Core.Utilities;
 using LeicaGeosystems.ApiFramework.DataManagement;
+using LeicaGeosystems.ApiFramework.Properties;
 using LeicaGeosystems.ApiFramework.Properties.MutableTypes;
 using LeicaGeosystems.ApiFramework.Tuples;
 using LeicaGeosystems.Exceptions;
@@ -38,7 +42,7 @@ namespace Program.Tests.LasCodec
 
 		static readonly double[][] Points = { new[] { 100.0, 200.0, 10.0, 1200, 2 }, new[] { 100.5, 200.25, 10.125, 3400, 5 }, new[] { 99.75, 201.0, 9.5, 60000, 6 } };
 
-		IRPropertyWriter StartWriter(Identifier location, bool color)
+		IRPropertyWriter StartWriter(Identifier location, bool color, bool enumClasses = false)
 		{
 			TypeInfo type = RecordType(color);
 			TypeInfo listType = TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<NVPrimitiveNamedValuesEx>));
@@ -49,7 +53,8 @@ namespace Program.Tests.LasCodec
 				var record = (NVPrimitiveNamedValuesEx)NamedValuesBuilder.CreateDefaultPrimitiveNamedValues(type);
 				record.SetValueByIndex(0, new NVDouble3D { X = p[0], Y = p[1], Z = p[2] });
 				record.SetValueByIndex(1, (ushort)p[3]);
-				record.SetValueByIndex(2, (int)p[4]);
+				if (!enumClasses) record.SetValueByIndex(2, (int)p[4]);
+				else if (p[4] > 2) record.SetValueByIndex(2, new ApiEnum((int)p[4])); // class 2 left at its default
 				if (color) record.SetValueByIndex(3, new NVRgb { Red = 10, Green = (byte)p[4], Blue = 250 });
 				list.Add(record);
 			}
@@ -60,9 +65,9 @@ namespace Program.Tests.LasCodec
 			return writer;
 		}
 
-		IRProperties3D Write(Identifier location, bool color = false)
+		IRProperties3D Write(Identifier location, bool color = false, bool enumClasses = false)
 		{
-			using (IRPropertyWriter writer = StartWriter(location, color))
+			using (IRPropertyWriter writer = StartWriter(location, color, enumClasses))
 			using (IVProgressMonitor monitor = writer.End())
 			{
 				((IDisposable)monitor.GetResult()).Dispose();
@@ -145,8 +150,68 @@ namespace Program.Tests.LasCodec
 			using (IRProperties3D cloud = Write(At("rgb.las"), true))
 			{
 				Assert.True(cloud.PropertyType.Fields.Contains(WellKnownFields.ColorProperty));
+				Assert.Equal(Points, ReadAll(cloud).Select(Flat).ToArray());
 				var colours = ReadAll(cloud).Select(r => (NVRgb)r.GetValueByIndex(3)).Select(c => new[] { c.Red, c.Green, c.Blue });
 				Assert.Equal(new[] { new byte[] { 10, 2, 250 }, new byte[] { 10, 5, 250 }, new byte[] { 10, 6, 250 } }, colours);
+			}
+		}
+
+		[Fact]
+		public void ClassificationLeftAtDefaultOrGivenAsApiEnumIsWritten()
+		{
+			using (IRProperties3D cloud = Write(At("e.las"), false, true))
+			{
+				Assert.Equal(new[] { 0, 5, 6 }, ReadAll(cloud).Select(r => (int)r.GetValueByIndex(2)));
+			}
+		}
+
+		/// <summary>An in-memory container of 12000 records (5 blocks of the copy); its second block waits for Go.</summary>
+		class Blocks : IRPropertyContainer, IRemoteUniformIterator
+		{
+			readonly byte[] _data = Enumerable.Range(0, 12000).SelectMany(i => new[] { 10 + i * 0.001, 20.0, 5.0 }.SelectMany(BitConverter.GetBytes)
+				.Concat(BitConverter.GetBytes((ushort)i)).Concat(BitConverter.GetBytes(i % 7))).ToArray();
+			int _at;
+			public readonly ManualResetEvent FirstBlockRead = new ManualResetEvent(false), Go = new ManualResetEvent(true);
+			public TypeInfo PropertyType { get; } = RecordType(false);
+			public Identifier Location { get { return new Identifier("memory:blocks"); } }
+			public NVElementaryNamedValues IntrinsicMetadata { get { return null; } }
+			public NVElementaryNamedValues UserMetadata { get { return null; } }
+			public IVUniformIterator<NVPrimitiveNamedValuesEx> GetProperties() { return new LocalUniformIterator<NVPrimitiveNamedValuesEx>(PropertyType, this); }
+			public byte[] GetNextBytes(int count)
+			{
+				if (_at > 0 && FirstBlockRead.Set()) Go.WaitOne();
+				byte[] block = _data.Skip(_at).Take(count * 30).ToArray();
+				_at += block.Length;
+				return block;
+			}
+			public bool HasNext { get { return _at < _data.Length; } }
+			public object GetNext() { throw new NotSupportedException(); }
+			public int FillNext(IUniformValuesListBase blanksToFill) { throw new NotSupportedException(); }
+			public IEnumerable GetMultiNext(int count) { throw new NotSupportedException(); }
+			public void Close() { }
+			public void Dispose() { }
+		}
+
+		[Fact]
+		public void TranslateCopiesAllBlocksOrStopsOnCancelLeavingNoFile()
+		{
+			var source = new Blocks();
+			using (IVProgressMonitor monitor = _service.Translate(source, At("t.las"), source.PropertyType.Fields, new List<FieldDescription>(), null, new NVElementaryNamedValues()).Monitor)
+			using (var copy = (IRProperties3D)monitor.GetResult())
+			{
+				Assert.Equal(ProgressState.Done, monitor.GetState());
+				Assert.Equal(12000L, copy.IntrinsicMetadata.GetValueByName("Standard.Metadata.RecordCount"));
+			}
+			source = new Blocks();
+			source.Go.Reset();
+			using (IVProgressMonitor monitor = _service.Translate(source, At("x.las"), source.PropertyType.Fields, new List<FieldDescription>(), null, new NVElementaryNamedValues()).Monitor)
+			{
+				source.FirstBlockRead.WaitOne();
+				Assert.True(File.Exists(Path.Combine(_folder, "x.las")));
+				monitor.Cancel();
+				source.Go.Set();
+				Assert.True(SpinWait.SpinUntil(() => !File.Exists(Path.Combine(_folder, "x.las")), 10000));
+				Assert.Equal(ProgressState.Canceled, monitor.GetState());
 			}
 		}
 

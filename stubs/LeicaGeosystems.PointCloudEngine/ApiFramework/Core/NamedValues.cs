@@ -62,9 +62,9 @@ namespace LeicaGeosystems.ApiFramework.Core
                 _values = _values.Concat(TypeInfo.Fields.Skip(_values.Length).Select(f => DefaultValue(f.Type))).ToArray();
         }
 
-        public object GetValueByIndex(int index) { return _values[CheckIndex(index)]; }
+        public object GetValueByIndex(int index) { int i = CheckIndex(index); return _values[i]; }
 
-        public void SetValueByIndex(int index, object value) { _values[CheckIndex(index)] = value; }
+        public void SetValueByIndex(int index, object value) { int i = CheckIndex(index); _values[i] = value; }
 
         public int GetIndexByName(Identifier name) { return TypeInfo.GetIndexOfName(name); }
 
