@@ -1,13 +1,11 @@
 // Stand-in for the native host's progress indicator (not available here): an unmanaged struct
-// that keeps the last fraction and text it was given, so the host's side can show progress.
-using System;
+// that keeps the last fraction it was given, so the host's side can show progress.
 
 namespace Taldavex.CloudWorks.ProgressIndicator
 {
-    public unsafe struct IProgressIndicator
+    public struct IProgressIndicator
     {
         public float Fraction;
-        fixed char text[256];
 
         public void Update(float fractionDone)
         {
@@ -17,17 +15,6 @@ namespace Taldavex.CloudWorks.ProgressIndicator
         public void Update(float fractionDone, string message)
         {
             Fraction = fractionDone;
-            int n = Math.Min(message.Length, 255);
-            fixed (char* t = text)
-            {
-                message.AsSpan(0, n).CopyTo(new Span<char>(t, 256));
-                t[n] = '\0';
-            }
-        }
-
-        public string Text
-        {
-            get { fixed (char* t = text) return new string(t); }
         }
     }
 }

@@ -21,7 +21,6 @@ namespace LeicaGeosystems.ApiFramework.Core
     public interface IRMetadataContainer : IRRemotableInterface
     {
         NVElementaryNamedValues IntrinsicMetadata { get; }
-        NVElementaryNamedValues UserMetadata { get; }
     }
 
     /// <summary>Something at a location (a URI such as file:///...).</summary>

@@ -23,7 +23,6 @@ namespace LeicaGeosystems.ApiFramework.Core
         bool IsCompleted { get; }
         WaitHandle AsyncWaitHandle { get; }
         object GetResult();
-        Exception GetFailure();
         void Cancel();
     }
 }

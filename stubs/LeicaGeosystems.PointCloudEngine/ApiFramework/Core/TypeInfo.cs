@@ -21,12 +21,10 @@ namespace LeicaGeosystems.ApiFramework.Core
         {
             Name = name;
             Type = type;
-            IsOptional = isOptional;
         }
 
         public Identifier Name { get; }
         public TypeInfo Type { get; }
-        public bool IsOptional { get; }
 
         public bool Equals(FieldDescription other) { return other != null && Equals(Name, other.Name) && Equals(Type, other.Type); }
         public override bool Equals(object obj) { return Equals(obj as FieldDescription); }

@@ -174,14 +174,6 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Data
             }
         }
 
-        public NVElementaryNamedValues UserMetadata { get { return new NVElementaryNamedValues(); } }
-
-        public bool HasMutableUserMetadata { get { return false; } }
-
-        public TransactionSupportType TransactionSupportType { get { return TransactionSupportType.STS_BATCHED; } }
-
-        public ICollection<FieldDescription> ComputableIntrinsicMetadataFields { get { return new FieldDescription[0]; } }
-
         public IVUniformIterator<NVPrimitiveNamedValuesEx> GetProperties()
         {
             var table = Table;
@@ -199,18 +191,6 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Data
         public object Clone() { return MemberwiseClone(); }
 
         public void Dispose() { }
-
-        public void CreateUserMetadataField(Identifier field, TypeInfo fieldType, object fieldValue) { throw new OperationNotDefinedException("This object does not support user metadata"); }
-
-        public void CreateUserMetadataField(FieldDescription fieldDescription, object fieldValue) { throw new OperationNotDefinedException("This object does not support user metadata"); }
-
-        public object GetUserMetadataField(Identifier field) { throw new NoSuchIdentifierException("This object does not support user metadata"); }
-
-        public void SetUserMetadataField(Identifier field, object fieldValue) { throw new OperationNotDefinedException("This object does not support user metadata"); }
-
-        public void DeleteUserMetadataField(Identifier fieldName) { throw new OperationNotDefinedException("This object does not support user metadata"); }
-
-        public IVProgressMonitor ComputeIntrinsicMetadata(FieldDescription field) { throw new ArgumentException("Intrinsic metadata is computed on open", "field"); }
 
         #endregion
     }

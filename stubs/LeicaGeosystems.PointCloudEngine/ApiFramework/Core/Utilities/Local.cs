@@ -36,7 +36,6 @@ namespace LeicaGeosystems.ApiFramework.Core.Utilities
         public bool IsCompleted { get { return _remote.IsCompleted; } }
         public WaitHandle AsyncWaitHandle { get { return _remote.AsyncWaitHandle; } }
         public object GetResult() { return _remote.GetResult(); }
-        public Exception GetFailure() { return _remote.GetFailure(); }
         public void Cancel() { _remote.Cancel(); }
         public void Dispose() { _remote.Dispose(); }
     }

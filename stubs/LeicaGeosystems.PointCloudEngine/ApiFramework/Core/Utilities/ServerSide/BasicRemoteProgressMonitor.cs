@@ -25,7 +25,6 @@ namespace LeicaGeosystems.ApiFramework.Core.Utilities.ServerSide
         public float GetFractionDone() { lock (Lock) return _fraction; }
         public bool IsCompleted { get { return GetState() != ProgressState.Running; } }
         public WaitHandle AsyncWaitHandle { get { return _done; } }
-        public Exception GetFailure() { lock (Lock) return _failure; }
 
         public virtual void SetFractionDone(float fraction)
         {
