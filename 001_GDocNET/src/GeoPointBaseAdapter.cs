@@ -306,10 +306,10 @@ public partial class GeoPointBaseAdapter : IDisposable
 		strXMLFILE = Marshal.PtrToStringAnsi(new IntPtr(pszxml));
 		if (pszxml != null)
 		{
-			lpReader = new XmlTextReader(new FileStream(strXMLFILE, FileMode.Open));
-			lpReader.XmlResolver = null;
 			try
 			{
+				lpReader = new XmlTextReader(new FileStream(strXMLFILE, FileMode.Open));
+				lpReader.XmlResolver = null;
 				mpPoints.ReadXml(lpReader, XmlReadMode.ReadSchema);
 			}
 			catch (Exception e)

@@ -43,7 +43,7 @@ public partial class GeoPointBaseAdapter
 		return(true);
 	}
 
-	/*The row was changed in the database meanwhile: keep the database's version of it.*/
+	/*The row was changed in the database meanwhile: drop this row's edits (RejectChanges restores the values as fetched).*/
 	protected void HandleConcurrencyException(DBConcurrencyException e)
 	{
 		if(e.Row != null)

@@ -588,7 +588,7 @@ public class GeoPointBaseQuery : IDisposable
 				}
 				break;
 			case _GeoPointBaseCondition.GeoPB_NotEqual:
-				msConditionList.Append(" NOT LIKE ");
+				msConditionList.Append(fnumeric == false ? " NOT LIKE " : " <> ");
 				if(fnumeric == false)
 				{
 					msConditionList.Append("'");

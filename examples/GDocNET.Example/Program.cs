@@ -58,7 +58,7 @@ unsafe class Program
         db.AddConditionString((int)_GeoPointBaseTag.GeoPB_Name, (int)_GeoPointBaseCondition.GeoPB_Equal, A("O'Brien's peg"), null, false);
         PrintPoints(db);
 
-        int ds = db.OpenDataSource() - 1;
+        int ds = db.OpenDataSource();
         db.AddDataSourceCondition(ds, db.GetTagIndex((int)_GeoPointBaseTag.GeoPB_Code), (int)_GeoPointBaseCondition.GeoPB_Equal, A("FP"), null, false);
         db.AddDataSourcePolygon(ds, A("site box"), 900, 1600, 1900, 2700, 0);
         Console.WriteLine("Rows selected in the box: " + db.DoSelectRows(ds));
@@ -81,7 +81,7 @@ unsafe class Program
         source.SetDescription(A("Fixed points in the site box"));
         Console.WriteLine("Save query: " + db.SaveQuery(ds, A(queryFile)));
         Console.WriteLine(File.ReadAllText(queryFile));
-        int ds2 = db.OpenDataSource() - 1;
+        int ds2 = db.OpenDataSource();
         Console.WriteLine("Read query: " + db.ReadQuery(ds2, A(queryFile)) + ", conditions: " + db.GetDataSource(ds2).GetConditionCount());
         Console.WriteLine("Rows selected by the query read back: " + db.DoSelectRows(ds2));
         db.Disconnect();

@@ -74,6 +74,29 @@ namespace Mimer.Mpm.Data
             => new MpmRowUpdatingEventArgs(dataRow, command, statementType, tableMapping);
         protected override void OnRowUpdated(RowUpdatedEventArgs value) => RowUpdated?.Invoke(this, (MpmRowUpdatedEventArgs)value);
         protected override void OnRowUpdating(RowUpdatingEventArgs value) => RowUpdating?.Invoke(this, (MpmRowUpdatingEventArgs)value);
+
+        // Lays the table's columns out from the declared column types, as the Mimer client does
+        // (SQLite would type a column by its first row's value: a whole DECIMAL would become Int64).
+        protected override int Fill(DataSet dataSet, string srcTable, IDataReader dataReader, int startRecord, int maxRecords)
+        {
+            if (!dataSet.Tables.Contains(srcTable))
+            {
+                DataTable table = dataSet.Tables.Add(srcTable);
+                for (int i = 0; i < dataReader.FieldCount; i++)
+                    table.Columns.Add(dataReader.GetName(i), DeclaredType(dataReader.GetDataTypeName(i)) ?? dataReader.GetFieldType(i));
+            }
+            return base.Fill(dataSet, srcTable, dataReader, startRecord, maxRecords);
+        }
+
+        private static Type DeclaredType(string declared)
+        {
+            string type = (declared ?? "").ToUpperInvariant();
+            if (type.Contains("DEC") || type.Contains("NUMERIC")) return typeof(decimal);
+            if (type.Contains("REAL") || type.Contains("DOUBLE") || type.Contains("FLOAT")) return typeof(double);
+            if (type.Contains("INT")) return typeof(long);
+            if (type.Contains("CHAR") || type.Contains("CLOB") || type.Contains("TEXT")) return typeof(string);
+            return null;
+        }
     }
 
     public class MpmRowUpdatedEventArgs : RowUpdatedEventArgs

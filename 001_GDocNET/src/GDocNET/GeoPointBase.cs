@@ -121,9 +121,13 @@ namespace GDocNET
             GeoPointBaseColumn pbcol = (GeoPointBaseColumn)mDefinition.Table.Columns[id];
 
             string sItem1 = Marshal.PtrToStringAnsi((IntPtr)pszItem1);
+            // The second item is read for BETWEEN and NOT BETWEEN only.
+            string sItem2 = (iCondition == (int)_GeoPointBaseCondition.GeoPB_Between || iCondition == (int)_GeoPointBaseCondition.GeoPB_Not_Between) ? Marshal.PtrToStringAnsi((IntPtr)pszItem2) : null;
+            if (!fnumeric && sItem2 != null)
+                sItem2 = sItem2.Replace("'", "''");
             if (!fnumeric && sItem1 != null)
                 sItem1 = sItem1.Replace("'", "''");
-            else if (fnumeric && sItem1 != null && !IsNumericLiteral(sItem1))
+            else if (fnumeric && (sItem1 != null && !IsNumericLiteral(sItem1) || sItem2 != null && !IsNumericLiteral(sItem2)))
             {
                 mpLog.LogMessageLine("Invalid numeric condition value");
                 GC.KeepAlive(this);
@@ -163,7 +167,7 @@ namespace GDocNET
                         msQuery.Append("'");
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Not_Equal:
-                    msQuery.Append(" NOT LIKE ");
+                    msQuery.Append(fnumeric ? " <> " : " NOT LIKE ");
                     if (!fnumeric)
                         msQuery.Append("'");
                     msQuery.Append(sItem1);
@@ -204,6 +208,13 @@ namespace GDocNET
                             msQuery.Append("'");
                         break;
                     }
+                case (int)_GeoPointBaseCondition.GeoPB_Between:
+                    msQuery.Append(String.Format(fnumeric ? " >= {0} AND {1} <= {2} " : " >= '{0}' AND {1} <= '{2}' ", sItem1, pbcol.Name, sItem2));
+                    break;
+                case (int)_GeoPointBaseCondition.GeoPB_Not_Between:
+                    msQuery.Insert(msQuery.Length - pbcol.Name.Length, "(");
+                    msQuery.Append(String.Format(fnumeric ? " < {0} OR {1} > {2}) " : " < '{0}' OR {1} > '{2}') ", sItem1, pbcol.Name, sItem2));
+                    break;
                 default:
                     break;
             }
@@ -519,7 +530,7 @@ namespace GDocNET
 
             mpAdapters[miDataSourceCount - 1].SetDatabase(this);
 
-            return miDataSourceCount;
+            return miDataSourceCount - 1;
         }
 
         public bool CloseDataSource(int iDataSource)

@@ -62,6 +62,7 @@ namespace GDocNET
 
         protected bool ReadDatabaseDefinition()
         {
+            bool read = true;
             try
             {
                 using (FileStream file = new FileStream(msDefinitionFile, FileMode.Open))
@@ -70,22 +71,24 @@ namespace GDocNET
             catch (Exception ex)
             {
                 ReportException(ex);
-                return false;
+                read = false;
             }
-            // Index the columns by tag (-1: no column has the tag) and build the select list.
+            // Index the columns of the definition in use by tag (-1: no column has the tag) and build the select list.
+            mDefinition.Table.TaggedColumnIndex.Clear();
             foreach (_GeoPointBaseTag tag in Enum.GetValues(typeof(_GeoPointBaseTag)))
                 mDefinition.Table.AddTaggedIndex(-1);
             for (int i = mDefinition.Table.Columns.Count - 1; i >= 0; i--)
                 ((TaggedIndex)mDefinition.Table.TaggedColumnIndex[(int)((GeoPointBaseColumn)mDefinition.Table.Columns[i]).Tag]).ColumnIndex = i;
             mDefinition.SetSelectColumns();
-            return true;
+            return read;
         }
 
+        // Writes the definition in use as the template for a missing file; an existing file is never overwritten.
         protected bool WriteDatabaseDefinition()
         {
             try
             {
-                using (FileStream file = new FileStream(msDefinitionFile, FileMode.Create))
+                using (FileStream file = new FileStream(msDefinitionFile, FileMode.CreateNew))
                     new XmlSerializer(typeof(GeoPointBaseDefinition)).Serialize(file, mDefinition);
                 return true;
             }

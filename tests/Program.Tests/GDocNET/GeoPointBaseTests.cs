@@ -74,6 +74,9 @@ namespace Program.Tests.GDocNET
 		{
 			var other = new GeoPointBase();
 			Assert.False(other.Connect(Geo_DB_PointType.SQLNCLI, A("Server=127.0.0.1,1;Connect Timeout=1"), A(Shipped("GeoPointBase.xml"))));
+			other.SetupInsert();
+			other.AddInsertionString(Name, A("X"));
+			Assert.False(other.DoInsert());
 		}
 
 		[Fact]
@@ -99,6 +102,39 @@ namespace Program.Tests.GDocNET
 		}
 
 		[Fact]
+		public void StringBetweenNotBetweenAndNumericNotEqualSelectTheirRows()
+		{
+			db.SetupQuery(null);
+			db.AddConditionString(Name, (int)_GeoPointBaseCondition.GeoPB_Between, A("B"), A("O'Hara"), false);
+			Assert.Equal(new[] { 200.0, 300 }, Read(North));
+			db.SetupQuery(null);
+			db.AddConditionDouble(East, (int)_GeoPointBaseCondition.GeoPB_Equal, 10, 0);
+			db.AddConditionString(North, (int)_GeoPointBaseCondition.GeoPB_Not_Between, A("50"), A("150"), true);
+			Assert.Equal(new[] { 300.0 }, Read(North));
+			db.SetupQuery(null);
+			db.AddConditionString(North, (int)_GeoPointBaseCondition.GeoPB_Not_Equal, A("200"), null, true);
+			Assert.Equal(new[] { 100.0, 300 }, Read(North));
+			int ds = db.OpenDataSource();
+			db.AddDataSourceCondition(ds, db.GetTagIndex(North), (int)_GeoPointBaseCondition.GeoPB_Not_Equal, A("200"), null, true);
+			Assert.Equal(2, db.DoSelectRows(ds));
+		}
+
+		[Fact]
+		public void ADefinitionFileThatFailsToReadIsKeptAndTheLibraryStaysUsable()
+		{
+			string file = Path.Combine(dir, "definition.xml");
+			File.WriteAllText(file, File.ReadAllText(Shipped("GeoPointBase.xml")).Replace("GeoPB_Name", "GeoPB_Nmae"));
+			string written = File.ReadAllText(file);
+			var other = new GeoPointBase();
+			Assert.True(other.Connect(Geo_DB_PointType.MIMER_ODBC, A("Data Source=" + Path.Combine(dir, "points.db")), A(file)));
+			Assert.Equal(written, File.ReadAllText(file));
+			Assert.Equal(-1, other.GetTagIndex(North));
+			other.ChangeTableName(A("GEOPOINTS"));
+			Assert.Equal(-1, other.DoSelectRows(other.OpenDataSource()));
+			other.Disconnect();
+		}
+
+		[Fact]
 		public void QueryOnAMissingTableFailsAndLogs()
 		{
 			var log = new StringWriter();
@@ -121,7 +157,7 @@ namespace Program.Tests.GDocNET
 		[Fact]
 		public void DataSourceSelectsThePolygonBoxAndCondition()
 		{
-			int ds = db.OpenDataSource() - 1;
+			int ds = db.OpenDataSource();
 			db.AddDataSourceCondition(ds, db.GetTagIndex(East), (int)_GeoPointBaseCondition.GeoPB_Equal, A("10"), null, true);
 			db.AddDataSourcePolygon(ds, A("box"), 50, 250, 0, 100, 0);
 			Assert.Equal(1, db.DoSelectRows(ds));
@@ -130,7 +166,7 @@ namespace Program.Tests.GDocNET
 		[Fact]
 		public void EditedRowsAreWrittenBackOrRejected()
 		{
-			int ds = db.OpenDataSource() - 1;
+			int ds = db.OpenDataSource();
 			Assert.Equal(3, db.DoSelectRows(ds));
 			GeoPointBaseAdapter source = db.GetDataSource(ds);
 			source.StartUpdateRow(1);
@@ -150,21 +186,58 @@ namespace Program.Tests.GDocNET
 			Assert.Equal(new[] { 1.0, 22, 3, 4 }, Read(Height));
 		}
 
+		void EditHeight(GeoPointBaseAdapter source, _GeoPointBaseType type, double height)
+		{
+			source.StartUpdateRow(0);
+			source.SetDataAsDouble((int)type, db.GetTagIndex(Height), height);
+			source.EndUpdateRow();
+		}
+
+		[Fact]
+		public void AConcurrencyConflictRejectsTheLaterEdit()
+		{
+			int ds1 = db.OpenDataSource(), ds2 = db.OpenDataSource();
+			Assert.Equal(3, db.DoSelectRows(ds1));
+			Assert.Equal(3, db.DoSelectRows(ds2));
+			EditHeight(db.GetDataSource(ds1), _GeoPointBaseType.GeoPB_Double, 5);
+			Assert.True(db.GetDataSource(ds1).AcceptChanges());
+			EditHeight(db.GetDataSource(ds2), _GeoPointBaseType.GeoPB_Double, 7);
+			Assert.True(db.GetDataSource(ds2).AcceptChanges());
+			Assert.Equal(0, db.GetDataSource(ds2).GetRowState(0));
+			db.SetupQuery(null);
+			Assert.Equal(new[] { 5.0, 2, 3 }, Read(Height));
+		}
+
+		[Fact]
+		public void DecimalEditsKeepTheirFractions()
+		{
+			string sql = File.ReadAllText(Shipped("GeoPointBase.sql")).Replace("GEOPOINTS", "SURVEY").Replace("HEIGHT DOUBLE PRECISION", "HEIGHT DECIMAL(10,3)");
+			GeoPointBaseConnectionFactory.CreateDbCommand(Geo_DB_PointType.MIMER_ODBC, sql, db.GetConnection()).ExecuteNonQuery();
+			db.ChangeTableName(A("SURVEY"));
+			Insert("A", 100, 10, 3700);
+			int ds = db.OpenDataSource();
+			Assert.Equal(1, db.DoSelectRows(ds));
+			EditHeight(db.GetDataSource(ds), _GeoPointBaseType.GeoPB_Decimal, 3700.375);
+			Assert.True(db.GetDataSource(ds).AcceptChanges());
+			db.SetupQuery(null);
+			Assert.Equal(new[] { 3700.375 }, Read(Height));
+		}
+
 		[Fact]
 		public void SavedQueryIsReadBackAndSelects()
 		{
-			int ds = db.OpenDataSource() - 1;
+			int ds = db.OpenDataSource();
 			db.AddDataSourceCondition(ds, db.GetTagIndex(North), (int)_GeoPointBaseCondition.GeoPB_GreaterEqual, A("200"), null, true);
 			string file = Path.Combine(dir, "query.xml");
 			Assert.True(db.SaveQuery(ds, A(file)));
-			int read = db.OpenDataSource() - 1;
+			int read = db.OpenDataSource();
 			Assert.True(db.ReadQuery(read, A(file)));
 			Assert.Equal(1, db.GetDataSource(read).GetConditionCount());
 			Assert.Equal(2, db.DoSelectRows(read));
 		}
 
 		[Fact]
-		public void DataSetXmlWithItsSchemaIsRead()
+		public void DataSetXmlWithItsSchemaIsReadAndAMissingFileReported()
 		{
 			var table = new DataTable("GEOPOINTS");
 			table.Columns.Add("NAME", typeof(string));
@@ -174,9 +247,10 @@ namespace Program.Tests.GDocNET
 			set.Tables.Add(table);
 			string file = Path.Combine(dir, "points.xml");
 			set.WriteXml(file, XmlWriteMode.WriteSchema);
-			GeoPointBaseAdapter source = db.GetDataSource(db.OpenDataSource() - 1);
+			GeoPointBaseAdapter source = db.GetDataSource(db.OpenDataSource());
 			Assert.True(source.ReadXml(A(file)));
 			Assert.Equal(2, source.GetRowCount());
+			Assert.False(source.ReadXml(A(Path.Combine(dir, "missing.xml"))));
 		}
 	}
 }
