@@ -86,9 +86,11 @@ namespace GDocNET
         // Writes the definition in use as the template for a missing file; an existing file is never overwritten.
         protected bool WriteDatabaseDefinition()
         {
+            if (File.Exists(msDefinitionFile))
+                return false;
             try
             {
-                using (FileStream file = new FileStream(msDefinitionFile, FileMode.CreateNew))
+                using (FileStream file = new FileStream(msDefinitionFile, FileMode.Create))
                     new XmlSerializer(typeof(GeoPointBaseDefinition)).Serialize(file, mDefinition);
                 return true;
             }
