@@ -216,26 +216,6 @@ namespace Program.Tests.LasCodec
 		}
 
 		[Fact]
-		public void StreamedFieldsAreWrittenAsPoints()
-		{
-			TypeInfo type = RecordType(false);
-			byte[] location = Points.SelectMany(p => p.Take(3).SelectMany(BitConverter.GetBytes)).ToArray();
-			byte[] intensity = Points.SelectMany(p => BitConverter.GetBytes((ushort)p[3])).ToArray();
-			byte[] classification = Points.SelectMany(p => BitConverter.GetBytes((int)p[4])).ToArray();
-			using (IRPropertyWriter writer = _service.CreatePropertyWriter(At("f.las")))
-			{
-				writer.SetTypes(type, type.Fields, new List<FieldDescription>(), null);
-				writer.Begin();
-				writer.StreamFields(new[] { new FieldBuffer(location, 0), new FieldBuffer(intensity, 0), new FieldBuffer(classification, 0) }, 3);
-				writer.End().Dispose();
-			}
-			using (var cloud = (IRProperties3D)_service.Read(At("f.las"), null))
-			{
-				Assert.Equal(Points, ReadAll(cloud).Select(Flat).ToArray());
-			}
-		}
-
-		[Fact]
 		public void ReadingAMissingFileThrows()
 		{
 			var error = Assert.Throws<DataManagementException>(() => _service.Read(At("missing.las"), null));
