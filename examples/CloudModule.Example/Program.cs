@@ -55,7 +55,7 @@ unsafe class Program
 		// A GeoPad job: a folder of scan files, the stations' survey data and each station's scans.
 		CloudModuleWrapper.Import(dir, new Dictionary<string, StationInfo> { ["A"] = new StationInfo { StationId = "A", StationName = "A", Northing = 10, Easting = 20 } },
 			new Dictionary<int, List<string>> { [0] = new List<string> { "a1", "a2" } });
-		Console.WriteLine($"GeoPad station 0: {CloudModuleWrapper.GetStationInfo(0).StationName}, scans {string.Join(", ", CloudModuleWrapper.GetScans(0))}");
+		Console.WriteLine($"GeoPad station 0: {CloudModuleWrapper.GetStations()[0]}, scans {string.Join(", ", CloudModuleWrapper.GetScans(0))}");
 
 		// A cross-section along +X at the origin: project points onto its plane and back.
 		CMPointXYZD section = new CMPointXYZD(0, 0, 0, 0);

@@ -34,7 +34,7 @@ namespace PICloudModule
             try
             {
                 // Constructing more wrappers keeps the existing cloud instead of replacing it, so
-                // there is only ever one cloud.
+                // there is only ever one cloud; after Exit the next wrapper starts a new one.
                 if (null == objPC)
                 {
                     objPC = new PointCloud();
@@ -104,6 +104,7 @@ namespace PICloudModule
         public static void Exit()
         {
             objPC.Exit();
+            objPC = null;
         }
 
         public static bool SaveAs(string location, bool saveCompleteFile, bool includeCloudInfo,

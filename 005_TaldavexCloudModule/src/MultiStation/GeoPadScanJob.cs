@@ -25,6 +25,7 @@ namespace Taldavex.CloudModule.MultiStation
                 StationIndexToScanFilePathsMap = new Dictionary<int, List<string>>(stationInfo.Count);
                 StationIndexToTransformationMap = new Dictionary<int, DataHolders.CMTransformations>(stationInfo.Count);
                 StationIndexToStationInfoMap = new Dictionary<int, StationInfo>(stationInfo.Count);
+                StationNames = stationInfo.Values.Select(station => station.StationName).ToList();
 
                 StationIndexToScanFilePathsMap = new Dictionary<int, List<string>>(stationInfo.Count);
                 StationScansSelectionMap = new Dictionary<int, List<string>>(stationInfo.Count);

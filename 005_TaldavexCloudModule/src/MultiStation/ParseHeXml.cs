@@ -196,8 +196,8 @@ namespace Taldavex.CloudModule.MultiStation
         }
 
         /// <summary>
-        /// Panoramas are given out in order: station order first, then scan order, against the file
-        /// order from the Images folder. Only an exact count match assigns any; otherwise all stay
+        /// Panoramas are given out in order: station order first, then scan order, against the files
+        /// of the Images folder in name order. Only an exact count match assigns any; otherwise all stay
         /// empty.
         /// </summary>
         private void MapPanoramaImagesToScans(List<string> panoramicImageFiles, int scansCount)
@@ -237,9 +237,10 @@ namespace Taldavex.CloudModule.MultiStation
             string imageFolderPath = Path.Combine(Path.GetDirectoryName(_heXMLFilePath), "Images");
             if (Directory.Exists(imageFolderPath))
             {
-                // Directory.GetFiles order is not guaranteed, and that order decides which image
-                // goes to which scan.
+                // Directory.GetFiles order is not guaranteed, so the files are taken in name order,
+                // which decides which image goes to which scan.
                 string[] fileNames = Directory.GetFiles(imageFolderPath);
+                Array.Sort(fileNames, StringComparer.OrdinalIgnoreCase);
                 foreach (string fileName in fileNames)
                 {
                     string scanName = Path.GetFileNameWithoutExtension(fileName);

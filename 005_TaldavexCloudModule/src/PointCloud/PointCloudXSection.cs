@@ -958,7 +958,7 @@ namespace Taldavex.CloudModule.PointCloud
                 // Only the first point of the first part and the last point of the last part are
                 // compared; if the outline runs right to left, both the order of the parts and
                 // each part are reversed. Every part must be non-empty, or First() or Last()
-                // throws.
+                // throws; the generators add no empty part.
                 if (polyline.First().First().SideOffset > polyline.Last().Last().SideOffset)
                 {
                     polyline.Reverse();

@@ -336,7 +336,7 @@ namespace Taldavex.CloudModule.Utilities
                 maxRight = creationPoint.MaxRight;
                 maxLeft = creationPoint.MaxLeft;
             }
-            // Default to from current offset + 1 meter if both maxRight and maxLeft are 0
+            // Both 0: 1 meter on each side then only sizes the cell and adds no lateral plane
             else
             {
                 maxRight = 1;

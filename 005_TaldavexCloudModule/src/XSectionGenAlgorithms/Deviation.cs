@@ -21,7 +21,7 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms
         {
             // a and b are the distances from the point to the segment ends, and c is the segment
             // length. If a point lies on an end, a or b is zero and the Acos argument divides by
-            // zero.
+            // zero; a point on point1 then lies at distance 0.
             double a = CMPointOH.Distance(point, point1);
             double b = CMPointOH.Distance(point, point2);
             double c = CMPointOH.Distance(point1, point2);
@@ -44,7 +44,7 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms
             }
             // This is the perpendicular distance, because the height is a*sin(angle at point1).
             // For example, with a=5 and the angle at 30°, the distance is 2.5.
-            distance = a * Math.Sin(a2);
+            distance = (a == 0) ? 0 : a * Math.Sin(a2);
             return true;
         }
         /// <summary>

@@ -40,10 +40,12 @@ namespace Program.Tests.CloudModule
 		[Fact]
 		public void ExitEndsTheModuleAndANewWrapperStartsAgain()
 		{
+			string xyz = Path.Combine(dir, "two.xyz");
+			File.WriteAllLines(xyz, new[] { "0 0 0", "1 1 1" });
 			CloudModuleWrapper.Exit();
-			CloudModuleWrapper.objPC = null;
 			new CloudModuleWrapper();
-			Assert.NotNull(CloudModuleWrapper.objPC);
+			Assert.True(CloudModuleWrapper.Open(new List<string> { xyz }, false));
+			Assert.Equal(2, CloudModuleWrapper.GetCloudPoints(0, 0).Count);
 		}
 
 		[Fact]
@@ -62,7 +64,7 @@ namespace Program.Tests.CloudModule
 			StationInfo info = CloudModuleWrapper.GetStationInfo(1);
 			Assert.Equal(("I2", 990.0, 2010.0, 101.0, 1.6), (info.StationId, info.Northing, info.Easting, info.OrthogonalHeight, info.InstrumentHeight));
 			var given = new[] { (0, 0), (0, 1), (1, 0) }.Select(s => Path.GetFileNameWithoutExtension(CloudModuleWrapper.GetPanoramicPicture(s.Item1, s.Item2)));
-			Assert.Equal(panoramas, given.OrderBy(n => n));
+			Assert.Equal(panoramas, given);
 			Assert.Equal("", CloudModuleWrapper.GetPanoramicPicture(1, 1));
 		}
 
@@ -86,11 +88,12 @@ namespace Program.Tests.CloudModule
 		}
 
 		[Fact]
-		public void GeoPadImportGivesStationInfoAndScans()
+		public void GeoPadImportGivesStationNamesInfoAndScans()
 		{
-			var stations = new Dictionary<string, StationInfo> { ["A"] = new StationInfo { StationId = "A", StationName = "Alpha", Northing = 10 } };
-			CloudModuleWrapper.Import(dir, stations, new Dictionary<int, List<string>> { [0] = new List<string> { "a1", "a2" } });
-			Assert.Equal("Alpha", CloudModuleWrapper.GetStationInfo(0).StationName);
+			var stations = new Dictionary<string, StationInfo> { ["A"] = new StationInfo { StationId = "A", StationName = "Zulu", Northing = 10 }, ["B"] = new StationInfo { StationName = "Alpha" } };
+			CloudModuleWrapper.Import(dir, stations, new Dictionary<int, List<string>> { [0] = new List<string> { "a1", "a2" }, [1] = new List<string> { "b1" } });
+			Assert.Equal(new[] { "Zulu", "Alpha" }, CloudModuleWrapper.GetStations());
+			Assert.Equal("A", CloudModuleWrapper.GetStationInfo(0).StationId);
 			Assert.Equal(new[] { "a1", "a2" }, CloudModuleWrapper.GetScans(0));
 		}
 
@@ -117,12 +120,13 @@ namespace Program.Tests.CloudModule
 		[Fact]
 		public void DeviationGivesMaxMeanAndRmsOfThePointsThatProjectOntoThePolyline()
 		{
-			var points = new List<CMPointOH> { new CMPointOH(2, 1), new CMPointOH(5, -3), new CMPointOH(12, 1) };
+			// (0, 0) lies on the first vertex, at distance 0; (12, 1) lies beyond the end and is not counted.
+			var points = new List<CMPointOH> { new CMPointOH(0, 0), new CMPointOH(2, 1), new CMPointOH(5, -3), new CMPointOH(12, 1) };
 			var polyline = new List<List<CMPointOH>> { new List<CMPointOH> { new CMPointOH(0, 0), new CMPointOH(10, 0) } };
 			var result = (CMLineDeviationStatistics)CloudModuleWrapper.ComputeDeviation(ref points, ref polyline);
 			Assert.Equal(3, result.MaxDeviation, 9);
-			Assert.Equal(2, result.MeanDeviation, 9);
-			Assert.Equal(Math.Sqrt(5), result.RootMeanSquareDeviation, 9);
+			Assert.Equal(4 / 3.0, result.MeanDeviation, 9);
+			Assert.Equal(Math.Sqrt(10 / 3.0), result.RootMeanSquareDeviation, 9);
 		}
 
 		[Fact]

@@ -154,6 +154,21 @@ namespace Program.Tests.CloudModule
 		}
 
 		[Fact]
+		public void AFlatFloorGivesNoEmptyPartAndSamplesWithEpsilonZero()
+		{
+			// Two rows of a floor at z = 0, 2 m wide: the image generator finds no ridge on it.
+			string floor = Path.Combine(dir, "floor.xyz");
+			File.WriteAllLines(floor, from i in Enumerable.Range(0, 2) from j in Enumerable.Range(0, 21) select FormattableString.Invariant($"{i / 10.0} {-3 + j / 10.0} 0"));
+			Assert.True(CloudModuleWrapper.Open(new List<string> { floor }, false));
+			LoadCache(Section(0.05, 5));
+			var image = GenerateAll(NoSimplify, NoSample, new ImageProcessParameters(0.05, 0.5, 0.5, false, 0, 0), default);
+			Assert.All(Assert.Single(image).Value, part => Assert.NotEmpty(part));
+			var sampled = GenerateAll(NoSimplify, new SamplingParameters(true, 0), default, new TriangulationParameters(1, 0.15, 0));
+			List<CMPointOH> line = Assert.Single(Assert.Single(sampled).Value);
+			Assert.Equal(new[] { (1.05, 0.0), (2.95, 0.0) }, line.Select(p => (Math.Round(p.SideOffset, 9), p.Height)));
+		}
+
+		[Fact]
 		public void ASectionWithoutPointsGivesAnEmptyPolyline()
 		{
 			LoadCache(Section(50, 4));

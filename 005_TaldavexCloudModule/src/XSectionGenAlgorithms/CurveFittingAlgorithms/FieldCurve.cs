@@ -1216,9 +1216,12 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
                 previous = item;
             }
 
-            // The last polyline is always added, so an empty ridge set still yields one empty
-            // polyline here.
-            curve.Add(singleCurve);
+            // The last polyline is added only when it holds points, so an empty ridge set yields
+            // no polyline here.
+            if (singleCurve.Count > 0)
+            {
+                curve.Add(singleCurve);
+            }
 
             return Quality.Improve(curve);
         }

@@ -59,9 +59,9 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.SamplingAlgorithms
 				}
 			}
 
-			// A point exactly at epsilon still forces a split, so an epsilon of zero keeps every
+			// Only a point beyond epsilon forces a split, so an epsilon of zero keeps every
 			// point with any offset from the chord.
-			if (dmax >= epsilon)
+			if (dmax > epsilon)
 			{
 				// Both halves include the split point so each recursion keeps it as an endpoint.
 				var results = SimplifyPolyline(pointList.Take(index + 1).ToList(), epsilon);
