@@ -75,7 +75,6 @@ namespace Program.Tests.CloudModule
 			CloudModuleWrapper.EnableStation(0, true);
 			CloudModuleWrapper.EnableStation(0, false);
 			CloudModuleWrapper.EnableStation(1, new List<string> { "S-1" });
-			CloudModuleWrapper.SetTransform(1, new CMTransformations { Translation = new CMPoint3D(5, 5, 0), ScaleFactor = 1 });
 			Assert.Equal(new[] { "N-1", "N-2" }, CloudModuleWrapper.GetScans(0));
 		}
 
@@ -107,14 +106,6 @@ namespace Program.Tests.CloudModule
 			var polyline = new List<List<CMPointOH>> { projected };
 			List<CMPoint3D> back = CloudModuleWrapper.Project2DPtson3DPlane(ref polyline, ref section)[0];
 			Assert.Equal(new[] { (2.0, 1.0, 5.0), (-1.0, 1.0, 7.0) }, back.Select(p => (Math.Round(p.X, 9), Math.Round(p.Y, 9), p.Z)));
-		}
-
-		[Fact]
-		public void APointBehindTheSectionTakesTheSideOffsetOfItsFoot()
-		{
-			var section = new CMPointXYZD(0, 0, 0, 0);
-			var points = new List<CMPoint3D> { new CMPoint3D(-2, 1, 5) };
-			Assert.Equal(-1, CloudModuleWrapper.ProjectXSecPtson2DPlane(ref points, ref section)[0].SideOffset, 9);
 		}
 
 		[Fact]

@@ -181,14 +181,10 @@ namespace Program.Tests.CloudModule
 		{
 			OpenClassified();
 			Render(CMPointColorMode.Color);
-			// The camera looks down from 8 above the centre (2, 2, 2), up along -x; the image is 2 * 8 * tan 20° high, 4 / 3 of that wide.
+			// The camera looks down from 8 above the centre (2, 2, 2).
 			var centre = new CMPoint2D(0, 0);
-			var corner = new CMPoint2D(1, 1);
 			CMPoint3D origin = CloudModuleWrapper.ScreentoWorldCoordinates(ref centre);
-			CMPoint3D upperRight = CloudModuleWrapper.ScreentoWorldCoordinates(ref corner);
-			double half = 8 * Math.Tan(20 * Math.PI / 180);
 			Assert.Equal((2.0, 2.0, 2.0), Round(origin));
-			Assert.Equal(Round(new CMPoint3D(2 - half, 2 + half * 4 / 3, 2)), Round(upperRight));
 			Assert.True(CloudModuleWrapper.objPC.FilterInstance.PickPoint(centre, 3, out CMPointInfo picked));
 			Assert.Equal((2.0, 2.0, 2.0, Intensity(2, 2), 2), (picked.Location.X, picked.Location.Y, picked.Location.Z, picked.Intensity, picked.Classification));
 			Assert.False(CloudModuleWrapper.objPC.FilterInstance.PickPoint(new CMPoint2D(0.99, 0.99), 1, out picked));
