@@ -227,12 +227,10 @@ namespace Taldavex.CloudModule.PointCloud
             var isSuccess = false;
             SLog.Info("Enter Open");
 
-            // Reopening first closes the current cloud, so cached counts, boxes, metadata and
-            // buffers from the previous files never leak into the new one.
-            if (Properties3D != null)
-            {
-                Close();
-            }
+            // Every open first closes, also when no cloud is open, so cached counts, boxes,
+            // metadata and buffers from the previous files, or from calls made without a cloud,
+            // never leak into the new one.
+            Close();
 
             try
             {
@@ -283,7 +281,7 @@ namespace Taldavex.CloudModule.PointCloud
                     Properties3D = PointCloudUtility.Open(files[0]);
 
                     // get the filesnames of the individual pointcloud files as a list from gpc/pcg files to used in restore settings.
-                    if (files[0].EndsWith(".pcg", true, null) || Properties3D.PropertyType.GetIndexOfName("Filename") != -1)
+                    if (files[0].EndsWith(".pcg", true, null))
                     {
                         PointCloudFiles = CloudModuleUtility.GetGpcReferencesFilepaths(files[0]);
                     }
@@ -391,17 +389,16 @@ namespace Taldavex.CloudModule.PointCloud
                 }
             }
 
-            // Filtering replaces the cached box itself, so later calls without the flag return the
-            // filtered box, not the full extent. A later filtered request narrows from that
-            // already filtered box.
+            // Filtering clips a copy, so the cached box keeps the full extent.
+            var boundingBox = _boundingBox;
             if (isFilteredBoundingBoxRequested)
             {
-                _boundingBox = this.FilterInstance.GetFilteredBoundingBox(_boundingBox);
+                boundingBox = this.FilterInstance.GetFilteredBoundingBox(new CMBoundingBox(_boundingBox.Min, _boundingBox.Max));
             }
 
             SLog.Info("Exit GetBoundingBox");
 
-            return _boundingBox;
+            return boundingBox;
         }
 
         /// <summary>
@@ -630,8 +627,9 @@ namespace Taldavex.CloudModule.PointCloud
         public void Close()
         {
             SLog.Info("Enter Close");
-            // Close does nothing when no cloud is open, so it can be called repeatedly, as Open
-            // and Exit do.
+            // Only an open cloud is released, but the cached values are reset every time, so that
+            // values cached while no cloud was open never reach the next one. Close can be called
+            // repeatedly, as Open and Exit do.
             if (Properties3D != null)
             {
                 // The helper modules are closed before the manager and properties are disposed,
@@ -646,23 +644,23 @@ namespace Taldavex.CloudModule.PointCloud
 
                 Properties3D.Dispose();
                 Properties3D = null;
-
-                HasColor = false;
-                HasIntensity = false;
-
-                // These sentinels must match the ones tested by the lazy getters, or cached values
-                // would survive a reopen.
-                _noOfPointsInCloud = long.MinValue;
-                _indexOfUserDefinedField = int.MinValue;
-                _boundingBox = null;
-                // The default struct is the "not yet read" marker for GetIntensityBounds.
-                _intensityBounds = default(CMIntensityBounds);
-                PointBufferCapacity = 0;
-
-                // The collections are set to null and not just emptied, because the getters
-                // rebuild only when a field is null.
-                UnIntializeCollections();
             }
+
+            HasColor = false;
+            HasIntensity = false;
+
+            // These sentinels must match the ones tested by the lazy getters, or cached values
+            // would survive a reopen.
+            _noOfPointsInCloud = long.MinValue;
+            _indexOfUserDefinedField = int.MinValue;
+            _boundingBox = null;
+            // The default struct is the "not yet read" marker for GetIntensityBounds.
+            _intensityBounds = default(CMIntensityBounds);
+            PointBufferCapacity = 0;
+
+            // The collections are set to null and not just emptied, because the getters
+            // rebuild only when a field is null.
+            UnIntializeCollections();
 
             SLog.Info("Exit Close");
         }

@@ -409,8 +409,8 @@ namespace Taldavex.CloudModule.PointCloud
                         {
                             // Then checks the edges on the other side of the polygon, jumping k
                             // past the span the diagonal covers. The closing edge from the last
-                            // vertex back to index 0 is never tested.
-                            for (int k = 0; k < polyLine - 1; k++)
+                            // vertex back to index 0 is tested too, unless the diagonal starts at 0.
+                            for (int k = 0; k < (index1 == 0 ? polyLine - 1 : polyLine); k++)
                             {
                                 if (k >= index1 - 1 && k <= index2)
                                 {
@@ -419,7 +419,7 @@ namespace Taldavex.CloudModule.PointCloud
                                 else
                                 {
                                     if (CloudModuleUtility.Intersects(concavePolygon[index1], concavePolygon[index2],
-                                                               concavePolygon[k], concavePolygon[k + 1]))
+                                                               concavePolygon[k], concavePolygon[(k + 1) % polyLine]))
                                     {
                                         linesIntersect = true;
                                         break;
@@ -575,7 +575,7 @@ namespace Taldavex.CloudModule.PointCloud
                             // The height bounds and boxes are only recorded for the Outside mode,
                             // where the visible region is limited to the boundaries; these later
                             // clip GetFilteredBoundingBox.
-                            elevationBounds.Add(new CMElevationBounds() { UpperLimit = filter2DHs[i].UpperLimit, LowerLimit = filter2DHs[i].LowerLimit });
+                            elevationBounds.Add(new CMElevationBounds() { UpperLimit = Math.Max(line2Dh.LowerLimit, line2Dh.UpperLimit), LowerLimit = Math.Min(line2Dh.LowerLimit, line2Dh.UpperLimit) });
                             BoundingBoxesOfFilters.Add(CloudModuleUtility.GetBoundingBoxOfPoints(points));
                         }
                         var polygons = HandleConcavePolygons(points, false);
@@ -835,7 +835,7 @@ namespace Taldavex.CloudModule.PointCloud
         {
             SLog.Info("Enter FilterByIntensityRange");
 
-            if (_pointCloudInstance != null)
+            if (_pointCloudInstance != null && _pointCloudInstance.Properties3D != null)
             {
                 int intensityIndex =
                     _pointCloudInstance.Properties3D.PropertyType.GetIndexOfName("PointCloudEngine.Property.Intensity");
@@ -871,7 +871,7 @@ namespace Taldavex.CloudModule.PointCloud
         {
             SLog.Info("Enter FilterByIntensityValue");
 
-            if (_pointCloudInstance != null)
+            if (_pointCloudInstance != null && _pointCloudInstance.Properties3D != null)
             {
                 int intensityIndex =
                     _pointCloudInstance.Properties3D.PropertyType.GetIndexOfName("PointCloudEngine.Property.Intensity");
@@ -904,7 +904,7 @@ namespace Taldavex.CloudModule.PointCloud
         {
             SLog.Info("Enter FilterByIntensityValueSet");
 
-            if (_pointCloudInstance != null)
+            if (_pointCloudInstance != null && _pointCloudInstance.Properties3D != null)
             {
                 int intensityIndex =
                     _pointCloudInstance.Properties3D.PropertyType.GetIndexOfName("PointCloudEngine.Property.Intensity");

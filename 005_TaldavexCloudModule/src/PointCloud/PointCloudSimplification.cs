@@ -171,7 +171,7 @@ namespace Taldavex.CloudModule.PointCloud
                             var additionalFields = new List<FieldDescription>();
                             if (includeOptionalFields)
                             {
-                                if (_pointCloudInstance.HasIntensity)
+                                if (_pointCloudInstance.Properties3D.PropertyType.Fields.Contains(WellKnownFields.IntensityProperty))
                                 {
                                     additionalFields.Add(WellKnownFields.IntensityProperty);
                                     optionalFields = OptionalField.Intensity;
@@ -189,11 +189,11 @@ namespace Taldavex.CloudModule.PointCloud
                                     optionalFields = OptionalField.Classification;
                                 }
 
-                                if (_pointCloudInstance.HasColor)
+                                if (_pointCloudInstance.Properties3D.PropertyType.Fields.Contains(WellKnownFields.ColorProperty))
                                 {
                                     additionalFields.Add(WellKnownFields.ColorProperty);
                                     optionalFields = OptionalField.Color;
-                                    if (_pointCloudInstance.HasIntensity)
+                                    if (_pointCloudInstance.Properties3D.PropertyType.Fields.Contains(WellKnownFields.IntensityProperty))
                                     {
                                         optionalFields = OptionalField.ColorIntensity;
                                     }
@@ -870,13 +870,12 @@ namespace Taldavex.CloudModule.PointCloud
                             simplifiedPoints = GetSimplifiedPoints(simplifiedPoints, cellSize, simplificationParams);
 
                             // The attributes are matched back to the kept points by exact Location
-                            // equality. If two queried points share a location, the join yields
-                            // more attributes than points, and the writer then indexes them by the
-                            // kept point's position.
-                            pointAttributes = simplifiedPoints.Join(queriedPoints,
+                            // equality, each kept point to the first queried point at its location,
+                            // so points sharing a location give one attribute.
+                            pointAttributes = simplifiedPoints.GroupJoin(queriedPoints,
                                 simplifiedPoint => simplifiedPoint,
                                 queriedPoint => queriedPoint.Location,
-                                (simplifiedPoint, queriedPoint) => queriedPoint.Intensity).ToList();
+                                (simplifiedPoint, queriedPointsAtLocation) => queriedPointsAtLocation.First().Intensity).ToList();
                         }
                         break;
                     case OptionalField.Color:
@@ -885,10 +884,10 @@ namespace Taldavex.CloudModule.PointCloud
                             simplifiedPoints = queriedPoints.Select(point => point.Location).ToList();
                             simplifiedPoints = GetSimplifiedPoints(simplifiedPoints, cellSize, simplificationParams);
 
-                            pointAttributes = simplifiedPoints.Join(queriedPoints,
+                            pointAttributes = simplifiedPoints.GroupJoin(queriedPoints,
                                 simplifiedPoint => simplifiedPoint,
                                 queriedPoint => queriedPoint.Location,
-                                (simplifiedPoint, queriedPoint) => queriedPoint.Rgb).ToList();
+                                (simplifiedPoint, queriedPointsAtLocation) => queriedPointsAtLocation.First().Rgb).ToList();
                         }
                         break;
                     case OptionalField.ColorIntensity:
@@ -897,10 +896,10 @@ namespace Taldavex.CloudModule.PointCloud
                             simplifiedPoints = queriedPoints.Select(point => point.Location).ToList();
                             simplifiedPoints = GetSimplifiedPoints(simplifiedPoints, cellSize, simplificationParams);
 
-                            pointAttributes = simplifiedPoints.Join(queriedPoints,
+                            pointAttributes = simplifiedPoints.GroupJoin(queriedPoints,
                                 simplifiedPoint => simplifiedPoint,
                                 queriedPoint => queriedPoint.Location,
-                                (simplifiedPoint, queriedPoint) => queriedPoint.IntensityRgb).ToList();
+                                (simplifiedPoint, queriedPointsAtLocation) => queriedPointsAtLocation.First().IntensityRgb).ToList();
                         }
                         break;
                     case OptionalField.Classification:
@@ -909,10 +908,10 @@ namespace Taldavex.CloudModule.PointCloud
                             simplifiedPoints = queriedPoints.Select(point => point.Location).ToList();
                             simplifiedPoints = GetSimplifiedPoints(simplifiedPoints, cellSize, simplificationParams);
 
-                            pointAttributes = simplifiedPoints.Join(queriedPoints,
+                            pointAttributes = simplifiedPoints.GroupJoin(queriedPoints,
                                 simplifiedPoint => simplifiedPoint,
                                 queriedPoint => queriedPoint.Location,
-                                (simplifiedPoint, queriedPoint) => queriedPoint.IClassification).ToList();
+                                (simplifiedPoint, queriedPointsAtLocation) => queriedPointsAtLocation.First().IClassification).ToList();
                         }
                         break;
                     case OptionalField.ClassificationColor:
@@ -921,10 +920,10 @@ namespace Taldavex.CloudModule.PointCloud
                             simplifiedPoints = queriedPoints.Select(point => point.Location).ToList();
                             simplifiedPoints = GetSimplifiedPoints(simplifiedPoints, cellSize, simplificationParams);
 
-                            pointAttributes = simplifiedPoints.Join(queriedPoints,
+                            pointAttributes = simplifiedPoints.GroupJoin(queriedPoints,
                                 simplifiedPoint => simplifiedPoint,
                                 queriedPoint => queriedPoint.Location,
-                                (simplifiedPoint, queriedPoint) => queriedPoint.ICRgb).ToList();
+                                (simplifiedPoint, queriedPointsAtLocation) => queriedPointsAtLocation.First().ICRgb).ToList();
                         }
                         break;
                     case OptionalField.None:

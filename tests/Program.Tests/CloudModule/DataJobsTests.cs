@@ -62,10 +62,28 @@ namespace Program.Tests.CloudModule
 			Assert.Equal(new[] { "PointCloudEngine.Property.Location3D", "PointCloudEngine.Property.Intensity" }, CloudModuleWrapper.GetProperties().Select(p => p.Key));
 			Assert.Equal(new[] { CMPointColorMode.Intensity, CMPointColorMode.Height, CMPointColorMode.Grayscale }, CloudModuleWrapper.GetAvailableColorModes());
 			Assert.Equal(-1, CloudModuleWrapper.GetIndexOfUserDefinedField());
-			// The filtered box narrows only the heights, to the limits of the height filters.
-			var lines = new List<CMLine2DH> { new CMLine2DH { Boundary = Square(2.05, 4.05), LowerLimit = 3.05, UpperLimit = 9 } };
+			// The filtered box narrows only the heights, to the limits of the height filters (reversed ones lower first);
+			// the whole cloud's box stays as it was.
+			var lines = new List<CMLine2DH> { new CMLine2DH { Boundary = Square(2.05, 4.05), LowerLimit = 9, UpperLimit = 3.05 } };
 			CloudModuleWrapper.FilterBy2DHPoints(ref lines, CMHorizontalExcludeSide.Outside);
 			Assert.Equal((0.0, 0.0, 3.05, 10.0, 10.0, 9.0), Box(CloudModuleWrapper.GetBoundingBox(true)));
+			Assert.Equal((0.0, 0.0, 0.0, 10.0, 10.0, 10.0), Box(CloudModuleWrapper.GetBoundingBox(false)));
+		}
+
+		[Fact]
+		public void WithNoCloudOpenIntensityFiltersDoNothingAndNoAnswerOutlivesTheNextOpen()
+		{
+			Assert.Throws<FileNotFoundException>(() => CloudModuleWrapper.Open(new List<string> { Path.Combine(dir, "missing.xyz") }, false));
+			CloudModuleWrapper.FilterByIntensityValue(500, false);
+			CloudModuleWrapper.FilterByIntensityValueSet(new List<short> { 100 }, false);
+			CloudModuleWrapper.FilterByIntensityRange(100, 200, false);
+			Assert.Equal(0, CloudModuleWrapper.GetPointCount());
+			Assert.Empty(CloudModuleWrapper.GetAvailableColorModes());
+			CloudModuleWrapper.GetBoundingBox(false);
+			Grid();
+			Assert.Equal(10201, CloudModuleWrapper.GetPointCount());
+			Assert.Equal(10.0, CloudModuleWrapper.GetBoundingBox(false).Max.Z);
+			Assert.Equal(3, CloudModuleWrapper.GetAvailableColorModes().Count);
 		}
 
 		[Fact]
@@ -104,6 +122,8 @@ namespace Program.Tests.CloudModule
 			Assert.Contains(CMPointColorMode.Source, CloudModuleWrapper.GetAvailableColorModes());
 			CloudModuleWrapper.FilterPointsUsingFilenames(new List<string> { a }, true);
 			Assert.Equal(1010, Count());
+			// One member of the group, with its Filename field, opens on its own.
+			Assert.True(Reopen(Directory.GetFiles(dir, "a*.pcix").Single(), 1010));
 		}
 
 		[Fact]
@@ -145,6 +165,9 @@ namespace Program.Tests.CloudModule
 			Assert.Equal(101, Filtered(() => CloudModuleWrapper.FilterByIntensityValue(500, false)));
 			Assert.Equal(10201 - 202, Filtered(() => CloudModuleWrapper.FilterByIntensityValueSet(new List<short> { 100, 200 }, true)));
 			Assert.Equal(11 * 101, Filtered(() => CloudModuleWrapper.FilterByIntensityRange(100, 200, false)));
+			// A concave fence whose split must not cut across the edge from its last vertex back to the first.
+			var fence = new List<List<CMPoint2D>> { new[] { (4.03, 4.07), (2.03, 2.07), (7.03, 4.07), (7.03, 9.07), (8.03, 1.07), (5.03, 0.07), (0.03, 1.07) }.Select(p => new CMPoint2D(p.Item1, p.Item2)).ToList() };
+			Assert.Equal(1990, Filtered(() => CloudModuleWrapper.FilterBy2DPoints(ref fence, CMHorizontalExcludeSide.Outside)));
 			Assert.Equal(10201, Filtered(() => { }));
 		}
 
@@ -168,7 +191,11 @@ namespace Program.Tests.CloudModule
 			Assert.Equal(new[] { (0.1, 0.1, 0.1), (0.1, 1.1, 0.1), (1.1, 0.1, 1.1), (1.1, 1.1, 1.1) }, Xyz(lowest));
 			// The plain search sees only the points loaded into the cache: none yet, then those within the boundary.
 			Assert.Empty(CloudModuleWrapper.FindPointsByGrid(CMHeightType.Highest, ref position, 1, 1, 2, 2, null));
-			var boundary = Square(-0.05, 1.05);
+			var boundary = Square(-0.05, 2.05);
+			CloudModuleWrapper.LoadPointsIntoCache(ref boundary, null);
+			Assert.Equal(4, CloudModuleWrapper.FindPointsByGrid(CMHeightType.Highest, ref position, 1, 1, 2, 2, null).Count);
+			// A new boundary replaces the cache.
+			boundary = Square(-0.05, 1.05);
 			CloudModuleWrapper.LoadPointsIntoCache(ref boundary, null);
 			Assert.Equal(new[] { (1.0, 0.1, 1.0) }, Xyz(CloudModuleWrapper.FindPointsByGrid(CMHeightType.Highest, ref position, 1, 1, 2, 2, null)));
 		}
@@ -244,6 +271,31 @@ namespace Program.Tests.CloudModule
 			Assert.Throws<FileNotFoundException>(() => CloudModuleWrapper.Open(new List<string> { Path.Combine(dir, "missing.xyz") }, false));
 			var square = new List<List<CMPoint2D>> { Square(2.05, 4.05) };
 			Assert.Equal("Point cloud is not opened.", Assert.Throws<InvalidOperationException>(() => CloudModuleWrapper.FilterBy2DPoints(ref square, CMHorizontalExcludeSide.Outside)).Message);
+		}
+
+		[Fact]
+		public void AThinnedExportRightAfterOpenKeepsEachPointsIntensityAndTheClasses()
+		{
+			var rows = Enumerable.Range(0, 16).Select(n => (x: n / 4 * 1.0, y: n % 4 * 1.0, i: (short)(10 + 10 * n))).ToList();
+			var lines = rows.Select(r => $"{r.x} {r.y} 0 {r.i}").ToList();
+			lines.Insert(1, "0 0 0 999");
+			string xyz = Path.Combine(dir, "c.xyz"), las = Path.Combine(dir, "c.las"), thin = Path.Combine(dir, "thin.pci"), thinLas = Path.Combine(dir, "thin2.pci");
+			File.WriteAllLines(xyz, lines);
+			Assert.True(Reopen(xyz, 17));
+			Assert.True(CloudModuleWrapper.Export(thin, 0.5, false, 0, CMReduceType.KeepLowest, true, null));
+			Assert.True(CloudModuleWrapper.Export(las, 0, false, 0, CMReduceType.KeepLowest, true, null));
+			Assert.True(Reopen(las, 17));
+			Assert.True(CloudModuleWrapper.Export(thinLas, 0.5, false, 0, CMReduceType.KeepLowest, true, null));
+			Assert.True(Reopen(thinLas, 16));
+			Assert.Contains(CMPointColorMode.ASPRSClassification, CloudModuleWrapper.GetAvailableColorModes());
+			// The point sharing (0, 0) with another is written once, and every point keeps its own intensity.
+			Assert.True(Reopen(thin, 16));
+			foreach (var r in rows)
+			{
+				CloudModuleWrapper.ClearFilters();
+				CloudModuleWrapper.FilterByIntensityValue(r.i, false);
+				Assert.Equal(new[] { (r.x, r.y, 0.0) }, Xyz(CloudModuleWrapper.GetCloudPoints(0, 0)));
+			}
 		}
 
 		[Fact]

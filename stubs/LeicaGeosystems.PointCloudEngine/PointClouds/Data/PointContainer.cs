@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using LeicaGeosystems.ApiFramework.Core;
 using LeicaGeosystems.ApiFramework.Core.Utilities;
 using LeicaGeosystems.ApiFramework.Properties;
@@ -20,7 +21,7 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Data
         private static readonly ConditionalWeakTable<object, PointContainer> SForeign = new ConditionalWeakTable<object, PointContainer>();
         private readonly Func<PointTable> _load;
         private PointTable _table;
-        private bool[] _cached;
+        private int[] _cached;
         private NVElementaryNamedValuesEx _metadata;
 
         internal PointContainer(Identifier location, Func<PointTable> load)
@@ -46,7 +47,7 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Data
                     if (_table == null)
                     {
                         _table = _load();
-                        _cached = new bool[_table.Count];
+                        _cached = new int[_table.Count];
                     }
                     return _table;
                 }
@@ -76,14 +77,15 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Data
             return new PointTable(type.Fields, data.ToArray());
         }
 
-        internal bool IsCached(long row) { return _cached[row]; }
+        internal bool IsCached(long row) { return Volatile.Read(ref _cached[row]) > 0; }
 
-        internal void MarkCached(IEnumerable<long> rows)
+        /// <summary>Counts the rows into the cache (or, with -1, out of it); a row stays cached while any holder keeps it.</summary>
+        internal void MarkCached(IEnumerable<long> rows, int change = 1)
         {
             var cached = _cached;
             foreach (var row in rows)
             {
-                cached[row] = true;
+                Interlocked.Add(ref cached[row], change);
             }
         }
 

@@ -22,6 +22,7 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Queries.Utilities
         private readonly IFilterBuilder _filter;
         private readonly PointCloudQueryConstraint _constraint;
         private readonly IList<FieldDescription> _fields;
+        private IList<long> _cachedRows = new long[0];
 
         internal PointQuery(PointContainer container, IFilterBuilder filter, PointCloudQueryConstraint constraint, IList<FieldDescription> fields)
         {
@@ -49,14 +50,22 @@ namespace LeicaGeosystems.PointCloudEngine.PointClouds.Queries.Utilities
             return new QueryResult(TableIterator.Create(result, result.AllRows(), result.GetNamedValues));
         }
 
+        /// <summary>Brings the selected records into the cache; they leave it when the query is disposed.</summary>
         public IVProgressMonitor ExecuteSilently()
         {
-            _container.MarkCached(Rows());
+            var rows = Rows();
+            _container.MarkCached(rows);
+            Dispose();
+            _cachedRows = rows;
             var monitor = new BasicRemoteProgressMonitor();
             monitor.SetDone(null);
             return new LocalProgressMonitor(monitor);
         }
 
-        public void Dispose() { }
+        public void Dispose()
+        {
+            _container.MarkCached(_cachedRows, -1);
+            _cachedRows = new long[0];
+        }
     }
 }
