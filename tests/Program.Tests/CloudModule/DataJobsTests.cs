@@ -87,23 +87,6 @@ namespace Program.Tests.CloudModule
 		}
 
 		[Fact]
-		public void ALasExportOpensWithItsCountBoundsIntensityAndClassification()
-		{
-			Grid();
-			// The configured LAS service adds its format to the module's read filter.
-			Assert.Contains("*.las", Taldavex.CloudModule.PointCloud.PointCloud.GetReadFileFormatsFilter());
-			string las = Path.Combine(dir, "grid.las");
-			Assert.True(CloudModuleWrapper.Export(las, 0, false, 0, CMReduceType.KeepLowest, true, null));
-			Assert.True(Reopen(las, 10201));
-			Assert.Equal((0.0, 0.0, 0.0, 10.0, 10.0, 10.0), Box(CloudModuleWrapper.GetBoundingBox(false)));
-			Assert.Equal(1000, CloudModuleWrapper.GetIntensityBounds().MaxIntensity);
-			Assert.Equal(new[] { CMPointColorMode.Intensity, CMPointColorMode.ASPRSClassification, CMPointColorMode.Height, CMPointColorMode.Grayscale }, CloudModuleWrapper.GetAvailableColorModes());
-			// The codec writes class 0 for points that had none.
-			CloudModuleWrapper.FilterByClassification(new List<int> { 0 }, true);
-			Assert.Equal(0, Count());
-		}
-
-		[Fact]
 		public void SeveralFilesOpenAsOneGroupThatFiltersByFile()
 		{
 			string a = Grid("a.xyz", 0, 9, false), b = Grid("b.xyz", 10, 19, false);
@@ -237,6 +220,15 @@ namespace Program.Tests.CloudModule
 			Assert.Equal(1, indicator.Fraction);
 			foreach (var file in expected)
 				Assert.True(Reopen(Path.Combine(dir, file.Key), file.Value), file.Key);
+			// The configured LAS service adds its format to the module's read filter.
+			Assert.Contains("*.las", Taldavex.CloudModule.PointCloud.PointCloud.GetReadFileFormatsFilter());
+			Assert.True(Reopen(Path.Combine(dir, "all.las"), 10201));
+			Assert.Equal((0.0, 0.0, 0.0, 10.0, 10.0, 10.0), Box(CloudModuleWrapper.GetBoundingBox(false)));
+			Assert.Equal(1000, CloudModuleWrapper.GetIntensityBounds().MaxIntensity);
+			Assert.Equal(new[] { CMPointColorMode.Intensity, CMPointColorMode.ASPRSClassification, CMPointColorMode.Height, CMPointColorMode.Grayscale }, CloudModuleWrapper.GetAvailableColorModes());
+			// The codec writes class 0 for points that had none.
+			CloudModuleWrapper.FilterByClassification(new List<int> { 0 }, true);
+			Assert.Equal(0, Count());
 		}
 
 		[Fact]
