@@ -175,7 +175,6 @@ namespace Program.Tests.LasCodec
 			public TypeInfo PropertyType { get; } = RecordType(false);
 			public Identifier Location { get { return new Identifier("memory:blocks"); } }
 			public NVElementaryNamedValues IntrinsicMetadata { get { return null; } }
-			public NVElementaryNamedValues UserMetadata { get { return null; } }
 			public IVUniformIterator<NVPrimitiveNamedValuesEx> GetProperties() { return new LocalUniformIterator<NVPrimitiveNamedValuesEx>(PropertyType, this); }
 			public byte[] GetNextBytes(int count)
 			{
