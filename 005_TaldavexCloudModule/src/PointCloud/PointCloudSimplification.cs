@@ -193,7 +193,7 @@ namespace Taldavex.CloudModule.PointCloud
                                 {
                                     additionalFields.Add(WellKnownFields.ColorProperty);
                                     optionalFields = OptionalField.Color;
-                                    if (_pointCloudInstance.Properties3D.PropertyType.Fields.Contains(WellKnownFields.IntensityProperty))
+                                    if (additionalFields.Contains(WellKnownFields.IntensityProperty))
                                     {
                                         optionalFields = OptionalField.ColorIntensity;
                                     }
