@@ -8,6 +8,7 @@ namespace GDocNET
     using System.Data;
     using System.Data.Common;
     using System.Diagnostics;
+    using System.Globalization;
     using Mimer.Mpm.Data;
 
     public unsafe partial class GeoPointBase : IDisposable
@@ -250,44 +251,44 @@ namespace GDocNET
             {
                 case (int)_GeoPointBaseCondition.GeoPB_Equal:
                     msQuery.Append(" = ");
-                    msQuery.Append(String.Format("{0}" , dItem1.ToString()));
+                    msQuery.Append(String.Format("{0}" , dItem1.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Not_Equal:
                     msQuery.Append(" <> ");
-                    msQuery.Append(String.Format("{0}", dItem1.ToString()));
+                    msQuery.Append(String.Format("{0}", dItem1.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Greater:
                     msQuery.Append(" > ");
-                    msQuery.Append(String.Format("{0}", dItem1.ToString()));
+                    msQuery.Append(String.Format("{0}", dItem1.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Less:
                     msQuery.Append(" < ");
-                    msQuery.Append(String.Format("{0}", dItem1.ToString()));
+                    msQuery.Append(String.Format("{0}", dItem1.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Greater_Equal:
                     msQuery.Append(" >= ");
-                    msQuery.Append(String.Format("{0}", dItem1.ToString()));
+                    msQuery.Append(String.Format("{0}", dItem1.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Less_Equal:
                     msQuery.Append(" <= ");
-                    msQuery.Append(String.Format("{0}", dItem1.ToString()));
+                    msQuery.Append(String.Format("{0}", dItem1.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Between:
                     msQuery.Append(" >= ");
-                    msQuery.Append(String.Format("{0} ", dItem1.ToString()));
+                    msQuery.Append(String.Format("{0} ", dItem1.ToString(CultureInfo.InvariantCulture)));
                     msQuery.Append("AND ");
                     msQuery.Append(pbcol.Name);
                     msQuery.Append(" <= ");
-                    msQuery.Append(String.Format("{0} ", dItem2.ToString()));
+                    msQuery.Append(String.Format("{0} ", dItem2.ToString(CultureInfo.InvariantCulture)));
                     break;
                 case (int)_GeoPointBaseCondition.GeoPB_Not_Between:
                     msQuery.Insert(msQuery.Length - pbcol.Name.Length, "(");
                     msQuery.Append(" < ");
-                    msQuery.Append(String.Format("{0} ", dItem1.ToString()));
+                    msQuery.Append(String.Format("{0} ", dItem1.ToString(CultureInfo.InvariantCulture)));
                     msQuery.Append("OR ");
                     msQuery.Append(pbcol.Name);
                     msQuery.Append(" > ");
-                    msQuery.Append(String.Format("{0}) ", dItem2.ToString()));
+                    msQuery.Append(String.Format("{0}) ", dItem2.ToString(CultureInfo.InvariantCulture)));
                     break;
                 default:
                     break;
@@ -566,13 +567,13 @@ namespace GDocNET
                 GeoPointBaseColumn pbEastCol = mDefinition.Table.Columns[id] as GeoPointBaseColumn;
 
                 // MinNorth
-                String sMin = (dMinNorth.ToString()).Replace(",", ".");
-                String sMax = (MinMaxNorth.ToString()).Replace(",", ".");
+                String sMin = dMinNorth.ToString(CultureInfo.InvariantCulture);
+                String sMax = MinMaxNorth.ToString(CultureInfo.InvariantCulture);
                 mpAdapters[iDataSource].AddPolygonCondition(pbNorthCol.Name, _GeoPointBaseCondition.GeoPB_Between, pbNorthCol.DataType, sMin, sMax, true);
 
                 // MinEast
-                sMin = (dMinEast.ToString()).Replace(",", ".");
-                sMax = (dMaxEast.ToString()).Replace(",", ".");
+                sMin = dMinEast.ToString(CultureInfo.InvariantCulture);
+                sMax = dMaxEast.ToString(CultureInfo.InvariantCulture);
                 mpAdapters[iDataSource].AddPolygonCondition(pbEastCol.Name, _GeoPointBaseCondition.GeoPB_Between, pbEastCol.DataType, sMin, sMax, true);
             }
             String s = new System.String(pszpolygon);

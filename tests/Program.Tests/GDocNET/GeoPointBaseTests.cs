@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using GDoc;
@@ -86,6 +87,18 @@ namespace Program.Tests.GDocNET
 			db.AddConditionDouble(North, (int)_GeoPointBaseCondition.GeoPB_Greater, 150, 0);
 			db.AddConditionString(Name, (int)_GeoPointBaseCondition.GeoPB_Equal, A("O'Hara"), null, false);
 			Assert.Equal(new[] { 300.0 }, Read(North));
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+			try
+			{
+				db.SetupQuery(null);
+				db.AddConditionDouble(North, (int)_GeoPointBaseCondition.GeoPB_Greater, 150.5, 0);
+				Assert.Equal(new[] { 200.0, 300 }, Read(North));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]
@@ -161,6 +174,18 @@ namespace Program.Tests.GDocNET
 			db.AddDataSourceCondition(ds, db.GetTagIndex(East), (int)_GeoPointBaseCondition.GeoPB_Equal, A("10"), null, true);
 			db.AddDataSourcePolygon(ds, A("box"), 50, 250, 0, 100, 0);
 			Assert.Equal(1, db.DoSelectRows(ds));
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+			try
+			{
+				ds = db.OpenDataSource();
+				db.AddDataSourcePolygon(ds, A("box"), 50, 250, -0.5, 100, 0);
+				Assert.Equal(2, db.DoSelectRows(ds));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]
