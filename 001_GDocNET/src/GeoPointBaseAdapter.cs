@@ -732,22 +732,43 @@ public partial class GeoPointBaseAdapter : IDisposable
             s = mpPoints.Tables[miTableIndex].Columns[(mpPoints.Tables[miTableIndex].Columns.Count -1)].Caption;
 
             lpSelect = new StringBuilder();
+			lpConnecton = mpDatabase.GetConnection();
+			lpCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", lpConnecton);
 
 			lpSelect.Append("SELECT TOP 1 ");
 			lpSelect.Append(s);
 			lpSelect.Append(" FROM ");
 			lpSelect.Append(msTableName);
+			/*The key of the row holding this row's values (a row another client inserted meanwhile has a higher key);
+			  decimal columns are left out, the database rounds them to their scale. No such row: the insert failed, the key stays.*/
+			string sJoin = " WHERE ";
+			for (int i = 0; i < row.Table.Columns.Count - 1; i++)
+			{
+				if (row.Table.Columns[i].DataType == typeof(decimal))
+					continue;
+				lpSelect.Append(sJoin);
+				lpSelect.Append(row.Table.Columns[i].ColumnName);
+				sJoin = " AND ";
+				if (row[i] == DBNull.Value)
+					lpSelect.Append(" IS NULL");
+				else
+				{
+					DbParameter lpParameter = lpCommand.CreateParameter();
+					lpParameter.ParameterName = "@p" + i;
+					lpParameter.Value = row[i];
+					lpCommand.Parameters.Add(lpParameter);
+					lpSelect.Append(" = @p" + i);
+				}
+			}
 			lpSelect.Append(" ORDER BY ");
 			lpSelect.Append(s);
 			lpSelect.Append(" DESC");
 
-			lpConnecton = mpDatabase.GetConnection();
-			lpCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", lpConnecton);
 			lpAdapter = GeoPointBaseConnectionFactory.CreateDbDataAdapter(mDbType);
 	        lpCommand.CommandText = lpSelect.ToString();
             lpAdapter.SelectCommand = lpCommand;
 
-            row[s] = lpCommand.ExecuteScalar();
+            row[s] = lpCommand.ExecuteScalar() ?? row[s];
         }
 
 		GC.KeepAlive(this);

@@ -209,6 +209,18 @@ namespace Program.Tests.GDocNET
 			Assert.True(source.AcceptChanges());
 			db.SetupQuery(null);
 			Assert.Equal(new[] { 1.0, 22, 3, 4 }, Read(Height));
+			// Another client's row lands right after the next insert: the inserted row keeps its own key.
+			GeoPointBaseConnectionFactory.CreateDbCommand(Geo_DB_PointType.MIMER_ODBC, "CREATE TRIGGER OTHER AFTER INSERT ON GEOPOINTS WHEN NEW.NAME = 'E' BEGIN INSERT INTO GEOPOINTS (NAME, HEIGHT) VALUES ('F', 6); END", db.GetConnection()).ExecuteNonQuery();
+			source.StartInsertRow();
+			source.SetDataAsString((int)_GeoPointBaseType.GeoPB_String, db.GetTagIndex(Name), A("E"));
+			source.EndInsertRow();
+			Assert.True(source.AcceptChanges());
+			source.StartUpdateRow(4);
+			source.SetDataAsDouble((int)_GeoPointBaseType.GeoPB_Double, db.GetTagIndex(Height), 5);
+			source.EndUpdateRow();
+			Assert.True(source.AcceptChanges());
+			db.SetupQuery(null);
+			Assert.Equal(new[] { 1.0, 22, 3, 4, 5, 6 }, Read(Height));
 		}
 
 		void EditHeight(GeoPointBaseAdapter source, _GeoPointBaseType type, double height)
