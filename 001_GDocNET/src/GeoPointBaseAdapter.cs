@@ -296,7 +296,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 	public unsafe bool ReadXml(sbyte* pszxml)
 	{
 		string strXMLFILE;
-		XmlTextReader lpReader;
+		XmlTextReader lpReader = null;
 
 		if(mpPoints == null)
 		{
@@ -315,6 +315,8 @@ public partial class GeoPointBaseAdapter : IDisposable
 			catch (Exception e)
 			{
 				mpDatabase.ReportException(e);
+				if (lpReader != null)
+					lpReader.Close();
 				GC.KeepAlive(this);
 				return(false);
 			}
@@ -483,6 +485,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		catch (Exception e)
 		{
 			mpDatabase.ReportException(e);
+			return(false);
 		}
 
 		GC.KeepAlive(this);
@@ -499,6 +502,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		catch (Exception e)
 		{
 			mpDatabase.ReportException(e);
+			return(false);
 		}
 		finally
 		{
@@ -519,6 +523,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		catch (Exception e)
 		{
 			mpDatabase.ReportException(e);
+			return(false);
 		}
 
 		GC.KeepAlive(this);
@@ -535,6 +540,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		catch (Exception e)
 		{
 			mpDatabase.ReportException(e);
+			return(false);
 		}
 		finally
 		{
@@ -596,7 +602,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		}
     	catch (DBConcurrencyException e)
 		{
-			EventLog lpEvent = new EventLog();
+			using EventLog lpEvent = new EventLog();
 			lpEvent.Source = "Geo";
 			lpEvent.WriteEntry( e.Message);
 			s = e.Message;

@@ -21,7 +21,7 @@ public partial class NETConsoleLogger : IDisposable
 		Console.Write(szMessage);
 		if(mfDumpToFile)
 		{
-			FileStream file = new FileStream("c:\\GEODOCNET.LOG",FileMode.Append);
+			using FileStream file = new FileStream("c:\\GEODOCNET.LOG",FileMode.Append);
 			byte[] buffer = new UTF8Encoding(true).GetBytes(szMessage);
 			file.Write(buffer,0,buffer.Length);
 			file.Close();
@@ -38,7 +38,7 @@ public partial class NETConsoleLogger : IDisposable
 		Console.WriteLine(szMessage);
 		if(mfDumpToFile)
 		{
-			FileStream file = new FileStream("c:\\GEODOCNET.LOG",FileMode.Append);
+			using FileStream file = new FileStream("c:\\GEODOCNET.LOG",FileMode.Append);
 			byte[] buffer = new UTF8Encoding(true).GetBytes(szMessage);
 			file.Write(buffer,0,buffer.Length);
 			buffer = new UTF8Encoding(true).GetBytes("\r\n");

@@ -2,7 +2,7 @@
 // off Windows): the members 001 calls, writing each entry with its source to standard error.
 namespace System.Diagnostics
 {
-    public class EventLog
+    public class EventLog : IDisposable
     {
         public EventLog() { }
 
@@ -12,5 +12,7 @@ namespace System.Diagnostics
         {
             Console.Error.WriteLine(Source + ": " + message);
         }
+
+        public void Dispose() { }
     }
 }

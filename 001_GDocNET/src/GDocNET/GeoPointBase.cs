@@ -382,6 +382,8 @@ namespace GDocNET
                         catch (NullReferenceException)
                         {
                             *dvalue = 2.2250738585072014e-308;
+                            GC.KeepAlive(this);
+                            return false;
                         }
                         break;
                     }
@@ -502,7 +504,7 @@ namespace GDocNET
             }
             catch (System.InvalidOperationException e)
             {
-                EventLog evtLog = new EventLog();
+                using EventLog evtLog = new EventLog();
                 evtLog.Source = "Geo";
                 evtLog.WriteEntry(e.Message);
                 mpLog.LogMessageLine("An exception occurred. Please contact your system administrator.");
@@ -736,7 +738,7 @@ namespace GDocNET
                     "SQL: " + error.SQLState + "\n";
             }
 
-            EventLog evtLog = new EventLog();
+            using EventLog evtLog = new EventLog();
             evtLog.Source = "Geo";
             evtLog.WriteEntry(sMsg);
             mpLog.LogMessageLine(sMsg);
@@ -745,6 +747,10 @@ namespace GDocNET
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing && mpDbReader != null)
+                mpDbReader.Close();
+            if (disposing && mpDbConnection != null)
+                mpDbConnection.Dispose();
         }
         public void Dispose()
         {
