@@ -18,7 +18,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
         {
             private readonly long _noOfPoints;
             private long _noOfPointsRead;
-            private readonly Properties3D _parent;
+            protected readonly Properties3D _parent;
             private readonly BinaryReader _binaryReader;
             private bool _isClosed;
 
@@ -59,16 +59,16 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             /// <summary>
             /// Caps the request at the points remaining. Example: with 100 points, 95 already read
-            /// and a request for 10, the result is 5 records and 5 × BytePackingSize bytes.
+            /// and a request for 10, the result is 5 records and 5 × the record's packing size in bytes.
             /// </summary>
             private ReadSize GetReadSize(int count)
             {
-                // The byte size is based on the shared packing size, so it depends on whether
-                // color is currently in the template.
-                int totalSize = count * LasConstants.BytePackingSize;
+                // The byte size is based on this file's packing size, so it includes color only
+                // when the file has it.
+                int totalSize = count * _parent._propertyType.GetBytePackingSize();
                 if (NoOfPoints < (NoOfPointsRead + count))
                 {
-                    totalSize = (int)(NoOfPoints - NoOfPointsRead) * LasConstants.BytePackingSize;
+                    totalSize = (int)(NoOfPoints - NoOfPointsRead) * _parent._propertyType.GetBytePackingSize();
                     count = (int)(NoOfPoints - NoOfPointsRead);
                 }
                 return new ReadSize(count, totalSize);

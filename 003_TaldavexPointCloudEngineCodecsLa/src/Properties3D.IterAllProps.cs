@@ -129,7 +129,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             /// <summary>
             /// Output layout per point: the x, y and z doubles, then the intensity, then the
             /// classification, each at the offsets LasConstants defines, followed by 3 color bytes
-            /// when the file has color. The buffer size comes from BytePackingSize, so this layout
+            /// when the file has color. The buffer size comes from the file's packing size, so this layout
             /// has to match it.
             /// </summary>
             protected override byte[] GetNextBytes(ReadSize size)
@@ -202,7 +202,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             {
                 TypeInfo chunkTypeInfo = TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<NVPrimitiveNamedValuesEx>));
 
-                chunkTypeInfo.Parameter = LasConstants.PropertyType;
+                chunkTypeInfo.Parameter = _parent._propertyType;
                 IUniformValuesList<NVPrimitiveNamedValuesEx> chunk = ValueTypeCollectionBuilder.CreateCollection(chunkTypeInfo, numberOfRecords);
                 for (int i = 0; i < numberOfRecords; i++)
                 {
@@ -212,12 +212,12 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             }
 
             /// <summary>
-            /// Builds one value by cloning the shared template. Indexes 0 to 3 follow the template
+            /// Builds one value by cloning this file's template. Indexes 0 to 3 follow the template
             /// field order: location, intensity, classification, color.
             /// </summary>
             protected override object GetOne()
             {
-                NVPrimitiveNamedValues property = (NVPrimitiveNamedValues)((NVNamedValues)LasConstants.Template).Clone();
+                NVPrimitiveNamedValues property = (NVPrimitiveNamedValues)((NVNamedValues)_parent._template).Clone();
                 long currentRecordPosition = _offsetToPointRecord + NoOfPointsRead * _pointRecordLength;
                 Deserializer.BaseStream.Position = currentRecordPosition;
 

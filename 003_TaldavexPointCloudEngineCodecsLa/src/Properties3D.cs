@@ -37,6 +37,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
         private readonly NVElementaryNamedValuesEx _intrinsicMetadata;
         //It stores the needed fields from the header.
         private HeaderFields _header;
+        //This file's own copy of the record layout and of the record template, with color when the file has it.
+        private readonly TypeInfo _propertyType;
+        private readonly NVPrimitiveNamedValuesEx _template;
 
         /// <summary>
         /// Pairs how many records a read returns with how many bytes it produces, after the count
@@ -73,37 +76,23 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
         private readonly object _lock = new object();
         /// <summary>
-        /// Reads the header once, then adjusts the shared static property template so that it has a
-        /// color field exactly when this file carries color. Because the template is static, every
-        /// open instance sees the change.
+        /// Reads the header once, then takes its own copy of the shared property template, with a
+        /// color field exactly when this file carries color. The shared template is left unchanged,
+        /// so other open instances keep their own layouts.
         /// </summary>
         public Properties3D(Identifier location, string fileName)
         {
             _location = location;
             _fileName = fileName;
-            //Checking whether color field has to be added or removed.
-            //If file has xyz,I and class.(isColorAvailable is false),remove color field from the static template if previously added.
-            //If file has color also(isColorAvailable is true).add color field to static template if not previously added.
+            //If file has xyz,I and class.(isColorAvailable is false), its copy of the template stays as it is.
+            //If file has color also(isColorAvailable is true), color field is added to its copy.
             GatherMetadata();
             // Color presence comes from the point format that GatherMetadata read, so this step
             // has to come after that call.
+            _propertyType = (TypeInfo)LasConstants.PropertyType.Clone();
             if (_isColorAvailable)
-            {
-                // The Contains check keeps the color field from being added twice, so
-                // BytePackingSize grows by ColorSize only once.
-                if (!LasConstants.PropertyType.Fields.Contains(WellKnownFields.ColorProperty))
-                {
-                    LasConstants.PropertyType.Fields.Add(WellKnownFields.ColorProperty);
-                    LasConstants.BytePackingSize += LasConstants.ColorSize;
-                }
-            }
-            else
-            {
-                // BytePackingSize is lowered only when a color field was actually removed, so the
-                // field list and the packing size stay in step.
-                if (LasConstants.PropertyType.Fields.Remove(WellKnownFields.ColorProperty))
-                    LasConstants.BytePackingSize -= LasConstants.ColorSize;
-            }
+                _propertyType.Fields.Add(WellKnownFields.ColorProperty);
+            _template = (NVPrimitiveNamedValuesEx)NamedValuesBuilder.CreateDefaultPrimitiveNamedValues(_propertyType);
             // The record count has already been capped to what the file can hold, and the box is
             // taken from the header without scanning the points.
             _intrinsicMetadata = new NVElementaryNamedValuesEx(TypeInfoFactory.GetTypeInfo(typeof(NVElementaryNamedValuesEx)));
@@ -335,7 +324,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             {
                 CheckDisposed();
                 return
-                    new LocalUniformIterator<NVPrimitiveNamedValuesEx>(LasConstants.PropertyType, new AllPropertiesIterator(this,
+                    new LocalUniformIterator<NVPrimitiveNamedValuesEx>(_propertyType, new AllPropertiesIterator(this,
                                                                                                                             _noOfPoints,
                                                                                                                             _header,
                                                                                                                             _isColorAvailable,
@@ -346,7 +335,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
         }
 
         /// <summary>
-        /// Returns a copy, so callers cannot change the shared static template through this
+        /// Returns a copy, so callers cannot change this file's template through this
         /// property.
         /// </summary>
         public TypeInfo PropertyType
@@ -356,7 +345,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 lock (_lock)
                 {
                     CheckDisposed();
-                    return LasConstants.PropertyType.Clone() as TypeInfo;
+                    return _propertyType.Clone() as TypeInfo;
                 }
             }
         }
@@ -378,17 +367,12 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
 
         /// <summary>
-        /// Removing color from the shared static template here affects every other open instance,
-        /// not just this one.
+        /// Leaves the shared template alone, so other open instances are not affected.
         /// </summary>
         public void Dispose()
         {
             lock (_lock)
             {
-                //When disposing check for gettings the flags back to its original.
-                if (LasConstants.PropertyType.Fields.Remove(
-                    WellKnownFields.ColorProperty))
-                    LasConstants.BytePackingSize -= LasConstants.ColorSize;
                 _isDisposed = true;
             }
         }

@@ -147,8 +147,12 @@ namespace Program.Tests.LasCodec
 		[Fact]
 		public void ColoursSurviveWriteAndRead()
 		{
+			using (IRProperties3D plain = Write(At("plain.las")))
 			using (IRProperties3D cloud = Write(At("rgb.las"), true))
 			{
+				// A colour file opened beside a plain one, and another colour file closed, leave each file its own layout.
+				using (var bytes = plain.GetProperties()) Assert.Equal(3 * 30, bytes.GetNextBytes(10).Length);
+				Write(At("rgb2.las"), true).Dispose();
 				Assert.True(cloud.PropertyType.Fields.Contains(WellKnownFields.ColorProperty));
 				Assert.Equal(Points, ReadAll(cloud).Select(Flat).ToArray());
 				var colours = ReadAll(cloud).Select(r => (NVRgb)r.GetValueByIndex(3)).Select(c => new[] { c.Red, c.Green, c.Blue });
