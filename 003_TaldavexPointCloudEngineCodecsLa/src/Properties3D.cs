@@ -213,7 +213,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 //Reads record length.
                                 ushort recordLength = reader.ReadUInt16();
                                 //Reads no of points
-                                _noOfPoints = (int)reader.ReadInt32();
+                                _noOfPoints = (long)reader.ReadUInt32();
 
                                 // Version 1.4 files can hold more points than a 32-bit count
                                 // allows, so the 64-bit count replaces the legacy one.
@@ -225,7 +225,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
                                 // Example: a file of 10,000 bytes with point data at offset 1,000
                                 // and 34-byte records holds at most 9,000 / 34 = 264 whole
-                                // records. A record length of zero would make this division throw.
+                                // records. A record length of zero is rejected before this division.
+                                if (recordLength == 0)
+                                    throw new InvalidDataException(string.Format("Invalid LAS file: {0}. {1}", _fileName, "Invalid point data record length."));
                                 long estNoPoint = ((long)reader.BaseStream.Length - (long)offsetToPoint) / (long)recordLength;
                                 // The number of points in the header may exceed what the file holds,
                                 // so it is capped at the number computed from the file size
@@ -233,10 +235,8 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                     _noOfPoints = estNoPoint;
 
                                 // This also fires when the file is no bigger than the point data
-                                // offset, because the capped count then drops to zero or below
-                                // zero does not reach here only if negative, so only an exact zero
-                                // is rejected.
-                                if (_noOfPoints == 0)
+                                // offset, because the capped count then drops to zero or below.
+                                if (_noOfPoints <= 0)
                                     throw new InvalidDataException(string.Format("Invalid LAS file: {0}. {1}", _fileName, "File does not have any points"));
 
                                 //Reads scale factors and offsets.

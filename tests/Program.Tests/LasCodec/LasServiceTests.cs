@@ -224,6 +224,10 @@ namespace Program.Tests.LasCodec
 			var error = Assert.Throws<DataManagementException>(() => _service.Read(At("missing.las"), null));
 			Assert.StartsWith("Cannot find data", error.Message);
 			Assert.Throws<DataManagementException>(() => _service.Read(At("missing.txt"), null));
+			Write(At("cut.las")).Dispose();
+			// A cut file: its header puts the points behind 200 bytes of records that the cut lost.
+			using (var file = new FileStream(Path.Combine(_folder, "cut.las"), FileMode.Open)) { file.Position = 96; file.Write(BitConverter.GetBytes(227u + 200), 0, 4); }
+			Assert.Throws<InvalidDataException>(() => _service.Read(At("cut.las"), null));
 		}
 
 		[Fact]
