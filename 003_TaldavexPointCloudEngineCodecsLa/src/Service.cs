@@ -358,10 +358,20 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             }
             IRPropertyWriter writer = CreatePropertyWriter(location);
 
-            writer.SetOptions(options);
-            // The types must be set before the thread starts streaming. The builder type returned
-            // here tells the caller the layout that was written.
-            TypeInfo builderType = writer.SetTypes(source.PropertyType, requiredFields, optionalFields, defaultValues);
+            TypeInfo builderType;
+            try
+            {
+                writer.SetOptions(options);
+                // The types must be set before the thread starts streaming. The builder type returned
+                // here tells the caller the layout that was written.
+                builderType = writer.SetTypes(source.PropertyType, requiredFields, optionalFields, defaultValues);
+            }
+            catch
+            {
+                // The writer is released, and its empty file removed, when the types are refused.
+                writer.Dispose();
+                throw;
+            }
 
 
             var monitor = new ProgressMonitor();
