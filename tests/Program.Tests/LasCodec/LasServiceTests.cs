@@ -147,8 +147,12 @@ namespace Program.Tests.LasCodec
 		[Fact]
 		public void ColoursSurviveWriteAndRead()
 		{
+			using (IRProperties3D plain = Write(At("plain.las")))
 			using (IRProperties3D cloud = Write(At("rgb.las"), true))
 			{
+				// A colour file opened beside a plain one, and another colour file closed, leave each file its own layout.
+				using (var bytes = plain.GetProperties()) Assert.Equal(3 * 30, bytes.GetNextBytes(10).Length);
+				Write(At("rgb2.las"), true).Dispose();
 				Assert.True(cloud.PropertyType.Fields.Contains(WellKnownFields.ColorProperty));
 				Assert.Equal(Points, ReadAll(cloud).Select(Flat).ToArray());
 				var colours = ReadAll(cloud).Select(r => (NVRgb)r.GetValueByIndex(3)).Select(c => new[] { c.Red, c.Green, c.Blue });
@@ -220,6 +224,10 @@ namespace Program.Tests.LasCodec
 			var error = Assert.Throws<DataManagementException>(() => _service.Read(At("missing.las"), null));
 			Assert.StartsWith("Cannot find data", error.Message);
 			Assert.Throws<DataManagementException>(() => _service.Read(At("missing.txt"), null));
+			Write(At("cut.las")).Dispose();
+			// A cut file: its header puts the points behind 200 bytes of records that the cut lost.
+			using (var file = new FileStream(Path.Combine(_folder, "cut.las"), FileMode.Open)) { file.Position = 96; file.Write(BitConverter.GetBytes(227u + 200), 0, 4); }
+			Assert.Throws<InvalidDataException>(() => _service.Read(At("cut.las"), null));
 		}
 
 		[Fact]
