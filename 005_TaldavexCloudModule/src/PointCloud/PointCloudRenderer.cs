@@ -351,7 +351,19 @@ namespace Taldavex.CloudModule.PointCloud
                     // polling inside ReadBlocksDataAndSendPoints.
                     _readBlocksTask = Task.Factory.StartNew(delegate(object args)
                                                                 {
-                                                                    ReadBlockIdsAndSendPoints(oldMonitor, progress);
+                                                                    try
+                                                                    {
+                                                                        ReadBlockIdsAndSendPoints(oldMonitor, progress);
+                                                                    }
+                                                                    catch (Exception)
+                                                                    {
+                                                                        // A failed read still frees SetCamera and ends with an
+                                                                        // empty last batch; the fault is logged by the wait.
+                                                                        PointCloudPoints?.Clear();
+                                                                        BlockIds = null;
+                                                                        DataLoaded(this, new DataPointEventArgs { data = new List<CMPointData>(0), isLast = true });
+                                                                        throw;
+                                                                    }
                                                                 }, _readBlocksCancellationTokenSource);
                 }
                 else
@@ -680,9 +692,9 @@ namespace Taldavex.CloudModule.PointCloud
                     for (int i = 0, j = filenameList.Count; i < j; i++)
                     {
                         // Colours are assigned by file index and cycle through the six colours, so
-                        // the seventh file reuses the first colour. Duplicate file names would
-                        // throw on Add.
-                        sourceColors.Add(Path.GetFileName(filenameList[i]), ColorsForSourceMode[i % numFilenames]);
+                        // the seventh file reuses the first colour. Of files sharing a name in
+                        // different folders, the first gives the name its colour.
+                        sourceColors.TryAdd(Path.GetFileName(filenameList[i]), ColorsForSourceMode[i % numFilenames]);
                     }
                 }
                 else
@@ -844,6 +856,8 @@ namespace Taldavex.CloudModule.PointCloud
             var colorHeight = new List<CMRgbHeight>();
             var sizeOfHeightColors = heightColors.Count;
             var temp = 0.0;
+            // A single colour has nothing to blend, so it takes one band as without a gradient.
+            useGradient = useGradient && sizeOfHeightColors > 1;
             if (useGradient)
             {
                 // With a gradient, the n colours become n stops that include both ends. For
@@ -853,8 +867,7 @@ namespace Taldavex.CloudModule.PointCloud
             else
             {
                 // Without a gradient, each colour gets an equal band and a closing stop is added
-                // at maxheight. For example, 2 colours over 0..10 give 0, 5 and 10. A single
-                // colour with useGradient set divides by zero here.
+                // at maxheight. For example, 2 colours over 0..10 give 0, 5 and 10.
                 temp = (maxheight - minHeight) / sizeOfHeightColors;
             }
 
@@ -1143,7 +1156,7 @@ namespace Taldavex.CloudModule.PointCloud
         {
             using (PropertyStream pStream = nVBlockDataEx.Data.GetStream())
             {
-                List<double> transform = nVBlockDataEx.TransformMatrix.ToList();
+                List<double> transform = nVBlockDataEx.TransformMatrix?.ToList();
 
                 // When a block has no transform, points are taken as-is through the identity
                 // matrix.

@@ -76,7 +76,8 @@ namespace Program.Tests.CloudModule
 		{
 			public float Fraction = -1;
 			public int DelayAtStart;
-			public void Update(float fractionDone) { if (fractionDone == 0) Thread.Sleep(DelayAtStart); Fraction = fractionDone; }
+			public bool Fail;
+			public void Update(float fractionDone) { if (fractionDone == 0 && Fail) throw new IOException("indicator gone"); if (fractionDone == 0) Thread.Sleep(DelayAtStart); Fraction = fractionDone; }
 			public void Update(float fractionDone, string text) => Update(fractionDone);
 		}
 
@@ -166,7 +167,7 @@ namespace Program.Tests.CloudModule
 		}
 
 		[Fact]
-		public void AbortSetCameraEndsTheRenderWithAnEmptyLastBatch()
+		public void AnAbortedOrFailedRenderEndsWithAnEmptyLastBatch()
 		{
 			OpenClassified();
 			// The indicator holds the reader at its start, so the abort comes while it runs.
@@ -174,6 +175,9 @@ namespace Program.Tests.CloudModule
 			var (batches, _) = Render(CMPointColorMode.Color, progress, abort: true);
 			Assert.Equal(new[] { 0 }, batches);
 			Assert.NotEqual(1f, progress.Fraction);
+			// A reader that fails (its indicator throws) ends the same way, and the next camera is served.
+			Assert.Equal(new[] { 0 }, Render(CMPointColorMode.Color, new Progress { Fail = true }).batches);
+			Assert.Equal(25, Render(CMPointColorMode.Color).points.Count);
 		}
 
 		[Fact]
