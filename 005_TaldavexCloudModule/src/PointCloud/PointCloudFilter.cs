@@ -250,13 +250,15 @@ namespace Taldavex.CloudModule.PointCloud
             SLog.Info("Enter FindPointsByGrid");
 
             List<CMPoint3D> points = new List<CMPoint3D>(0);
-            // A new token source replaces the previous one without disposing it.
+            // A new token source replaces the previous one, which is disposed.
             // AbortFindPointsByGrid cancels whichever source is current at the time it runs.
+            _findPointsByGridCancellationTokenSource?.Dispose();
             _findPointsByGridCancellationTokenSource = new CancellationTokenSource();
             try
             {
                 // The event is set in finally, so an AbortFindPointsByGrid call waiting on it is
                 // released even if the search throws.
+                _taskDoneEvent?.Dispose();
                 _taskDoneEvent = new AutoResetEvent(false);
                 points = FindExtremePointsInGrid(true, heightType, position, cellHeight, cellWidth, numberOfRowsInGrid,
                                                  numberOfColumnsInGrid, progress);
@@ -295,9 +297,11 @@ namespace Taldavex.CloudModule.PointCloud
             SLog.Info("Enter FindPointsByGridDeep");
 
             List<CMPoint3D> points = new List<CMPoint3D>(0);
+            _findPointsByGridCancellationTokenSource?.Dispose();
             _findPointsByGridCancellationTokenSource = new CancellationTokenSource();
             try
             {
+                _taskDoneEvent?.Dispose();
                 _taskDoneEvent = new AutoResetEvent(false);
                 points = FindExtremePointsInGrid(false, heightType, position, cellHeight, cellWidth, numberOfRowsInGrid,
                                                  numberOfColumnsInGrid, progress);
@@ -689,12 +693,14 @@ namespace Taldavex.CloudModule.PointCloud
                     booleanIntersectionFilter.Add(instance.GetExclusionBoundsFilter(projected3DPointsList,
                                                                                     creationPoint,
                                                                                     false));
-                    if (_pointCloudInstance.VisualizationManager == null)
-                    {
-                        _pointCloudInstance.CreateVisualizationManager();
-                    }
-                    _pointCloudInstance.VisualizationManager.AddFilter(booleanIntersectionFilter);
                 }
+
+                // The section's filter applies also when it has no exclusion bounds.
+                if (_pointCloudInstance.VisualizationManager == null)
+                {
+                    _pointCloudInstance.CreateVisualizationManager();
+                }
+                _pointCloudInstance.VisualizationManager.AddFilter(booleanIntersectionFilter);
             }
             else
             {
@@ -1415,6 +1421,8 @@ namespace Taldavex.CloudModule.PointCloud
             double topPlaneOffset = leftMostCellPlanes[1].Offset;
             double rightPlaneOffset = leftMostCellPlanes[2].Offset;
             double bottomPlaneOffset = leftMostCellPlanes[3].Offset;
+            // A row that fails fails the search, after the running rows have finished.
+            AggregateException rowFault = null;
 
             while (rowNumberStart < numberOfRowsInGrid)
             {
@@ -1497,6 +1505,10 @@ namespace Taldavex.CloudModule.PointCloud
                     {
                         SLog.Info("FindPointsByGrid operation was cancelled.");
                     }
+                    if (ae.InnerExceptions.Any(e => !(e is TaskCanceledException)))
+                    {
+                        throw;
+                    }
                     return points;
                 }
 
@@ -1545,6 +1557,7 @@ namespace Taldavex.CloudModule.PointCloud
                         if (tasks[taskIndex].IsFaulted)
                         {
                             SLog.Fatal(tasks[taskIndex].Exception.InnerException.ToString());
+                            rowFault = tasks[taskIndex].Exception;
                         }
                         // The index is decremented after RemoveAt so that the element shifted into
                         // this slot is still examined on the next loop pass.
@@ -1565,6 +1578,10 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     rowNumberEnd = numberOfRowsInGrid;
                 }
+            }
+            if (rowFault != null)
+            {
+                throw rowFault;
             }
             return points;
         }

@@ -86,6 +86,11 @@ namespace Program.Tests.CloudModule
 
 			CloudModuleWrapper.FilterByExclusionBounds(ref section);
 			Assert.Equal(62, CloudModuleWrapper.GetCloudPoints(0, 0).Count);
+			// Without exclusion bounds the filter still keeps only the section.
+			CloudModuleWrapper.ClearFilters();
+			CMCrossSecCreationPoint plain = Section(5.05, 1);
+			CloudModuleWrapper.FilterByExclusionBounds(ref plain);
+			Assert.Equal(122, CloudModuleWrapper.GetCloudPoints(0, 0).Count);
 		}
 
 		[Fact]
