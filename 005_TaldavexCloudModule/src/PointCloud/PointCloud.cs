@@ -933,9 +933,8 @@ namespace Taldavex.CloudModule.PointCloud
                     {
                         var filename = Path.GetFileName(file);
                         // The output path is rebuilt as folder plus name with the extension
-                        // replaced by .pci, so it must match where the converter writes. Replace
-                        // affects every occurrence of the extension text within the name.
-                        var outputFilename = Path.Combine(folder, filename.Replace(Path.GetExtension(filename), ".pci"));
+                        // replaced by .pci, so it must match where the converter writes.
+                        var outputFilename = Path.Combine(folder, Path.ChangeExtension(filename, ".pci"));
                         result.Add(outputFilename);
                     }
                 }

@@ -131,8 +131,8 @@ namespace Taldavex.CloudModule.PointCloud
             bool isRenamed = false;
 
             string sourceExtension = IO.Path.GetExtension(source);
-            // Checked case-sensitively, so ".E57" or ".SDB" is never copied to a temporary name.
-            if (sourceExtension.Equals(".sdb") || sourceExtension.Equals(".e57"))
+            // Checked ignoring case, so ".E57" or ".SDB" is copied to a temporary name too.
+            if (sourceExtension.Equals(".sdb", StringComparison.OrdinalIgnoreCase) || sourceExtension.Equals(".e57", StringComparison.OrdinalIgnoreCase))
             {
                 const int asciiCode = 127;
                 // PCE can't deal with non-standard characters in file names, so let's copy the cloud into a standard named folder temporarily
@@ -151,9 +151,8 @@ namespace Taldavex.CloudModule.PointCloud
             }
 
             string sourceFileName = IO.Path.GetFileName(source);
-            // Replace changes every match, not just the suffix; e.g. "a.e57.e57" becomes
-            // "a.pci.pci".
-            string output = targetFolder + sourceFileName.Replace(sourceExtension, ".pci");
+            // Only the last extension is changed (or added); e.g. "a.e57.e57" becomes "a.e57.pci".
+            string output = targetFolder + IO.Path.ChangeExtension(sourceFileName, ".pci");
 
             IRProperties3D pntCloud = null;
             IVProgressMonitor monitor = null;
