@@ -384,8 +384,9 @@ namespace Taldavex.CloudModule.PointCloud
             SLog.Info("Enter XSecGenerator");
             List<KeyValuePair<double, List<List<CMPointOH>>>> polylineCollection = new List<KeyValuePair<double, List<List<CMPointOH>>>>();
 
-            // A new source is made on every call, and the earlier one is replaced without being
-            // disposed; AbortXSectionGeneration only ever cancels the latest source.
+            // A new source is made on every call, and the earlier one is disposed;
+            // AbortXSectionGeneration only ever cancels the latest source.
+            _xSecCancellationTokenSource?.Dispose();
             _xSecCancellationTokenSource = new CancellationTokenSource();
             CancellationToken xSecCancellationToken = _xSecCancellationTokenSource.Token;
 
@@ -393,6 +394,7 @@ namespace Taldavex.CloudModule.PointCloud
             {
                 // Created before any early return so the finally block can always call Set on it;
                 // an aborting thread waiting on this event is then released on every exit path.
+                _taskDoneEvent?.Dispose();
                 _taskDoneEvent = new AutoResetEvent(false);
 
                 // A non-empty CacheBoundary takes priority over the cached creation points; in

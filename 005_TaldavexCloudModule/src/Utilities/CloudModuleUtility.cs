@@ -755,22 +755,32 @@ namespace Taldavex.CloudModule.Utilities
         {
             bool isPcgCreated = false;
             // Construct cloud and transformations into a pcg
-            var clouds = pointCloudFiles.ToDictionary(p => 
-                PointCloudUtility.Open(p.Key), p => p.Value);
+            var clouds = new Dictionary<IRProperties3D, NVTransform>(pointCloudFiles.Count);
 
             // The clouds are disposed only after BuildPointCloudGroup returns, because the member
             // specifications refer to the open containers. The returned group is disposed when the
-            // using block ends, so only the success flag leaves this method.
-            using (IRProperties3D pcg = BuildPointCloudGroup(destinationFile, clouds))
+            // using block ends, so only the success flag leaves this method. The clouds opened so
+            // far are disposed also when an open or the build fails.
+            try
+            {
+                foreach (var p in pointCloudFiles)
+                {
+                    clouds.Add(PointCloudUtility.Open(p.Key), p.Value);
+                }
+                using (IRProperties3D pcg = BuildPointCloudGroup(destinationFile, clouds))
+                {
+                    if (null != pcg)
+                    {
+                        isPcgCreated = true;
+                    }
+                }
+            }
+            finally
             {
                 // Dispose cloud objects
                 foreach (var c3 in clouds)
                 {
                     c3.Key.Dispose();
-                }
-                if (null != pcg)
-                {
-                    isPcgCreated = true;
                 }
             }
             return isPcgCreated;
