@@ -57,8 +57,16 @@ namespace Taldavex.CloudModule.MultiStation
                         }
 
                         // Looks up stationInfo by position, not by key, so station index N must be
-                        // the Nth entry of stationInfo; an index past its end throws.
-                        StationIndexToStationInfoMap.Add(stationIndex, stationInfo.ElementAt(stationIndex).Value);
+                        // the Nth entry of stationInfo; an index past its end is logged and gets
+                        // no info.
+                        if (0 <= stationIndex && stationIndex < stationInfo.Count)
+                        {
+                            StationIndexToStationInfoMap.Add(stationIndex, stationInfo.ElementAt(stationIndex).Value);
+                        }
+                        else
+                        {
+                            SLog.Error(string.Format("There is no station info for the Station:{0}", stationIndex));
+                        }
                         StationIndexToScanFilePathsMap.Add(stationIndex, scanFilePaths);
                     }
                     else

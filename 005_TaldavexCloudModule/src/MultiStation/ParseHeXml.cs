@@ -105,9 +105,10 @@ namespace Taldavex.CloudModule.MultiStation
             }
             catch (XmlException xmlEx)
             {
-                // Malformed XML is only logged at Info level; the caller gets an empty or partial
-                // station list, not an exception.
-                SLog.Info("ParseHeXML:ReadXML", xmlEx);
+                // Malformed XML is logged and passed on, so the import fails as it does for a
+                // missing attribute and the caller keeps its previous job.
+                SLog.Error("ParseHeXML:ReadXML", xmlEx);
+                throw;
             }
         }
 

@@ -248,7 +248,7 @@ namespace Taldavex.CloudModule.MultiStation
                             // Without an explicit placement, the station's survey position is used
                             // as a pure translation: Z is ground height plus instrument height,
                             // e.g. 100.0 + 1.5 = 101.5. Rotation and scale keep their defaults.
-                            if (StationIndexToTransformationMap.ContainsKey(stationIndex))
+                            if (null != StationIndexToTransformationMap && StationIndexToTransformationMap.ContainsKey(stationIndex))
                             {
                                 transformation = StationIndexToTransformationMap[stationIndex];
                             }
@@ -288,9 +288,10 @@ namespace Taldavex.CloudModule.MultiStation
                                         // base name with a .pci extension in the scan's folder.
                                         string pciFileName = Path.GetFileNameWithoutExtension(scanFile) + ".pci";
                                         string pciFilePath = Path.Combine(targetSubFolder, pciFileName);
-                                        // Add throws on a duplicate path, so the same scan file
-                                        // selected twice would abort Generate.
-                                        filesTransformation.Add(pciFilePath, transformation);
+                                        // A path met again (the same scan selected twice, or two
+                                        // scans sharing a base name) keeps one entry, the last
+                                        // converted.
+                                        filesTransformation[pciFilePath] = transformation;
                                         if (null != progress)
                                         {
                                             total += scanProgress;

@@ -84,6 +84,9 @@ namespace Program.Tests.CloudModule
 			CloudModuleWrapper.Import(WriteHeXml());
 			Assert.Throws<NullReferenceException>(() => CloudModuleWrapper.Import(WriteHeXml(stationName: "")));
 			Assert.Equal(new[] { "North", "South" }, CloudModuleWrapper.GetStations());
+			File.WriteAllText(Path.Combine(dir, "Broken.xml"), "<LandXML xmlns=\"urn:landxml\"><Survey>");
+			Assert.Throws<XmlException>(() => CloudModuleWrapper.Import(Path.Combine(dir, "Broken.xml")));
+			Assert.Equal(new[] { "North", "South" }, CloudModuleWrapper.GetStations());
 		}
 
 		[Fact]
@@ -94,6 +97,10 @@ namespace Program.Tests.CloudModule
 			Assert.Equal(new[] { "Zulu", "Alpha" }, CloudModuleWrapper.GetStations());
 			Assert.Equal("A", CloudModuleWrapper.GetStationInfo(0).StationId);
 			Assert.Equal(new[] { "a1", "a2" }, CloudModuleWrapper.GetScans(0));
+			// A station index past the stations' entries gets its scans but no station info.
+			CloudModuleWrapper.Import(dir, stations, new Dictionary<int, List<string>> { [0] = new List<string> { "a1" }, [2] = new List<string> { "c1" } });
+			Assert.Equal(new[] { "c1" }, CloudModuleWrapper.GetScans(2));
+			Assert.Null(CloudModuleWrapper.GetStationInfo(2).StationId);
 		}
 
 		[Fact]
