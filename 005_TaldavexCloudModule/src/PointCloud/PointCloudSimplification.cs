@@ -68,10 +68,10 @@ namespace Taldavex.CloudModule.PointCloud
         /// </summary>
         internal void Close()
         {
-            // The lock object is replaced before the abort. Tasks still running may hold the old
-            // object while new writes lock the new one.
-            _lockThis = new object();
+            // The lock object is replaced only after the abort has waited for the export, so no
+            // task still writing holds the old object while another locks the new one.
             this.AbortExport();
+            _lockThis = new object();
             if (null != _taskDoneEvent)
             {
                 _taskDoneEvent.Dispose();
@@ -127,13 +127,21 @@ namespace Taldavex.CloudModule.PointCloud
             bool result = false;
             if (!string.IsNullOrEmpty(destinationFilePath))
             {
-                // A new token source is created for every export and the previous one is not
+                // A new token source is created for every export and the previous one is
                 // disposed here. AbortExport always acts on the most recent export.
+                if (null != _exportCancellationTokenSource)
+                {
+                    _exportCancellationTokenSource.Dispose();
+                }
                 _exportCancellationTokenSource = new CancellationTokenSource();
                 CancellationToken token = _exportCancellationTokenSource.Token;
 
                 try
                 {
+                    if (null != _taskDoneEvent)
+                    {
+                        _taskDoneEvent.Dispose();
+                    }
                     _taskDoneEvent = new AutoResetEvent(false);
                     this.exportedPointCount = 0;
 
@@ -544,6 +552,7 @@ namespace Taldavex.CloudModule.PointCloud
             IRPropertyWriter pointCloudWriter, ICMProgressIndicator progress = null)
         {
             float previousProgress = 0.0f;
+            bool taskFailed = false;
             float progressPerTask = 0;
             int noOfRows = 1;
             int noOfCols = 1;
@@ -623,8 +632,13 @@ namespace Taldavex.CloudModule.PointCloud
                                     CMPoint2D newBasePoint = GetNewBasePoint(cellPlanes);
                                     // The recursive call passes no progress indicator, so only
                                     // top-level rows report progress. It also runs its own task
-                                    // set inside this task.
-                                    DivideCellsSimplifyPointsAndExportInParallel(cellSize, cellSize, pointsInSubCell, newBasePoint, simplificationParams, options, pointCloudWriter);
+                                    // set inside this task. When that set is cancelled or fails,
+                                    // this row fails too.
+                                    if (-1 == DivideCellsSimplifyPointsAndExportInParallel(cellSize, cellSize, pointsInSubCell, newBasePoint, simplificationParams, options, pointCloudWriter))
+                                    {
+                                        token.ThrowIfCancellationRequested();
+                                        throw new InvalidOperationException("The points of a subdivided cell could not be exported.");
+                                    }
                                 }
                                 else
                                 {
@@ -731,9 +745,11 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     if (tasks[i].IsCompleted)
                     {
+                        // A failed row is logged here and fails the export once the rows are done.
                         if (tasks[i].IsFaulted)
                         {
                             Slog.Fatal(tasks[i].Exception.InnerException.ToString());
+                            taskFailed = true;
                         }
                         // The index is stepped back after RemoveAt so the element moved into slot
                         // i is checked too.
@@ -755,7 +771,7 @@ namespace Taldavex.CloudModule.PointCloud
                     endOfBlock = noOfRows;
                 }
             }
-            return previousProgress;
+            return taskFailed ? -1 : previousProgress;
         }
 
         private void FindGridDimensions(long pointsToProcess, double gridHeight, double gridWidth, out int noOfRows, out int noOfCols, out double cellSize)
@@ -1156,8 +1172,8 @@ namespace Taldavex.CloudModule.PointCloud
         {
             SortedSet<int> indexesOfPointsToBeRemoved = null;
             // Sorting is required before the duplicate search. The search stops scanning once the
-            // X difference reaches the tolerance, which only works if the points are in ascending
-            // order, assuming the CMPoint3D comparison orders by X first.
+            // X difference reaches the tolerance, which works because the CMPoint3D comparison
+            // sorts by descending X, so each earlier X minus a later X is never negative.
             points.Sort();
             if (CMReduceType.KeepLowest == reduceType)
             {
