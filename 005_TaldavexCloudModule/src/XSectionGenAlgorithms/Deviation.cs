@@ -28,6 +28,12 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms
             // The default distance is the nearer endpoint. The caller keeps this value as the
             // "outside" distance when the projection fails.
             distance = (a < b) ? a : b;
+            // A zero-length segment (two equal vertices) has no foot: a point on it lies at 0,
+            // any other point only at its endpoint distance.
+            if (0 == c)
+            {
+                return (0 == a);
+            }
             // This is the angle at point2, from the law of cosines. If it is obtuse, the foot of
             // the perpendicular falls beyond point2.
             double a1 = Math.Acos((c * c + b * b - a * a) / (2 * c * b));

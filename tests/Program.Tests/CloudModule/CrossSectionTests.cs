@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using PICloudModule;
 using Taldavex.CloudModule.DataHolders;
 using Taldavex.CloudModule.Interfaces;
+using Taldavex.CloudModule.XSectionGenAlgorithms.TriangulationAlgorithms;
 using Xunit;
 
 namespace Program.Tests.CloudModule
@@ -100,6 +101,11 @@ namespace Program.Tests.CloudModule
 			var thinned = GenerateAll(new SimplificationParameters(true, 0.15), new SamplingParameters(true, 0.05), default, triangulation);
 			Assert.All(thinned, r => AssertFollowsTheRidge(r.Value, 0.1));
 			Assert.True(thinned[0].Value.Sum(p => p.Count) < result[0].Value.Sum(p => p.Count) / 4);
+			// Points that all coincide still give a line.
+			var same = new CMPoint3D(1, 2, 3);
+			List<CMPoint3D> line = new Cluster3D().ComputePolyLine(new List<CMPoint3D> { same, same, same }, 0.15);
+			Assert.NotEmpty(line);
+			Assert.All(line, p => Assert.Equal(same, p));
 		}
 
 		[Fact]
@@ -110,6 +116,9 @@ namespace Program.Tests.CloudModule
 			var result = GenerateAll(NoSimplify, NoSample, image, default);
 			Assert.Equal(new[] { 1.0, 2.0 }, result.Select(r => r.Key));
 			Assert.All(result, r => AssertFollowsTheRidge(r.Value, 0.1));
+			// A weaker field strength makes the ridge two cells thick in places; it is still followed in one part.
+			var thick = GenerateAll(NoSimplify, NoSample, new ImageProcessParameters(0.05, 0.5, 0.05, false, 0, 0), default);
+			Assert.All(thick, r => AssertFollowsTheRidge(new List<List<CMPointOH>> { Assert.Single(r.Value) }, 0.1));
 
 			var thinned = GenerateAll(new SimplificationParameters(true, 0.15), new SamplingParameters(true, 0.05), image, default);
 			Assert.All(thinned, r => AssertFollowsTheRidge(r.Value, 0.1));
@@ -166,6 +175,8 @@ namespace Program.Tests.CloudModule
 			var sampled = GenerateAll(NoSimplify, new SamplingParameters(true, 0), default, new TriangulationParameters(1, 0.15, 0));
 			List<CMPointOH> line = Assert.Single(Assert.Single(sampled).Value);
 			Assert.Equal(new[] { (1.05, 0.0), (2.95, 0.0) }, line.Select(p => (Math.Round(p.SideOffset, 9), p.Height)));
+			var below = GenerateAll(NoSimplify, new SamplingParameters(true, -1), default, new TriangulationParameters(1, 0.15, 0));
+			Assert.Equal(line, Assert.Single(Assert.Single(below).Value));
 		}
 
 		[Fact]

@@ -906,9 +906,10 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
                         {
                             next = neighbors.First();
                         }
-                        else if (neighbors.Count == 2)
+                        else
                         {
-                            // we need to traverse in the right order into this neighbor with only one neighbor
+                            // we need to traverse in the right order into this neighbor with only one neighbor;
+                            // with three or more (a thick ridge or a junction) an axial one is taken first too
                             if (neighbors.First().Row == segment.Row || neighbors.First().Col == segment.Col)
                             {
                                 next = neighbors.First();

@@ -59,9 +59,9 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.SamplingAlgorithms
 				}
 			}
 
-			// Only a point beyond epsilon forces a split, so an epsilon of zero keeps every
-			// point with any offset from the chord.
-			if (dmax > epsilon)
+			// Only a point beyond epsilon, and off the chord, forces a split, so an epsilon of zero
+			// or below keeps every point with any offset from the chord and never splits at index 0.
+			if (dmax > epsilon && index > 0)
 			{
 				// Both halves include the split point so each recursion keeps it as an endpoint.
 				var results = SimplifyPolyline(pointList.Take(index + 1).ToList(), epsilon);

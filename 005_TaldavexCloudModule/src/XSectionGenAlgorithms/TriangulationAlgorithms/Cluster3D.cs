@@ -210,7 +210,11 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.TriangulationAlgorithms
             for (int i = 0; i < neibCount; i++)
             {
                 double dist = CMPoint3D.Distance(currentNeighbour, _inputPoints[neighboursOfCurrentNeighbour[i]]);
-                score += (1 / dist);
+                // The node itself and points on it lie at distance zero and add no score.
+                if (0 != dist)
+                {
+                    score += (1 / dist);
+                }
             }
             return score;
         }
@@ -223,9 +227,9 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.TriangulationAlgorithms
             for (int index = 0; index <= _endIndexToProcess; index++)
             {
                 double distance = CMPoint3D.SquaredDistance(currentNode, _inputPoints[index]);
-                // Points at distance zero, such as the node itself, are excluded. This also avoids
-                // the 1/0 in the scoring.
-                if (distance < radius && 0 != distance)
+                // Points at distance zero, such as the node itself, are included too, so points
+                // on an end of the line are consumed as well; the scoring skips them.
+                if (distance < radius)
                 {
                     indexes.Add(index);
                 }
