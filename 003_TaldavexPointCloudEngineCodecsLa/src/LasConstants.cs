@@ -7,7 +7,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 {
     /// <summary>
     /// Header offsets, field sizes and the point record layout shared by the reader and writer;
-    /// everything except BytePackingSize is fixed once the static constructor has run.
+    /// all are fixed once the static constructor has run (each open file copies the layout).
     /// </summary>
     internal static class LasConstants
     {
@@ -63,8 +63,8 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
         public static int FieldsSize { get { return SFieldsSize; } }
 
         /// <summary>
-        /// Unlike the other sizes, this one can be reassigned after startup, so callers may see a
-        /// value that differs from FieldsSize.
+        /// The packing size of the layout without color; a file with color takes its size from
+        /// its own copy of the layout.
         /// </summary>
         private static int _bytePackingSize;
 
