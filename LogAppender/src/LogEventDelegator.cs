@@ -22,8 +22,7 @@ namespace LogAppender
         protected override void Append(log4net.Core.LoggingEvent loggingEvent)
         {
             // Rendering uses the configured layout, so subscribers receive formatted text.
-            string LogMessage = this.RenderLoggingEvent(loggingEvent);
-            InvokeLogMessage(LogMessage);
+            InvokeLogMessage(RenderLoggingEvent(loggingEvent));
         }
     }
 }
