@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Taldavex.CloudModule.MultiStation;
-using Taldavex.CloudModule.PointCloud;
 using Taldavex.CloudModule.Interfaces;
 using Taldavex.CloudModule.XSectionGenAlgorithms;
 
@@ -221,14 +220,14 @@ namespace PICloudModule
         /// The list is passed by ref, but the same reference is forwarded, so the caller's variable
         /// is never reassigned here. The same holds for the other ref parameters in this class.
         /// </summary>
-        public static void FilterBy2DPoints(ref List<List<CMPoint2D>> boundaries, CMHorizontalExcludeSide CMHorizontalExcludeSide)
+        public static void FilterBy2DPoints(ref List<List<CMPoint2D>> boundaries, CMHorizontalExcludeSide horizontalExcludeType)
         {
-            PointCloudFilter.Instance.FilterBy2DPoints(boundaries, CMHorizontalExcludeSide);
+            PointCloudFilter.Instance.FilterBy2DPoints(boundaries, horizontalExcludeType);
         }
 
-        public static void FilterBy2DHPoints(ref List<CMLine2DH> filter3Ds, CMHorizontalExcludeSide CMHorizontalExcludeSide)
+        public static void FilterBy2DHPoints(ref List<CMLine2DH> filter2DHs, CMHorizontalExcludeSide horizontalExcludeType)
         {
-            PointCloudFilter.Instance.FilterBy2DHPoints(filter3Ds, CMHorizontalExcludeSide);
+            PointCloudFilter.Instance.FilterBy2DHPoints(filter2DHs, horizontalExcludeType);
         }
 
         public static void FilterByTin(ref List<CMTinDefinition> tins, bool hidePointsOutside)
@@ -256,9 +255,9 @@ namespace PICloudModule
         /// The list holds file names. Depending on the flag, points coming from those files are
         /// hidden or kept.
         /// </summary>
-        public static void FilterPointsUsingFilenames(List<string> strCLIFiles, bool hidePointsOfTheseFiles)
+        public static void FilterPointsUsingFilenames(List<string> files, bool hidePointsOfTheseFiles)
         {
-            PointCloudFilter.Instance.FilterPointsUsingFileNames(strCLIFiles, hidePointsOfTheseFiles);
+            PointCloudFilter.Instance.FilterPointsUsingFileNames(files, hidePointsOfTheseFiles);
         }
 
         public static void FilterByClassification(List<int> classificationValues, bool hidePointsOfTheseClassificationValues)

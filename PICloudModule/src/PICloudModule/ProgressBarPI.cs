@@ -27,5 +27,5 @@ namespace PICloudModule
         {
             m_progress->Update(fractionDone, text);
         }
-    };
+    }
 }
