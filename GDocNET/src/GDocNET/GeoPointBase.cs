@@ -116,9 +116,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddConditionString(int iColumn, int iCondition, sbyte* pszItem1, sbyte* pszItem2, bool fnumeric)
+        public bool AddConditionString(int tag, int iCondition, sbyte* pszItem1, sbyte* pszItem2, bool fnumeric)
         {
-            int id = mDefinition.Table.GetTaggedIndex(iColumn);
+            int id = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = (GeoPointBaseColumn)mDefinition.Table.Columns[id];
 
             string sItem1 = Marshal.PtrToStringAnsi((IntPtr)pszItem1);
@@ -224,9 +224,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddConditionDouble(int iColumn, int iCondition, double dItem1, double dItem2)
+        public bool AddConditionDouble(int tag, int iCondition, double dItem1, double dItem2)
         {
-            int id = mDefinition.Table.GetTaggedIndex(iColumn);
+            int id = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = (GeoPointBaseColumn)mDefinition.Table.Columns[id];
 
             if (miCondCount == 0)
@@ -441,9 +441,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddInsertionString(int iColumn, sbyte* pszValue)
+        public bool AddInsertionString(int tag, sbyte* pszValue)
         {
-            int i = mDefinition.Table.GetTaggedIndex(iColumn);
+            int i = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = mDefinition.Table.Columns[i] as GeoPointBaseColumn;
 
             AddInsertion();
@@ -457,9 +457,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddInsertionDouble(int iColumn, double dValue)
+        public bool AddInsertionDouble(int tag, double dValue)
         {
-            int i = mDefinition.Table.GetTaggedIndex(iColumn);
+            int i = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = mDefinition.Table.Columns[i] as GeoPointBaseColumn;
 
             AddInsertion();
@@ -557,7 +557,7 @@ namespace GDocNET
             GC.KeepAlive(this);
             return bvalue;
         }
-        public bool AddDataSourcePolygon(int iDataSource, sbyte* pszpolygon, double dMinNorth, double MinMaxNorth, double dMinEast, double dMaxEast, int fInvert)
+        public bool AddDataSourcePolygon(int iDataSource, sbyte* pszpolygon, double dMinNorth, double dMaxNorth, double dMinEast, double dMaxEast, int fInvert)
         {
 
             if (fInvert == 0)
@@ -570,7 +570,7 @@ namespace GDocNET
 
                 // MinNorth
                 String sMin = dMinNorth.ToString(CultureInfo.InvariantCulture);
-                String sMax = MinMaxNorth.ToString(CultureInfo.InvariantCulture);
+                String sMax = dMaxNorth.ToString(CultureInfo.InvariantCulture);
                 mpAdapters[iDataSource].AddPolygonCondition(pbNorthCol.Name, _GeoPointBaseCondition.GeoPB_Between, pbNorthCol.DataType, sMin, sMax, true);
 
                 // MinEast
@@ -639,30 +639,30 @@ namespace GDocNET
             return (int)iType;
         }
 
-        public int GetColumnAlignment(int align)
+        public int GetColumnAlignment(int col)
         {
-            _GeoPointBaseAlignment iAlign = ((GeoPointBaseColumn)mDefinition.Table.Columns[align]).Alignment;
+            _GeoPointBaseAlignment iAlign = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).Alignment;
             GC.KeepAlive(this);
             return (int)iAlign;
         }
 
-        public int GetColumnState(int state)
+        public int GetColumnState(int col)
         {
-            _GeoPointBaseState iState = ((GeoPointBaseColumn)mDefinition.Table.Columns[state]).State;
+            _GeoPointBaseState iState = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).State;
             GC.KeepAlive(this);
             return (int)iState;
         }
 
-        public int GetColumnLength(int length)
+        public int GetColumnLength(int col)
         {
-            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[length]).Length;
+            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).Length;
             GC.KeepAlive(this);
             return s;
         }
 
-        public int GetColumnPrecision(int precision)
+        public int GetColumnPrecision(int col)
         {
-            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[precision]).Precision;
+            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).Precision;
             GC.KeepAlive(this);
             return s;
         }
