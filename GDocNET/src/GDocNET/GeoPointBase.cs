@@ -324,9 +324,9 @@ namespace GDocNET
                 GC.KeepAlive(this);
                 return false;
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
                 GC.KeepAlive(this);
                 return false;
             }
@@ -345,9 +345,9 @@ namespace GDocNET
                 ReportOdbcException(omex);
                 bvalue = false;
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
                 bvalue = false;
             }
 
@@ -420,9 +420,9 @@ namespace GDocNET
             {
                 ReportOdbcException(odbcex);
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
             }
             finally
             {
@@ -511,9 +511,9 @@ namespace GDocNET
                 GC.KeepAlive(this);
                 return false;
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
                 GC.KeepAlive(this);
                 return false;
             }
