@@ -63,8 +63,7 @@ namespace GDocNET
 
         public void ChangeTableName(sbyte* tableName)
         {
-            IntPtr name = (IntPtr)tableName;
-            msTableName = Marshal.PtrToStringAnsi(name);
+            msTableName = Marshal.PtrToStringAnsi((IntPtr)tableName);
             GC.KeepAlive(this);
         }
 
@@ -300,18 +299,10 @@ namespace GDocNET
 
         public bool DoQuery()
         {
-            string sCmdTxt;
-            DbCommand cmd;
-
-            string sMessage = "DoQuery: " + msQuery.ToString();
-            mpLog.LogMessageLine(sMessage);
+            mpLog.LogMessageLine("DoQuery: " + msQuery.ToString());
             GC.KeepAlive(this);
 
-            DbConnection pdbconn = mpDbConnection;
-            sCmdTxt = msQuery.ToString();
-
-            Geo_DB_PointType dbType = mDbType;
-            cmd = GeoPointBaseConnectionFactory.CreateDbCommand(dbType, sCmdTxt, pdbconn);
+            DbCommand cmd = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, msQuery.ToString(), mpDbConnection);
 
             try
             {
@@ -373,8 +364,7 @@ namespace GDocNET
                         {
                             if (!mpDbReader.IsDBNull(i))
                             {
-                                decimal temp = mpDbReader.GetDecimal(i);
-                                *dvalue = Decimal.ToDouble(temp);
+                                *dvalue = Decimal.ToDouble(mpDbReader.GetDecimal(i));
                             }
                             else
                                 *dvalue = 2.2250738585072014e-308;
@@ -407,9 +397,7 @@ namespace GDocNET
 
         public bool FinishQuery()
         {
-            String s = "FinishQuery";
-
-            mpLog.LogMessageLine(s);
+            mpLog.LogMessageLine("FinishQuery");
             GC.KeepAlive(this);
 
             try
@@ -476,14 +464,10 @@ namespace GDocNET
             msInsert.Append(msInsertionValues.ToString());
             msInsert.Append(") ");
 
-            string sMessage = "DoInsert: " + msInsert.ToString();
-            mpLog.LogMessageLine(sMessage);
+            mpLog.LogMessageLine("DoInsert: " + msInsert.ToString());
             GC.KeepAlive(this);
 
-            DbConnection pdbconn = mpDbConnection;
-            String sCmdTxt = msInsert.ToString();
-            Geo_DB_PointType dbType = mDbType;
-            DbCommand cmd = GeoPointBaseConnectionFactory.CreateDbCommand(dbType, sCmdTxt, pdbconn);
+            DbCommand cmd = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, msInsert.ToString(), mpDbConnection);
             
             try
             {
@@ -528,8 +512,7 @@ namespace GDocNET
             {
                 mpAdapters = (GeoPointBaseAdapter[])Module1.gr(mpAdapters, nSources);
             }
-            GeoPointBaseAdapter pAdapter = new GeoPointBaseAdapter(mDbType);
-            mpAdapters[miDataSourceCount - 1] = pAdapter;
+            mpAdapters[miDataSourceCount - 1] = new GeoPointBaseAdapter(mDbType);
 
             mpAdapters[miDataSourceCount - 1].SetDatabase(this);
 
@@ -551,8 +534,7 @@ namespace GDocNET
         {
 
             GeoPointBaseColumn pbcol = mDefinition.Table.Columns[iColumn] as GeoPointBaseColumn;
-            GeoPointBaseAdapter pAdapter = mpAdapters[iDataSource];
-            bool bvalue = pAdapter.AddCondition(pbcol.Name, (_GeoPointBaseCondition)iCondition, pbcol.DataType, pszItem1, pszItem2, fnumeric);
+            bool bvalue = mpAdapters[iDataSource].AddCondition(pbcol.Name, (_GeoPointBaseCondition)iCondition, pbcol.DataType, pszItem1, pszItem2, fnumeric);
 
             GC.KeepAlive(this);
             return bvalue;
@@ -579,15 +561,15 @@ namespace GDocNET
                 mpAdapters[iDataSource].AddPolygonCondition(pbEastCol.Name, _GeoPointBaseCondition.GeoPB_Between, pbEastCol.DataType, sMin, sMax, true);
             }
             String s = new System.String(pszpolygon);
-            byte j;
+            byte invert;
 
             if (fInvert == 0)
-                j = (byte)0;
+                invert = 0;
             else
-                j = (byte)1;
+                invert = 1;
 
 
-            mpAdapters[iDataSource].SetPolygonName(s, j != 0);
+            mpAdapters[iDataSource].SetPolygonName(s, invert != 0);
             GC.KeepAlive(this);
             return true;
         }
@@ -597,16 +579,15 @@ namespace GDocNET
             GeoPointBaseAdapter pAdapter = mpAdapters[iDataSource];
             string sSELECT = mDefinition.GetSelectColumns().ToString();
 
-            int i = pAdapter.Select(sSELECT, msTableName);
+            int nRows = pAdapter.Select(sSELECT, msTableName);
             GC.KeepAlive(this);
-            return i;
+            return nRows;
         }
 
         public bool SaveQuery(int iDataSource, sbyte* pszfilename)
         {
             bool bvalue;
-            String sfile = new System.String(pszfilename);
-            bvalue = mpAdapters[iDataSource].SaveQuery(sfile, msDatabaseName);
+            bvalue = mpAdapters[iDataSource].SaveQuery(new System.String(pszfilename), msDatabaseName);
             GC.KeepAlive(this);
             return bvalue;
         }
