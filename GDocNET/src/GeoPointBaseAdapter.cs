@@ -21,7 +21,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 	private const int DTS_REC_EOF		= 2;
 	private const int DTS_REC_DELETED	= 3;
 	/*Marks an empty numeric value.*/
-	private const double DBL_MIN		= 2.2250738585072014e-308;
+	internal const double DBL_MIN		= 2.2250738585072014e-308;
 
 	/*Protected member variables.*/
 	protected GeoPointBase				mpDatabase;

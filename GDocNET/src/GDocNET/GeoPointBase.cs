@@ -367,11 +367,11 @@ namespace GDocNET
                                 *dvalue = Decimal.ToDouble(mpDbReader.GetDecimal(i));
                             }
                             else
-                                *dvalue = 2.2250738585072014e-308;
+                                *dvalue = GeoPointBaseAdapter.DBL_MIN;
                         }
                         catch (NullReferenceException)
                         {
-                            *dvalue = 2.2250738585072014e-308;
+                            *dvalue = GeoPointBaseAdapter.DBL_MIN;
                             GC.KeepAlive(this);
                             return false;
                         }
@@ -382,7 +382,7 @@ namespace GDocNET
                         if (!mpDbReader.IsDBNull(i))
                             *dvalue = mpDbReader.GetDouble(i);
                         else
-                            *dvalue = 2.2250738585072014e-308;
+                            *dvalue = GeoPointBaseAdapter.DBL_MIN;
                         break;
                     }
                 default:
