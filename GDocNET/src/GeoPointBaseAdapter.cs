@@ -378,9 +378,9 @@ public partial class GeoPointBaseAdapter : IDisposable
 		{
 			switch (itype)
 			{
-                case 5:
-                case 16:
-                case 17:
+                case (int)_GeoPointBaseType.GeoPB_Date:
+                case (int)_GeoPointBaseType.GeoPB_Time:
+                case (int)_GeoPointBaseType.GeoPB_DateTime:
                 {
 					int iDate;
 					int iYear, iMonth, iDay, iHour, iMin, iSec;
@@ -408,7 +408,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 					mpEditRow[icol] = lpDayTime;
 					break;
                 }
-                case 6:
+                case (int)_GeoPointBaseType.GeoPB_Decimal:
 					if(dvalue != DBL_MIN)
 					{
 						Decimal lpDecimal = (decimal)dvalue;
@@ -419,7 +419,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 						mpEditRow[icol] = System.DBNull.Value;
 					}
 					break;
-				case 7:
+				case (int)_GeoPointBaseType.GeoPB_Double:
 					if(dvalue != DBL_MIN)
 					{
 						mpEditRow[icol] = dvalue;
