@@ -241,7 +241,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		{    
 			lpAdapter = GeoPointBaseConnectionFactory.CreateDbDataAdapter(mDbType);
 			mpDbAdapter = lpAdapter;
-			((IDbDataAdapter)lpAdapter).SelectCommand = lpQCommand;
+			lpAdapter.SelectCommand = lpQCommand;
 
 			GeoPointBaseConnectionFactory.CreateDbCommandBuilder(mDbType, lpAdapter);
 			iRetCode = mpDbAdapter.Fill(mpPoints);
@@ -249,11 +249,10 @@ public partial class GeoPointBaseAdapter : IDisposable
 			switch(mDbType)
 			{
 				case Geo_DB_PointType.GEO_DB_POINT_MIMER:
-					((MpmDataAdapter)((IDataAdapter)lpAdapter)).RowUpdated += new MpmRowUpdatedEventHandler(MpmRow_Updated);
+					((MpmDataAdapter)lpAdapter).RowUpdated += new MpmRowUpdatedEventHandler(MpmRow_Updated);
 					break;
 				case Geo_DB_PointType.GEO_DB_POINT_MSTSQL:
-					SqlDataAdapter lpSQLAdapter = (SqlDataAdapter)((IDataAdapter)lpAdapter);
-					lpSQLAdapter.RowUpdated += new SqlRowUpdatedEventHandler(SQLServerRow_Updated);
+					((SqlDataAdapter)lpAdapter).RowUpdated += new SqlRowUpdatedEventHandler(SQLServerRow_Updated);
 					break;
 			}
 
@@ -339,8 +338,6 @@ public partial class GeoPointBaseAdapter : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool SetDataAsString(int itype, int icol, sbyte* pszvalue)
 	{
-        IndexOutOfRangeException lpException    = null;
-
 		try
 		{
             if (pszvalue != null && *pszvalue != 0)
@@ -355,8 +352,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		}
 		catch (IndexOutOfRangeException e)
 		{
-			lpException = e;
-			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", lpException.GetType()));
+			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", e.GetType()));
 			return(false);	
 		}
 		catch (Exception e)
@@ -372,8 +368,6 @@ public partial class GeoPointBaseAdapter : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool SetDataAsDouble(int itype, int icol, double dvalue)
 	{
-        IndexOutOfRangeException	lpException    = null;
-
 		try
 		{
 			switch (itype)
@@ -387,7 +381,6 @@ public partial class GeoPointBaseAdapter : IDisposable
 					int iTime;
 					double		dTime;
 					double		dDate;
-					DateTime	lpDayTime;
 
 					iDate	= (int)dvalue;	/*Extract date*/
 					iYear	= iDate / 10000;
@@ -404,15 +397,13 @@ public partial class GeoPointBaseAdapter : IDisposable
 					iHour	= iTime / 10000;
 					iMin	= (iTime - iHour * 10000) / 100;	
 					iSec	= (iTime - (iHour * 100 + iMin) * 100);
-					lpDayTime = new DateTime(iYear, iMonth, iDay, iHour, iMin, iSec);
-					mpEditRow[icol] = lpDayTime;
+					mpEditRow[icol] = new DateTime(iYear, iMonth, iDay, iHour, iMin, iSec);
 					break;
                 }
                 case (int)_GeoPointBaseType.GeoPB_Decimal:
 					if(dvalue != DBL_MIN)
 					{
-						Decimal lpDecimal = (decimal)dvalue;
-						mpEditRow[icol] = lpDecimal;
+						mpEditRow[icol] = (decimal)dvalue;
 					}
 					else
 					{
@@ -433,8 +424,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		}
 		catch (IndexOutOfRangeException e)
 		{
-			lpException = e;
-			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", lpException.GetType()));
+			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", e.GetType()));
 			return(false);	
 		}
 		catch (Exception e)
@@ -701,9 +691,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 	{
 		if(e.StatementType == System.Data.StatementType.Insert)
 		{
-			DataRow lpRow = e.Row;
-            StatementType type = e.StatementType;
-			RowUpdate(type, lpRow);
+			RowUpdate(e.StatementType, e.Row);
 		}
 
 		GC.KeepAlive(this);
@@ -717,9 +705,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 	{
 		if(e.StatementType == System.Data.StatementType.Insert)
 		{
-			DataRow lpRow = e.Row;
-            StatementType type = e.StatementType;
-			RowUpdate(type, lpRow);
+			RowUpdate(e.StatementType, e.Row);
 		}
 
 		GC.KeepAlive(this);
