@@ -716,19 +716,17 @@ public partial class GeoPointBaseAdapter : IDisposable
 		if(type == StatementType.Insert)
 		{
 		    StringBuilder       lpSelect;
-			string				s;	
+			string				sKeyColumn;	
             DbCommand			lpCommand;
-			DbConnection		lpConnecton;
 			IDbDataAdapter		lpAdapter;
 
-            s = mpPoints.Tables[miTableIndex].Columns[(mpPoints.Tables[miTableIndex].Columns.Count -1)].Caption;
+            sKeyColumn = mpPoints.Tables[miTableIndex].Columns[(mpPoints.Tables[miTableIndex].Columns.Count -1)].Caption;
 
             lpSelect = new StringBuilder();
-			lpConnecton = mpDatabase.GetConnection();
-			lpCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", lpConnecton);
+			lpCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", mpDatabase.GetConnection());
 
 			lpSelect.Append("SELECT TOP 1 ");
-			lpSelect.Append(s);
+			lpSelect.Append(sKeyColumn);
 			lpSelect.Append(" FROM ");
 			lpSelect.Append(msTableName);
 			/*The key of the row holding this row's values (a row another client inserted meanwhile has a higher key);
@@ -753,14 +751,14 @@ public partial class GeoPointBaseAdapter : IDisposable
 				}
 			}
 			lpSelect.Append(" ORDER BY ");
-			lpSelect.Append(s);
+			lpSelect.Append(sKeyColumn);
 			lpSelect.Append(" DESC");
 
 			lpAdapter = GeoPointBaseConnectionFactory.CreateDbDataAdapter(mDbType);
 	        lpCommand.CommandText = lpSelect.ToString();
             lpAdapter.SelectCommand = lpCommand;
 
-            row[s] = lpCommand.ExecuteScalar() ?? row[s];
+            row[sKeyColumn] = lpCommand.ExecuteScalar() ?? row[sKeyColumn];
         }
 
 		GC.KeepAlive(this);
