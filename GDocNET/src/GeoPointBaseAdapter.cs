@@ -172,9 +172,9 @@ public partial class GeoPointBaseAdapter : IDisposable
 		return(iCnt);
 	}
 
-	public void SetPolygonName(string pszpolygon, [MarshalAs(UnmanagedType.U1)] bool fInvert)
+	public void SetPolygonName(string sPolygon, [MarshalAs(UnmanagedType.U1)] bool fInvert)
 	{
-		mpQuery.PolygonName = pszpolygon;
+		mpQuery.PolygonName = sPolygon;
 		mpQuery.InvertPolygon = fInvert;
 
 		GC.KeepAlive(this);
@@ -661,9 +661,9 @@ public partial class GeoPointBaseAdapter : IDisposable
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	public bool SaveQuery(string pszfilename, string pszdatabasename)
+	public bool SaveQuery(string sfilename, string sdatabasename)
 	{
-		return WriteQueryFile(pszfilename, pszdatabasename);
+		return WriteQueryFile(sfilename, sdatabasename);
 	}
 
 //	Eventhandlers
