@@ -198,8 +198,7 @@ public class GeoPointBaseTable : IDisposable
 
 	public int GetTaggedIndex(int tag)
 	{
-		int index = (mTaggedColumnIndex[tag]as TaggedIndex).ColumnIndex;
-		return index;
+		return (mTaggedColumnIndex[tag] as TaggedIndex).ColumnIndex;
 	}
 
 	protected virtual void Dispose(bool disposing)
@@ -233,8 +232,7 @@ public class GeoPointBaseDefinition : IDisposable
 
 	public unsafe void SetConnectionString(sbyte *pszconnstring)
 	{
-		IntPtr ptr = (IntPtr)pszconnstring;
-		msConnectionString = Marshal.PtrToStringAnsi(ptr);
+		msConnectionString = Marshal.PtrToStringAnsi((IntPtr)pszconnstring);
 	}
 
 	[XmlIgnore]
@@ -516,13 +514,7 @@ public class GeoPointBaseQuery : IDisposable
 				msConditionList.Append(" AND ");
 			index++;
 			GeoPointBaseCondition cond = mPolygonConditions[i] as GeoPointBaseCondition;
-			byte fnumeric = (byte)(cond.Numeric == true ? 1 : 0);
-			string value2 = cond.Value2;
-			string value1 = cond.Value1;
-			_GeoPointBaseType idatatype = cond.Type;
-			_GeoPointBaseCondition icond = cond.Condition;
-			string sColumn = cond.Column;
-			AddConditionString(sColumn,icond,idatatype,value1,value2,fnumeric == 1 ? true : false);
+			AddConditionString(cond.Column,cond.Condition,cond.Type,cond.Value1,cond.Value2,cond.Numeric);
 		}
 		if(mPolygonConditions.Count > 0 && mConditions.Count > 0)
 			msConditionList.Append(" AND ( ");	
@@ -538,13 +530,7 @@ public class GeoPointBaseQuery : IDisposable
 			}
 			index++;
 			GeoPointBaseCondition cond = mConditions[i] as GeoPointBaseCondition;
-			byte fnumeric = (byte)(cond.Numeric == true ? 1 : 0);
-			string value2 = cond.Value2;
-			string value1 = cond.Value1;
-			_GeoPointBaseType idatatype = cond.Type;
-			_GeoPointBaseCondition icond = cond.Condition;
-			string sColumn = cond.Column;
-			AddConditionString(sColumn,icond,idatatype,value1,value2,fnumeric == 1 ? true : false);
+			AddConditionString(cond.Column,cond.Condition,cond.Type,cond.Value1,cond.Value2,cond.Numeric);
 		}
 		if(mPolygonConditions.Count > 0 && mConditions.Count > 0)
 			msConditionList.Append(" ) ");	
