@@ -57,16 +57,16 @@ namespace GDocNET
             return null;
         }
 
-        public static System.Data.Common.DbCommandBuilder CreateDbCommandBuilder(Geo_DB_PointType dbType, IDbDataAdapter dbAdpter)
+        public static System.Data.Common.DbCommandBuilder CreateDbCommandBuilder(Geo_DB_PointType dbType, IDbDataAdapter dbAdapter)
         {
             try
             {
                 switch (dbType)
                 {
                     case Geo_DB_PointType.MIMER_ODBC:
-                        return new MpmCommandBuilder(dbAdpter as MpmDataAdapter);
+                        return new MpmCommandBuilder(dbAdapter as MpmDataAdapter);
                     case Geo_DB_PointType.SQLNCLI:
-                        return new System.Data.SqlClient.SqlCommandBuilder(dbAdpter as System.Data.SqlClient.SqlDataAdapter);
+                        return new System.Data.SqlClient.SqlCommandBuilder(dbAdapter as System.Data.SqlClient.SqlDataAdapter);
                     default:
                         return null;
                 }
