@@ -48,10 +48,10 @@ public partial class NETConsoleLogger : IDisposable
 		return true;
 	}
 
-	public void SetFlags(bool fu,bool dump)
+	public void SetFlags(bool fuse,bool fdumptofile)
 	{
-		mfInUse = fu;
-		mfDumpToFile = dump;
+		mfInUse = fuse;
+		mfDumpToFile = fdumptofile;
 		return ;
 	}
 
