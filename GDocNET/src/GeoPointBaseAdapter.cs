@@ -180,7 +180,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		GC.KeepAlive(this);
 	}
 
-	public int Select(string sQuery, string sTable)
+	public int Select(string sColumns, string sTable)
 	{
 		int	iRetCode;
 		int	i;  
@@ -191,7 +191,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 
 		msColumns = new StringBuilder();
 
-		msColumns.Append(sQuery);
+		msColumns.Append(sColumns);
 
 		msTableName = new StringBuilder();
 
