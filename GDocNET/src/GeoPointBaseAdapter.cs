@@ -21,7 +21,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 	private const int DTS_REC_EOF		= 2;
 	private const int DTS_REC_DELETED	= 3;
 	/*Marks an empty numeric value.*/
-	private const double DBL_MIN		= 2.2250738585072014e-308;
+	internal const double DBL_MIN		= 2.2250738585072014e-308;
 
 	/*Protected member variables.*/
 	protected GeoPointBase				mpDatabase;
@@ -172,15 +172,15 @@ public partial class GeoPointBaseAdapter : IDisposable
 		return(iCnt);
 	}
 
-	public void SetPolygonName(string pszpolygon, [MarshalAs(UnmanagedType.U1)] bool fInvert)
+	public void SetPolygonName(string sPolygon, [MarshalAs(UnmanagedType.U1)] bool fInvert)
 	{
-		mpQuery.PolygonName = pszpolygon;
+		mpQuery.PolygonName = sPolygon;
 		mpQuery.InvertPolygon = fInvert;
 
 		GC.KeepAlive(this);
 	}
 
-	public int Select(string sQuery, string sTable)
+	public int Select(string sColumns, string sTable)
 	{
 		int	iRetCode;
 		int	i;  
@@ -191,7 +191,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 
 		msColumns = new StringBuilder();
 
-		msColumns.Append(sQuery);
+		msColumns.Append(sColumns);
 
 		msTableName = new StringBuilder();
 
@@ -241,7 +241,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		{    
 			lpAdapter = GeoPointBaseConnectionFactory.CreateDbDataAdapter(mDbType);
 			mpDbAdapter = lpAdapter;
-			((IDbDataAdapter)lpAdapter).SelectCommand = lpQCommand;
+			lpAdapter.SelectCommand = lpQCommand;
 
 			GeoPointBaseConnectionFactory.CreateDbCommandBuilder(mDbType, lpAdapter);
 			iRetCode = mpDbAdapter.Fill(mpPoints);
@@ -249,11 +249,10 @@ public partial class GeoPointBaseAdapter : IDisposable
 			switch(mDbType)
 			{
 				case Geo_DB_PointType.GEO_DB_POINT_MIMER:
-					((MpmDataAdapter)((IDataAdapter)lpAdapter)).RowUpdated += new MpmRowUpdatedEventHandler(MpmRow_Updated);
+					((MpmDataAdapter)lpAdapter).RowUpdated += new MpmRowUpdatedEventHandler(MpmRow_Updated);
 					break;
 				case Geo_DB_PointType.GEO_DB_POINT_MSTSQL:
-					SqlDataAdapter lpSQLAdapter = (SqlDataAdapter)((IDataAdapter)lpAdapter);
-					lpSQLAdapter.RowUpdated += new SqlRowUpdatedEventHandler(SQLServerRow_Updated);
+					((SqlDataAdapter)lpAdapter).RowUpdated += new SqlRowUpdatedEventHandler(SQLServerRow_Updated);
 					break;
 			}
 
@@ -339,8 +338,6 @@ public partial class GeoPointBaseAdapter : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool SetDataAsString(int itype, int icol, sbyte* pszvalue)
 	{
-        IndexOutOfRangeException lpException    = null;
-
 		try
 		{
             if (pszvalue != null && *pszvalue != 0)
@@ -355,8 +352,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		}
 		catch (IndexOutOfRangeException e)
 		{
-			lpException = e;
-			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", lpException.GetType()));
+			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", e.GetType()));
 			return(false);	
 		}
 		catch (Exception e)
@@ -372,22 +368,19 @@ public partial class GeoPointBaseAdapter : IDisposable
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool SetDataAsDouble(int itype, int icol, double dvalue)
 	{
-        IndexOutOfRangeException	lpException    = null;
-
 		try
 		{
 			switch (itype)
 			{
-                case 5:
-                case 16:
-                case 17:
+                case (int)_GeoPointBaseType.GeoPB_Date:
+                case (int)_GeoPointBaseType.GeoPB_Time:
+                case (int)_GeoPointBaseType.GeoPB_DateTime:
                 {
 					int iDate;
 					int iYear, iMonth, iDay, iHour, iMin, iSec;
 					int iTime;
 					double		dTime;
 					double		dDate;
-					DateTime	lpDayTime;
 
 					iDate	= (int)dvalue;	/*Extract date*/
 					iYear	= iDate / 10000;
@@ -404,22 +397,20 @@ public partial class GeoPointBaseAdapter : IDisposable
 					iHour	= iTime / 10000;
 					iMin	= (iTime - iHour * 10000) / 100;	
 					iSec	= (iTime - (iHour * 100 + iMin) * 100);
-					lpDayTime = new DateTime(iYear, iMonth, iDay, iHour, iMin, iSec);
-					mpEditRow[icol] = lpDayTime;
+					mpEditRow[icol] = new DateTime(iYear, iMonth, iDay, iHour, iMin, iSec);
 					break;
                 }
-                case 6:
+                case (int)_GeoPointBaseType.GeoPB_Decimal:
 					if(dvalue != DBL_MIN)
 					{
-						Decimal lpDecimal = (decimal)dvalue;
-						mpEditRow[icol] = lpDecimal;
+						mpEditRow[icol] = (decimal)dvalue;
 					}
 					else
 					{
 						mpEditRow[icol] = System.DBNull.Value;
 					}
 					break;
-				case 7:
+				case (int)_GeoPointBaseType.GeoPB_Double:
 					if(dvalue != DBL_MIN)
 					{
 						mpEditRow[icol] = dvalue;
@@ -433,8 +424,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 		}
 		catch (IndexOutOfRangeException e)
 		{
-			lpException = e;
-			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", lpException.GetType()));
+			mpDatabase.LogMessageLine(String.Format("Exception of type {0} occurred.", e.GetType()));
 			return(false);	
 		}
 		catch (Exception e)
@@ -671,9 +661,9 @@ public partial class GeoPointBaseAdapter : IDisposable
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	public bool SaveQuery(string pszfilename, string pszdatabasename)
+	public bool SaveQuery(string sfilename, string sdatabasename)
 	{
-		return WriteQueryFile(pszfilename, pszdatabasename);
+		return WriteQueryFile(sfilename, sdatabasename);
 	}
 
 //	Eventhandlers
@@ -701,9 +691,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 	{
 		if(e.StatementType == System.Data.StatementType.Insert)
 		{
-			DataRow lpRow = e.Row;
-            StatementType type = e.StatementType;
-			RowUpdate(type, lpRow);
+			RowUpdate(e.StatementType, e.Row);
 		}
 
 		GC.KeepAlive(this);
@@ -717,9 +705,7 @@ public partial class GeoPointBaseAdapter : IDisposable
 	{
 		if(e.StatementType == System.Data.StatementType.Insert)
 		{
-			DataRow lpRow = e.Row;
-            StatementType type = e.StatementType;
-			RowUpdate(type, lpRow);
+			RowUpdate(e.StatementType, e.Row);
 		}
 
 		GC.KeepAlive(this);
@@ -730,19 +716,17 @@ public partial class GeoPointBaseAdapter : IDisposable
 		if(type == StatementType.Insert)
 		{
 		    StringBuilder       lpSelect;
-			string				s;	
+			string				sKeyColumn;	
             DbCommand			lpCommand;
-			DbConnection		lpConnecton;
 			IDbDataAdapter		lpAdapter;
 
-            s = mpPoints.Tables[miTableIndex].Columns[(mpPoints.Tables[miTableIndex].Columns.Count -1)].Caption;
+            sKeyColumn = mpPoints.Tables[miTableIndex].Columns[(mpPoints.Tables[miTableIndex].Columns.Count -1)].Caption;
 
             lpSelect = new StringBuilder();
-			lpConnecton = mpDatabase.GetConnection();
-			lpCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", lpConnecton);
+			lpCommand = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, "", mpDatabase.GetConnection());
 
 			lpSelect.Append("SELECT TOP 1 ");
-			lpSelect.Append(s);
+			lpSelect.Append(sKeyColumn);
 			lpSelect.Append(" FROM ");
 			lpSelect.Append(msTableName);
 			/*The key of the row holding this row's values (a row another client inserted meanwhile has a higher key);
@@ -767,14 +751,14 @@ public partial class GeoPointBaseAdapter : IDisposable
 				}
 			}
 			lpSelect.Append(" ORDER BY ");
-			lpSelect.Append(s);
+			lpSelect.Append(sKeyColumn);
 			lpSelect.Append(" DESC");
 
 			lpAdapter = GeoPointBaseConnectionFactory.CreateDbDataAdapter(mDbType);
 	        lpCommand.CommandText = lpSelect.ToString();
             lpAdapter.SelectCommand = lpCommand;
 
-            row[s] = lpCommand.ExecuteScalar() ?? row[s];
+            row[sKeyColumn] = lpCommand.ExecuteScalar() ?? row[sKeyColumn];
         }
 
 		GC.KeepAlive(this);

@@ -63,8 +63,7 @@ namespace GDocNET
 
         public void ChangeTableName(sbyte* tableName)
         {
-            IntPtr name = (IntPtr)tableName;
-            msTableName = Marshal.PtrToStringAnsi(name);
+            msTableName = Marshal.PtrToStringAnsi((IntPtr)tableName);
             GC.KeepAlive(this);
         }
 
@@ -116,9 +115,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddConditionString(int iColumn, int iCondition, sbyte* pszItem1, sbyte* pszItem2, bool fnumeric)
+        public bool AddConditionString(int tag, int iCondition, sbyte* pszItem1, sbyte* pszItem2, bool fnumeric)
         {
-            int id = mDefinition.Table.GetTaggedIndex(iColumn);
+            int id = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = (GeoPointBaseColumn)mDefinition.Table.Columns[id];
 
             string sItem1 = Marshal.PtrToStringAnsi((IntPtr)pszItem1);
@@ -224,9 +223,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddConditionDouble(int iColumn, int iCondition, double dItem1, double dItem2)
+        public bool AddConditionDouble(int tag, int iCondition, double dItem1, double dItem2)
         {
-            int id = mDefinition.Table.GetTaggedIndex(iColumn);
+            int id = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = (GeoPointBaseColumn)mDefinition.Table.Columns[id];
 
             if (miCondCount == 0)
@@ -300,18 +299,10 @@ namespace GDocNET
 
         public bool DoQuery()
         {
-            string sCmdTxt;
-            DbCommand cmd;
-
-            string sMessage = "DoQuery: " + msQuery.ToString();
-            mpLog.LogMessageLine(sMessage);
+            mpLog.LogMessageLine("DoQuery: " + msQuery.ToString());
             GC.KeepAlive(this);
 
-            DbConnection pdbconn = mpDbConnection;
-            sCmdTxt = msQuery.ToString();
-
-            Geo_DB_PointType dbType = mDbType;
-            cmd = GeoPointBaseConnectionFactory.CreateDbCommand(dbType, sCmdTxt, pdbconn);
+            DbCommand cmd = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, msQuery.ToString(), mpDbConnection);
 
             try
             {
@@ -324,9 +315,9 @@ namespace GDocNET
                 GC.KeepAlive(this);
                 return false;
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
                 GC.KeepAlive(this);
                 return false;
             }
@@ -345,9 +336,9 @@ namespace GDocNET
                 ReportOdbcException(omex);
                 bvalue = false;
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
                 bvalue = false;
             }
 
@@ -373,15 +364,14 @@ namespace GDocNET
                         {
                             if (!mpDbReader.IsDBNull(i))
                             {
-                                decimal temp = mpDbReader.GetDecimal(i);
-                                *dvalue = Decimal.ToDouble(temp);
+                                *dvalue = Decimal.ToDouble(mpDbReader.GetDecimal(i));
                             }
                             else
-                                *dvalue = 2.2250738585072014e-308;
+                                *dvalue = GeoPointBaseAdapter.DBL_MIN;
                         }
                         catch (NullReferenceException)
                         {
-                            *dvalue = 2.2250738585072014e-308;
+                            *dvalue = GeoPointBaseAdapter.DBL_MIN;
                             GC.KeepAlive(this);
                             return false;
                         }
@@ -392,7 +382,7 @@ namespace GDocNET
                         if (!mpDbReader.IsDBNull(i))
                             *dvalue = mpDbReader.GetDouble(i);
                         else
-                            *dvalue = 2.2250738585072014e-308;
+                            *dvalue = GeoPointBaseAdapter.DBL_MIN;
                         break;
                     }
                 default:
@@ -407,9 +397,7 @@ namespace GDocNET
 
         public bool FinishQuery()
         {
-            String s = "FinishQuery";
-
-            mpLog.LogMessageLine(s);
+            mpLog.LogMessageLine("FinishQuery");
             GC.KeepAlive(this);
 
             try
@@ -420,9 +408,9 @@ namespace GDocNET
             {
                 ReportOdbcException(odbcex);
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
             }
             finally
             {
@@ -441,9 +429,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddInsertionString(int iColumn, sbyte* pszValue)
+        public bool AddInsertionString(int tag, sbyte* pszValue)
         {
-            int i = mDefinition.Table.GetTaggedIndex(iColumn);
+            int i = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = mDefinition.Table.Columns[i] as GeoPointBaseColumn;
 
             AddInsertion();
@@ -457,9 +445,9 @@ namespace GDocNET
             return true;
         }
 
-        public bool AddInsertionDouble(int iColumn, double dValue)
+        public bool AddInsertionDouble(int tag, double dValue)
         {
-            int i = mDefinition.Table.GetTaggedIndex(iColumn);
+            int i = mDefinition.Table.GetTaggedIndex(tag);
             GeoPointBaseColumn pbcol = mDefinition.Table.Columns[i] as GeoPointBaseColumn;
 
             AddInsertion();
@@ -476,14 +464,10 @@ namespace GDocNET
             msInsert.Append(msInsertionValues.ToString());
             msInsert.Append(") ");
 
-            string sMessage = "DoInsert: " + msInsert.ToString();
-            mpLog.LogMessageLine(sMessage);
+            mpLog.LogMessageLine("DoInsert: " + msInsert.ToString());
             GC.KeepAlive(this);
 
-            DbConnection pdbconn = mpDbConnection;
-            String sCmdTxt = msInsert.ToString();
-            Geo_DB_PointType dbType = mDbType;
-            DbCommand cmd = GeoPointBaseConnectionFactory.CreateDbCommand(dbType, sCmdTxt, pdbconn);
+            DbCommand cmd = GeoPointBaseConnectionFactory.CreateDbCommand(mDbType, msInsert.ToString(), mpDbConnection);
             
             try
             {
@@ -511,9 +495,9 @@ namespace GDocNET
                 GC.KeepAlive(this);
                 return false;
             }
-            catch (Exception comex)
+            catch (Exception ex)
             {
-                ReportException(comex);
+                ReportException(ex);
                 GC.KeepAlive(this);
                 return false;
             }
@@ -528,8 +512,7 @@ namespace GDocNET
             {
                 mpAdapters = (GeoPointBaseAdapter[])Module1.gr(mpAdapters, nSources);
             }
-            GeoPointBaseAdapter pAdapter = new GeoPointBaseAdapter(mDbType);
-            mpAdapters[miDataSourceCount - 1] = pAdapter;
+            mpAdapters[miDataSourceCount - 1] = new GeoPointBaseAdapter(mDbType);
 
             mpAdapters[miDataSourceCount - 1].SetDatabase(this);
 
@@ -551,13 +534,12 @@ namespace GDocNET
         {
 
             GeoPointBaseColumn pbcol = mDefinition.Table.Columns[iColumn] as GeoPointBaseColumn;
-            GeoPointBaseAdapter pAdapter = mpAdapters[iDataSource];
-            bool bvalue = pAdapter.AddCondition(pbcol.Name, (_GeoPointBaseCondition)iCondition, pbcol.DataType, pszItem1, pszItem2, fnumeric);
+            bool bvalue = mpAdapters[iDataSource].AddCondition(pbcol.Name, (_GeoPointBaseCondition)iCondition, pbcol.DataType, pszItem1, pszItem2, fnumeric);
 
             GC.KeepAlive(this);
             return bvalue;
         }
-        public bool AddDataSourcePolygon(int iDataSource, sbyte* pszpolygon, double dMinNorth, double MinMaxNorth, double dMinEast, double dMaxEast, int fInvert)
+        public bool AddDataSourcePolygon(int iDataSource, sbyte* pszpolygon, double dMinNorth, double dMaxNorth, double dMinEast, double dMaxEast, int fInvert)
         {
 
             if (fInvert == 0)
@@ -570,7 +552,7 @@ namespace GDocNET
 
                 // MinNorth
                 String sMin = dMinNorth.ToString(CultureInfo.InvariantCulture);
-                String sMax = MinMaxNorth.ToString(CultureInfo.InvariantCulture);
+                String sMax = dMaxNorth.ToString(CultureInfo.InvariantCulture);
                 mpAdapters[iDataSource].AddPolygonCondition(pbNorthCol.Name, _GeoPointBaseCondition.GeoPB_Between, pbNorthCol.DataType, sMin, sMax, true);
 
                 // MinEast
@@ -579,15 +561,15 @@ namespace GDocNET
                 mpAdapters[iDataSource].AddPolygonCondition(pbEastCol.Name, _GeoPointBaseCondition.GeoPB_Between, pbEastCol.DataType, sMin, sMax, true);
             }
             String s = new System.String(pszpolygon);
-            byte j;
+            byte invert;
 
             if (fInvert == 0)
-                j = (byte)0;
+                invert = 0;
             else
-                j = (byte)1;
+                invert = 1;
 
 
-            mpAdapters[iDataSource].SetPolygonName(s, j != 0);
+            mpAdapters[iDataSource].SetPolygonName(s, invert != 0);
             GC.KeepAlive(this);
             return true;
         }
@@ -597,16 +579,15 @@ namespace GDocNET
             GeoPointBaseAdapter pAdapter = mpAdapters[iDataSource];
             string sSELECT = mDefinition.GetSelectColumns().ToString();
 
-            int i = pAdapter.Select(sSELECT, msTableName);
+            int nRows = pAdapter.Select(sSELECT, msTableName);
             GC.KeepAlive(this);
-            return i;
+            return nRows;
         }
 
         public bool SaveQuery(int iDataSource, sbyte* pszfilename)
         {
             bool bvalue;
-            String sfile = new System.String(pszfilename);
-            bvalue = mpAdapters[iDataSource].SaveQuery(sfile, msDatabaseName);
+            bvalue = mpAdapters[iDataSource].SaveQuery(new System.String(pszfilename), msDatabaseName);
             GC.KeepAlive(this);
             return bvalue;
         }
@@ -639,30 +620,30 @@ namespace GDocNET
             return (int)iType;
         }
 
-        public int GetColumnAlignment(int align)
+        public int GetColumnAlignment(int col)
         {
-            _GeoPointBaseAlignment iAlign = ((GeoPointBaseColumn)mDefinition.Table.Columns[align]).Alignment;
+            _GeoPointBaseAlignment iAlign = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).Alignment;
             GC.KeepAlive(this);
             return (int)iAlign;
         }
 
-        public int GetColumnState(int state)
+        public int GetColumnState(int col)
         {
-            _GeoPointBaseState iState = ((GeoPointBaseColumn)mDefinition.Table.Columns[state]).State;
+            _GeoPointBaseState iState = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).State;
             GC.KeepAlive(this);
             return (int)iState;
         }
 
-        public int GetColumnLength(int length)
+        public int GetColumnLength(int col)
         {
-            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[length]).Length;
+            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).Length;
             GC.KeepAlive(this);
             return s;
         }
 
-        public int GetColumnPrecision(int precision)
+        public int GetColumnPrecision(int col)
         {
-            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[precision]).Precision;
+            short s = ((GeoPointBaseColumn)mDefinition.Table.Columns[col]).Precision;
             GC.KeepAlive(this);
             return s;
         }
