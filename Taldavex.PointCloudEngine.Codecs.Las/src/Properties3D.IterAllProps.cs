@@ -87,7 +87,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
                     int location3DAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Location3D");
                     int intensityAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Intensity");
-                    int classificationAttributeIndex = temp[i].GetIndexByName("ASPRSClassification");
+                    int classificationAttributeIndex = temp[i].GetIndexByName(LasConstants.ClassificationPropertyName);
 
                 
                     temp[i].SetValueByIndex(location3DAttributeIndex, new NVDouble3D { X = x, Y = y, Z = z });
@@ -108,9 +108,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                             // or less, they are taken as 8-bit and kept unchanged.
                             if (red > 255 || green > 255 || blue > 255)
                             {
-                                red8Bit = (byte)(red / 256);
-                                green8Bit = (byte)(green / 256);
-                                blue8Bit = (byte)(blue / 256);
+                                red8Bit = (byte)(red / LasConstants.ColorChannelValue);
+                                green8Bit = (byte)(green / LasConstants.ColorChannelValue);
+                                blue8Bit = (byte)(blue / LasConstants.ColorChannelValue);
                             }
                             else
                             {
@@ -178,9 +178,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                         byte red8Bit, green8Bit, blue8Bit;
                         if (red > 255 || green > 255 || blue > 255)
                         {
-                            red8Bit = (byte)(red / 256);
-                            green8Bit = (byte)(green / 256);
-                            blue8Bit = (byte)(blue / 256);
+                            red8Bit = (byte)(red / LasConstants.ColorChannelValue);
+                            green8Bit = (byte)(green / LasConstants.ColorChannelValue);
+                            blue8Bit = (byte)(blue / LasConstants.ColorChannelValue);
                         }
                         else
                         {
@@ -252,9 +252,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                         byte red8Bit, green8Bit, blue8Bit;
                         if (red > 255 || green > 255 || blue > 255)
                         {
-                            red8Bit = (byte)(red / 256);
-                            green8Bit = (byte)(green / 256);
-                            blue8Bit = (byte)(blue / 256);
+                            red8Bit = (byte)(red / LasConstants.ColorChannelValue);
+                            green8Bit = (byte)(green / LasConstants.ColorChannelValue);
+                            blue8Bit = (byte)(blue / LasConstants.ColorChannelValue);
                         }
                         else
                         {

@@ -59,7 +59,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     NoOfPointsRead++;
                     // The 12 bytes are the three Int32 coordinates just read. The skip lands on
                     // the start of the next record.
-                    Deserializer.BaseStream.Position += _pointRecordLength - 12; //Jump to next record
+                    Deserializer.BaseStream.Position += _pointRecordLength - LasConstants.SizeofThreeInts; //Jump to next record
 
                 }
             }
@@ -84,7 +84,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     point.CopyTo(reqRecord, arrayPosition);
                     arrayPosition += LasConstants.Location3DSize;
                     NoOfPointsRead++;
-                    Deserializer.BaseStream.Position += _pointRecordLength - 12; //Jump to next record
+                    Deserializer.BaseStream.Position += _pointRecordLength - LasConstants.SizeofThreeInts; //Jump to next record
 
                 }
                 return reqRecord;
@@ -109,7 +109,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 point.Y = Deserializer.ReadInt32() * _scaleY + _offsetY;
                 point.Z = Deserializer.ReadInt32() * _scaleZ + _offsetZ;
                 NoOfPointsRead++;
-                Deserializer.BaseStream.Position += _pointRecordLength - 12; //Jump to next record
+                Deserializer.BaseStream.Position += _pointRecordLength - LasConstants.SizeofThreeInts; //Jump to next record
                 return point;
             }
         }

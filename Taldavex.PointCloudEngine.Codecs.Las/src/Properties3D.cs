@@ -190,22 +190,22 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 try
                 {
                     //Reading the Field signature
-                    string fileSignature = new string(reader.ReadChars(4));
+                    string fileSignature = new string(reader.ReadChars(LasConstants.SizeofFileSignature));
                     if (fileSignature.Equals("LASF") )
                     {
-                        reader.BaseStream.Position = 24;
+                        reader.BaseStream.Position = LasConstants.PositionOfMajorVersion;
                         byte versionMajor = reader.ReadByte();
-                        if (versionMajor == 1)
+                        if (versionMajor == LasConstants.MajorVersion)
                         {
                             byte versionMinor = reader.ReadByte();
                             if (versionMinor <= 4)
                             {
                                 //Reads header data.
-                                reader.BaseStream.Position = 96;
+                                reader.BaseStream.Position = LasConstants.PositionOfOffsetToPointData;
                                 uint offsetToPoint = reader.ReadUInt32();
 
                                 //Reads specific data with respect to format.
-                                reader.BaseStream.Position = 104;
+                                reader.BaseStream.Position = LasConstants.PositionOfPointDataFormat;
                                 byte format = reader.ReadByte();
 
                                 SetClassificationRGBPosition((PointDataRecordFormat)format);
@@ -219,7 +219,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 // allows, so the 64-bit count replaces the legacy one.
                                 if (versionMinor == 4)
                                 {
-                                    reader.BaseStream.Position = 247;
+                                    reader.BaseStream.Position = LasConstants.PositionOfNoOfPointRecords;
                                     _noOfPoints = (long)reader.ReadInt64();
                                 }
 
@@ -240,7 +240,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                     throw new InvalidDataException(string.Format("Invalid LAS file: {0}. {1}", _fileName, "File does not have any points"));
 
                                 //Reads scale factors and offsets.
-                                reader.BaseStream.Position = 131;
+                                reader.BaseStream.Position = LasConstants.PositionOfXScaleFactor;
                                 double xScale = reader.ReadDouble();
                                 double yScale = reader.ReadDouble();
                                 double zScale = reader.ReadDouble();

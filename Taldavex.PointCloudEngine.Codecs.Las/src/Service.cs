@@ -194,7 +194,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // to ".las".
             version.LocationTemplates.Add(new Identifier("file:///**/*.*"));
             version.Extensions = (ICollection<Identifier>)ValueTypeCollectionBuilder.CreateCollection(TypeInfoFactory.GetTypeInfo(typeof(ICollection<Identifier>)));
-            version.Extensions.Add(new Identifier("las"));
+            version.Extensions.Add(new Identifier(LasConstants.LasExtension));
             persistentFormat.SupportedVersions.Add(version);
             SReadableFormats.Add(persistentFormat);
             SWritableFormats.Add(persistentFormat);

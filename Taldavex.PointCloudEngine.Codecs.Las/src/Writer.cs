@@ -458,7 +458,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             if (-1 != _colorInputIndex)
             {
                 // Byte 104 is the point data format ID, and byte 105 the record length.
-                _binaryWriter.BaseStream.Position = 104;
+                _binaryWriter.BaseStream.Position = LasConstants.PositionOfPointDataFormat;
                 _binaryWriter.Write((byte)2);                   //point data format ID
                 _binaryWriter.Write((ushort)26);                //point data record length
             }
@@ -547,7 +547,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             {
                 _intensityInputOffset = sourceType.GetBytePackingOffsetByIndex(_intensityInputIndex);
             }
-            _classificationInputIndex = sourceType.GetIndexOfName((Identifier)"ASPRSClassification");
+            _classificationInputIndex = sourceType.GetIndexOfName((Identifier)LasConstants.ClassificationPropertyName);
             if (-1 != _classificationInputIndex)
             {
                 _classificationInputOffset = sourceType.GetBytePackingOffsetByIndex(_classificationInputIndex);
