@@ -27,19 +27,19 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
         /// The header positions below are byte offsets from the start of the file, counted from the
         /// first signature byte.
         /// </summary>
-        public const byte SizeofFileSignature = (byte) 4;
-        public const byte MajorVersion = (byte) 1;
-        public const byte PositionOfMajorVersion = (byte) 24;
-        public const byte PositionOfOffsetToPointData = (byte) 96;
-        public const byte PositionOfPointDataFormat = (byte) 104;
-        public const byte PositionOfXScaleFactor = (byte) 131;
-        public const byte PositionOfNoOfPointRecords = (byte) 247;
+        public const byte SizeofFileSignature = 4;
+        public const byte MajorVersion = 1;
+        public const byte PositionOfMajorVersion = 24;
+        public const byte PositionOfOffsetToPointData = 96;
+        public const byte PositionOfPointDataFormat = 104;
+        public const byte PositionOfXScaleFactor = 131;
+        public const byte PositionOfNoOfPointRecords = 247;
         /// <summary>
         /// Two doubles at 8 bytes each make 16 bytes; three 4-byte ints make 12 bytes.
         /// </summary>
-        public const byte SizeofTwoDoubles = (byte) 16;
-        public const byte SizeofThreeInts = (byte) 12;
-        public const ushort ColorChannelValue = (ushort) 256;
+        public const byte SizeofTwoDoubles = 16;
+        public const byte SizeofThreeInts = 12;
+        public const ushort ColorChannelValue = 256;
         public const string LasExtension = "las";
 
         public const string ClassificationPropertyName = "ASPRSClassification";

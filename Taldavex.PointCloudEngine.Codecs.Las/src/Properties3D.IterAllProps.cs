@@ -83,7 +83,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     Deserializer.BaseStream.Position = currentRecordPosition + _classificationPosition;
                     // The mask removes the flag bits from the classification in older formats. For
                     // example, 0xA5 & 31 gives 5.
-                    int classification = Deserializer.ReadByte() & (int)_classificationMask;
+                    int classification = Deserializer.ReadByte() & _classificationMask;
 
                     int location3DAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Location3D");
                     int intensityAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Intensity");
@@ -159,7 +159,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
                     //Read classification
                     Deserializer.BaseStream.Position = currentRecordPosition + _classificationPosition;
-                    int classification = Deserializer.ReadByte() & (int)_classificationMask;
+                    int classification = Deserializer.ReadByte() & _classificationMask;
 
                     BitConverter.GetBytes(x).CopyTo(fieldData, 0);
                     BitConverter.GetBytes(y).CopyTo(fieldData, 8);
@@ -234,7 +234,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 //Skipping flag bytes
                 // Read Classification
                 Deserializer.BaseStream.Position = currentRecordPosition + _classificationPosition;
-                int classification = Deserializer.ReadByte() & (int)_classificationMask;
+                int classification = Deserializer.ReadByte() & _classificationMask;
                 property.SetValueByIndex(0, new NVDouble3D() { X = x, Y = y, Z = z });
                 property.SetValueByIndex(1, indensity);
                 property.SetValueByIndex(2, classification);

@@ -135,12 +135,12 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 case PointDataRecordFormat.Format_1:
                 case PointDataRecordFormat.Format_4:
                     _positionOfClassification = 15;
-                    _classificationMask = (byte)31;
+                    _classificationMask = 31;
                     break;
                 case PointDataRecordFormat.Format_2:
                     _isColorAvailable = true;
                     _positionOfClassification = 15;
-                    _classificationMask = (byte)31;
+                    _classificationMask = 31;
                     // In format 2 the color follows the 20-byte core record directly.
                     _rgbPosition = 20;
                     break;
@@ -148,7 +148,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 case PointDataRecordFormat.Format_5:
                     _isColorAvailable = true;
                     _positionOfClassification = 15;
-                    _classificationMask = (byte)31;
+                    _classificationMask = 31;
                     // Formats 3 and 5 place an 8-byte GPS time before the color, which puts it at
                     // 20 + 8 = 28.
                     _rgbPosition = 28;
@@ -158,13 +158,13 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 // Format 9 is handled like format 6: no color is read for it.
                 case PointDataRecordFormat.Format_9:
                     _positionOfClassification = 16;
-                    _classificationMask = (byte)255;
+                    _classificationMask = 255;
                     break;
                 case PointDataRecordFormat.Format_7:
                 case PointDataRecordFormat.Format_8:
                 case PointDataRecordFormat.Format_10:
                     _isColorAvailable = true;
-                    _classificationMask = (byte)255;
+                    _classificationMask = 255;
                     _positionOfClassification = 16;
                     _rgbPosition = 30;
                     break;
@@ -213,14 +213,14 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 //Reads record length.
                                 ushort recordLength = reader.ReadUInt16();
                                 //Reads no of points
-                                _noOfPoints = (long)reader.ReadUInt32();
+                                _noOfPoints = reader.ReadUInt32();
 
                                 // Version 1.4 files can hold more points than a 32-bit count
                                 // allows, so the 64-bit count replaces the legacy one.
                                 if (versionMinor == 4)
                                 {
                                     reader.BaseStream.Position = LasConstants.PositionOfNoOfPointRecords;
-                                    _noOfPoints = (long)reader.ReadInt64();
+                                    _noOfPoints = reader.ReadInt64();
                                 }
 
                                 // Example: a file of 10,000 bytes with point data at offset 1,000
@@ -228,7 +228,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 // records. A record length of zero is rejected before this division.
                                 if (recordLength == 0)
                                     throw new InvalidDataException(string.Format("Invalid LAS file: {0}. {1}", _fileName, "Invalid point data record length."));
-                                long estNoPoint = ((long)reader.BaseStream.Length - (long)offsetToPoint) / (long)recordLength;
+                                long estNoPoint = (reader.BaseStream.Length - offsetToPoint) / recordLength;
                                 // The number of points in the header may exceed what the file holds,
                                 // so it is capped at the number computed from the file size
                                 if (_noOfPoints > estNoPoint)
@@ -260,16 +260,16 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
                                 NVDouble3D Max = new NVDouble3D(TypeInfoFactory.GetTypeInfo(typeof(NVDouble3D)))
                                                      {
-                                                         X = (double)maxX,
-                                                         Y = (double)maxY,
-                                                         Z = (double)maxZ
+                                                         X = maxX,
+                                                         Y = maxY,
+                                                         Z = maxZ
                                                      };
 
                                 NVDouble3D Min = new NVDouble3D(TypeInfoFactory.GetTypeInfo(typeof(NVDouble3D)))
                                                      {
-                                                         X = (double)minX,
-                                                         Y = (double)minY,
-                                                         Z = (double)minZ
+                                                         X = minX,
+                                                         Y = minY,
+                                                         Z = minZ
                                                      };
                                 _box.Max = Max;
                                 _box.Min = Min;

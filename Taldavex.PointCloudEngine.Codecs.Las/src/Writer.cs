@@ -415,23 +415,23 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 _binaryWriter.Write((uint)0);      //number of 1st return (ext.) - number of 5th return (ext.)
             }
 
-            _binaryWriter.Write((double)_scaleFactor);    //x-scale
-            _binaryWriter.Write((double)_scaleFactor);    //y-scale
-            _binaryWriter.Write((double)_scaleFactor);    //z-scale
+            _binaryWriter.Write(_scaleFactor);    //x-scale
+            _binaryWriter.Write(_scaleFactor);    //y-scale
+            _binaryWriter.Write(_scaleFactor);    //z-scale
             // Remembered so UpdateHeader can rewrite the offsets and the six bounds, which sit
             // contiguously from here.
             _posOffsetX = _binaryWriter.BaseStream.Position;
 
-            _binaryWriter.Write((double)_offsetX);
-            _binaryWriter.Write((double)_offsetY);
-            _binaryWriter.Write((double)_offsetZ);
+            _binaryWriter.Write(_offsetX);
+            _binaryWriter.Write(_offsetY);
+            _binaryWriter.Write(_offsetZ);
 
-            _binaryWriter.Write((double)_maxX);           //max X
-            _binaryWriter.Write((double)_minX);           //min X
-            _binaryWriter.Write((double)_maxY);           //max Y
-            _binaryWriter.Write((double)_minY);           //min Y
-            _binaryWriter.Write((double)_maxZ);           //max Z
-            _binaryWriter.Write((double)_minZ);           //min Z
+            _binaryWriter.Write(_maxX);           //max X
+            _binaryWriter.Write(_minX);           //min X
+            _binaryWriter.Write(_maxY);           //max Y
+            _binaryWriter.Write(_minY);           //min Y
+            _binaryWriter.Write(_maxZ);           //max Z
+            _binaryWriter.Write(_minZ);           //min Z
 
             // No variable length records are written, so point data starts right after the header.
             // The same position serves as both header size and data offset.
@@ -452,7 +452,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // This must run before the stream is closed. It only patches fields in place and does
             // not change the file length.
             _binaryWriter.BaseStream.Position = _posNumberOfPoints;
-            _binaryWriter.Write((uint)_numberOfPoints);         //number of point records
+            _binaryWriter.Write(_numberOfPoints);         //number of point records
 
             //Change data to las 1.2 for using colors, cause unsafe cast to less secure data
             if (-1 != _colorInputIndex)
@@ -467,16 +467,16 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // before min per axis.
             _binaryWriter.BaseStream.Position = _posOffsetX;
 
-            _binaryWriter.Write((double)_offsetX);
-            _binaryWriter.Write((double)_offsetY);
-            _binaryWriter.Write((double)_offsetZ);
+            _binaryWriter.Write(_offsetX);
+            _binaryWriter.Write(_offsetY);
+            _binaryWriter.Write(_offsetZ);
 
-            _binaryWriter.Write((double)_maxX);           //max X
-            _binaryWriter.Write((double)_minX);           //min X
-            _binaryWriter.Write((double)_maxY);           //max Y
-            _binaryWriter.Write((double)_minY);           //min Y
-            _binaryWriter.Write((double)_maxZ);           //max Z
-            _binaryWriter.Write((double)_minZ);           //min Z
+            _binaryWriter.Write(_maxX);           //max X
+            _binaryWriter.Write(_minX);           //min X
+            _binaryWriter.Write(_maxY);           //max Y
+            _binaryWriter.Write(_minY);           //min Y
+            _binaryWriter.Write(_maxZ);           //max Z
+            _binaryWriter.Write(_minZ);           //min Z
         }
 
         public TypeInfo InputType
