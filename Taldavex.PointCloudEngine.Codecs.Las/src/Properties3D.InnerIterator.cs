@@ -80,12 +80,12 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 return GetReadSize(count);
             }
 
-            protected InnerIterator(Properties3D parent, long noofPoints, uint pointDataRecordPosition)
+            protected InnerIterator(Properties3D parent, long noOfPoints, uint pointDataRecordPosition)
             {
                 _isClosed = false;
                 _parent = parent;
                 _binaryReader = new BinaryReader(new FileStream(_parent._fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read));
-                _noOfPoints = noofPoints;
+                _noOfPoints = noOfPoints;
                 _binaryReader.BaseStream.Position = pointDataRecordPosition;
             }
 

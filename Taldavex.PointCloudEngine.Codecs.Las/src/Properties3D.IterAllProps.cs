@@ -39,18 +39,18 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             private readonly double _offsetZ;
 
             public AllPropertiesIterator(Properties3D parent,
-                                                 long noofPoints,
+                                                 long noOfPoints,
                                                  HeaderFields header,
                                                  bool isColorAvailable,
                                                  byte rgbPosition,
                                                  byte classificationPosition,
-                                                 byte classficationMask)
-                : base(parent, noofPoints, header.OffsetToPointData)
+                                                 byte classificationMask)
+                : base(parent, noOfPoints, header.OffsetToPointData)
             {
                 _isColorAvailable = isColorAvailable;
                 _rgbPosition = rgbPosition;
                 _classificationPosition = classificationPosition;
-                _classificationMask = classficationMask;
+                _classificationMask = classificationMask;
                 _offsetToPointRecord = header.OffsetToPointData;
                 _pointRecordLength = header.PointDataRecordLength;
                 _scaleX = header.XScale;
@@ -63,7 +63,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             protected override void FillNext(IUniformValuesListBase blanksToFill, int count)
             {
-                IUniformValuesList<NVPrimitiveNamedValuesEx> temp = (IUniformValuesList<NVPrimitiveNamedValuesEx>)blanksToFill;
+                IUniformValuesList<NVPrimitiveNamedValuesEx> records = (IUniformValuesList<NVPrimitiveNamedValuesEx>)blanksToFill;
                 for (int i = 0; i < count; i++)
                 {
                     // The uint offset and the ushort length are widened to long, so large files do
@@ -85,16 +85,16 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     // example, 0xA5 & 31 gives 5.
                     int classification = Deserializer.ReadByte() & _classificationMask;
 
-                    int location3DAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Location3D");
-                    int intensityAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Intensity");
-                    int classificationAttributeIndex = temp[i].GetIndexByName(LasConstants.ClassificationPropertyName);
+                    int location3DAttributeIndex = records[i].GetIndexByName("PointCloudEngine.Property.Location3D");
+                    int intensityAttributeIndex = records[i].GetIndexByName("PointCloudEngine.Property.Intensity");
+                    int classificationAttributeIndex = records[i].GetIndexByName(LasConstants.ClassificationPropertyName);
 
                 
-                    temp[i].SetValueByIndex(location3DAttributeIndex, new NVDouble3D { X = x, Y = y, Z = z });
-                    temp[i].SetValueByIndex(intensityAttributeIndex, intensity);
-                    temp[i].SetValueByIndex(classificationAttributeIndex, classification);
+                    records[i].SetValueByIndex(location3DAttributeIndex, new NVDouble3D { X = x, Y = y, Z = z });
+                    records[i].SetValueByIndex(intensityAttributeIndex, intensity);
+                    records[i].SetValueByIndex(classificationAttributeIndex, classification);
                     //Read Rgbs
-                    if (temp[i].HasNamedField("PointCloudEngine.Property.Color"))
+                    if (records[i].HasNamedField("PointCloudEngine.Property.Color"))
                     {
                         if (_isColorAvailable)
                         {
@@ -118,8 +118,8 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 green8Bit = (byte)green;
                                 blue8Bit = (byte)blue;
                             }
-                            int colorAttributeIndex = temp[i].GetIndexByName("PointCloudEngine.Property.Color");
-                            temp[i].SetValueByIndex(colorAttributeIndex, new NVRgb() { Red = red8Bit, Green = green8Bit, Blue = blue8Bit });
+                            int colorAttributeIndex = records[i].GetIndexByName("PointCloudEngine.Property.Color");
+                            records[i].SetValueByIndex(colorAttributeIndex, new NVRgb() { Red = red8Bit, Green = green8Bit, Blue = blue8Bit });
                         }
                     }
                     NoOfPointsRead++;
@@ -154,7 +154,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     double z = Deserializer.ReadInt32() * _scaleZ + _offsetZ;
 
                     //Read Intensities
-                    UInt16 indensity = Deserializer.ReadUInt16();
+                    UInt16 intensity = Deserializer.ReadUInt16();
 
 
                     //Read classification
@@ -164,7 +164,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     BitConverter.GetBytes(x).CopyTo(fieldData, 0);
                     BitConverter.GetBytes(y).CopyTo(fieldData, 8);
                     BitConverter.GetBytes(z).CopyTo(fieldData, 16);
-                    BitConverter.GetBytes(indensity).CopyTo(fieldData, LasConstants.Location3DSize);
+                    BitConverter.GetBytes(intensity).CopyTo(fieldData, LasConstants.Location3DSize);
                     BitConverter.GetBytes(classification).CopyTo(fieldData, LasConstants.LocationAndIntensitySize);
 
                     fieldData.CopyTo(reqRecord, arrayPosition);
@@ -229,14 +229,14 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 double z = Deserializer.ReadInt32() * _scaleZ + _offsetZ;
 
                 //Read Intensities
-                UInt16 indensity = (UInt16)Deserializer.ReadInt16();
+                UInt16 intensity = (UInt16)Deserializer.ReadInt16();
 
                 //Skipping flag bytes
                 // Read Classification
                 Deserializer.BaseStream.Position = currentRecordPosition + _classificationPosition;
                 int classification = Deserializer.ReadByte() & _classificationMask;
                 property.SetValueByIndex(0, new NVDouble3D() { X = x, Y = y, Z = z });
-                property.SetValueByIndex(1, indensity);
+                property.SetValueByIndex(1, intensity);
                 property.SetValueByIndex(2, classification);
 
                 if (property.HasNamedField("PointCloudEngine.Property.Color"))

@@ -32,8 +32,8 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
 
             public Location3DIterator(Properties3D parent,
-                                      long noofPoints, HeaderFields header)
-                : base(parent, noofPoints, header.OffsetToPointData)
+                                      long noOfPoints, HeaderFields header)
+                : base(parent, noOfPoints, header.OffsetToPointData)
             {
                 _offsetToPointRecord = header.OffsetToPointData;
                 _pointRecordLength = header.PointDataRecordLength;
@@ -47,15 +47,15 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             protected override void FillNext(IUniformValuesListBase blanksToFill, int count)
             {
-                IUniformValuesList<NVDouble3D> temp = (IUniformValuesList<NVDouble3D>)blanksToFill;
+                IUniformValuesList<NVDouble3D> points = (IUniformValuesList<NVDouble3D>)blanksToFill;
                 for (int i = 0; i < count; i++)
                 {
                     double x = Deserializer.ReadInt32() * _scaleX + _offsetX;
                     double y = Deserializer.ReadInt32() * _scaleY + _offsetY;
                     double z = Deserializer.ReadInt32() * _scaleZ + _offsetZ;
-                    temp[i].X = x;
-                    temp[i].Y = y;
-                    temp[i].Z = z;
+                    points[i].X = x;
+                    points[i].Y = y;
+                    points[i].Z = z;
                     NoOfPointsRead++;
                     // The 12 bytes are the three Int32 coordinates just read. The skip lands on
                     // the start of the next record.
@@ -92,12 +92,12 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             protected override IEnumerable GetMulti(int numberOfRecords)
             {
-                IUniformValuesList<NVDouble3D> temp = (IUniformValuesList<NVDouble3D>)(ValueTypeCollectionBuilder.CreateCollection(TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<NVDouble3D>)), numberOfRecords));
+                IUniformValuesList<NVDouble3D> chunk = (IUniformValuesList<NVDouble3D>)(ValueTypeCollectionBuilder.CreateCollection(TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<NVDouble3D>)), numberOfRecords));
                 for (int i = 0; i < numberOfRecords; i++)
                 {
-                    temp.Add((NVDouble3D)GetOne());
+                    chunk.Add((NVDouble3D)GetOne());
                 }
-                return temp;
+                return chunk;
             }
 
             protected override object GetOne()

@@ -258,21 +258,21 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 double maxZ = reader.ReadDouble();
                                 double minZ = reader.ReadDouble();
 
-                                NVDouble3D Max = new NVDouble3D(TypeInfoFactory.GetTypeInfo(typeof(NVDouble3D)))
+                                NVDouble3D max = new NVDouble3D(TypeInfoFactory.GetTypeInfo(typeof(NVDouble3D)))
                                                      {
                                                          X = maxX,
                                                          Y = maxY,
                                                          Z = maxZ
                                                      };
 
-                                NVDouble3D Min = new NVDouble3D(TypeInfoFactory.GetTypeInfo(typeof(NVDouble3D)))
+                                NVDouble3D min = new NVDouble3D(TypeInfoFactory.GetTypeInfo(typeof(NVDouble3D)))
                                                      {
                                                          X = minX,
                                                          Y = minY,
                                                          Z = minZ
                                                      };
-                                _box.Max = Max;
-                                _box.Min = Min;
+                                _box.Max = max;
+                                _box.Min = min;
                             }
                             else
                             {

@@ -71,7 +71,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                         // Starting equal to buffer.Length makes the first pass of the while loop
                         // always run.
                         int bytesInBuffer = buffer.Length;
-                        int recordCount = 0;
+                        int blockCount = 0;
 
                         // The loop ends after the first block that comes back short; a source
                         // whose length is an exact multiple of the buffer ends with one final
@@ -92,10 +92,10 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 bytesNeeded -= bytesRead;
                                 bytesInBuffer += bytesRead;
                             }
-                            recordCount++;
+                            blockCount++;
                             // Progress is reported only every fifth block, and always as 0.5,
                             // because the total length of the source is not known here.
-                            if (recordCount % 5 == 0)
+                            if (blockCount % 5 == 0)
                             {
                                 _monitor.SetFractionDone(0.5f);
                             }

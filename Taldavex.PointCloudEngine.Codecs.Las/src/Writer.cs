@@ -177,9 +177,9 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             // The list must be an IUniformValuesList of exactly the source type, checked both by
             // the generic .NET type and by its member TypeInfo.
-            TypeInfo properList = TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<>).MakeGenericType(_sourceType.DotNetType));
-            properList.Parameter = _sourceType;
-            if (!properList.DotNetType.IsInstanceOfType(toAdd))
+            TypeInfo expectedListType = TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<>).MakeGenericType(_sourceType.DotNetType));
+            expectedListType.Parameter = _sourceType;
+            if (!expectedListType.DotNetType.IsInstanceOfType(toAdd))
             {
                 throw new IllegalArgumentException("The toAdd parameter is not an IUniformValuesList of the expected source type");
             }
