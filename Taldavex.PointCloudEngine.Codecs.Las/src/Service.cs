@@ -111,8 +111,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     // end batch
                     using (IVProgressMonitor progressMonitor = _writer.End())
                     {
-                        object result = progressMonitor.GetResult();
-                        _monitor.SetDone(result);
+                        _monitor.SetDone(progressMonitor.GetResult());
                     }
 
                 }
@@ -264,8 +263,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // The existence check comes after format matching, so a location with the wrong
             // extension is rejected before the file system is touched.
             string fileName = UrlToFileName(location);
-            var info = new FileInfo(fileName);
-            if (!info.Exists)
+            if (!new FileInfo(fileName).Exists)
             {
                 throw new DataManagementException("Cannot find data at " + location);
             }

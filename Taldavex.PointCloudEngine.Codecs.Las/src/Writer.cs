@@ -76,8 +76,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             // FileMode.Create truncates any existing file at this path. FileShare.None keeps other
             // readers and writers out until the writer is closed.
-            FileStream fstream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None);
-            _binaryWriter = new BinaryWriter(fstream);
+            _binaryWriter = new BinaryWriter(new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None));
 
             // The header is written here with zero offsets and bounds and a zero point count.
             // UpdateHeader rewrites those fields in place at End/SyncEnd, once the points are
@@ -183,8 +182,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             {
                 throw new IllegalArgumentException("The toAdd parameter is not an IUniformValuesList of the expected source type");
             }
-            IUniformValuesListBase uvList = (IUniformValuesListBase)toAdd;
-            if (!_sourceType.Equals(uvList.MemberType))
+            if (!_sourceType.Equals(((IUniformValuesListBase)toAdd).MemberType))
             {
                 throw new IllegalArgumentException("The toAdd parameter is not an IUniformValuesList of the expected source type");
             }
