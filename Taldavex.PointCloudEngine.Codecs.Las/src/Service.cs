@@ -71,7 +71,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                         // Starting equal to buffer.Length makes the first pass of the while loop
                         // always run.
                         int bytesInBuffer = buffer.Length;
-                        int recordCount = 0;
+                        int blockCount = 0;
 
                         // The loop ends after the first block that comes back short; a source
                         // whose length is an exact multiple of the buffer ends with one final
@@ -92,10 +92,10 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                                 bytesNeeded -= bytesRead;
                                 bytesInBuffer += bytesRead;
                             }
-                            recordCount++;
+                            blockCount++;
                             // Progress is reported only every fifth block, and always as 0.5,
                             // because the total length of the source is not known here.
-                            if (recordCount % 5 == 0)
+                            if (blockCount % 5 == 0)
                             {
                                 _monitor.SetFractionDone(0.5f);
                             }
@@ -111,8 +111,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                     // end batch
                     using (IVProgressMonitor progressMonitor = _writer.End())
                     {
-                        object result = progressMonitor.GetResult();
-                        _monitor.SetDone(result);
+                        _monitor.SetDone(progressMonitor.GetResult());
                     }
 
                 }
@@ -194,7 +193,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // to ".las".
             version.LocationTemplates.Add(new Identifier("file:///**/*.*"));
             version.Extensions = (ICollection<Identifier>)ValueTypeCollectionBuilder.CreateCollection(TypeInfoFactory.GetTypeInfo(typeof(ICollection<Identifier>)));
-            version.Extensions.Add(new Identifier("las"));
+            version.Extensions.Add(new Identifier(LasConstants.LasExtension));
             persistentFormat.SupportedVersions.Add(version);
             SReadableFormats.Add(persistentFormat);
             SWritableFormats.Add(persistentFormat);
@@ -264,8 +263,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // The existence check comes after format matching, so a location with the wrong
             // extension is rejected before the file system is touched.
             string fileName = UrlToFileName(location);
-            var info = new FileInfo(fileName);
-            if (!info.Exists)
+            if (!new FileInfo(fileName).Exists)
             {
                 throw new DataManagementException("Cannot find data at " + location);
             }

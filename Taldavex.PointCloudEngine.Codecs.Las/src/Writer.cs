@@ -76,8 +76,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             // FileMode.Create truncates any existing file at this path. FileShare.None keeps other
             // readers and writers out until the writer is closed.
-            FileStream fstream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None);
-            _binaryWriter = new BinaryWriter(fstream);
+            _binaryWriter = new BinaryWriter(new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None));
 
             // The header is written here with zero offsets and bounds and a zero point count.
             // UpdateHeader rewrites those fields in place at End/SyncEnd, once the points are
@@ -177,14 +176,13 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
 
             // The list must be an IUniformValuesList of exactly the source type, checked both by
             // the generic .NET type and by its member TypeInfo.
-            TypeInfo properList = TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<>).MakeGenericType(_sourceType.DotNetType));
-            properList.Parameter = _sourceType;
-            if (!properList.DotNetType.IsInstanceOfType(toAdd))
+            TypeInfo expectedListType = TypeInfoFactory.GetTypeInfo(typeof(IUniformValuesList<>).MakeGenericType(_sourceType.DotNetType));
+            expectedListType.Parameter = _sourceType;
+            if (!expectedListType.DotNetType.IsInstanceOfType(toAdd))
             {
                 throw new IllegalArgumentException("The toAdd parameter is not an IUniformValuesList of the expected source type");
             }
-            IUniformValuesListBase uvList = (IUniformValuesListBase)toAdd;
-            if (!_sourceType.Equals(uvList.MemberType))
+            if (!_sourceType.Equals(((IUniformValuesListBase)toAdd).MemberType))
             {
                 throw new IllegalArgumentException("The toAdd parameter is not an IUniformValuesList of the expected source type");
             }
@@ -415,23 +413,23 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
                 _binaryWriter.Write((uint)0);      //number of 1st return (ext.) - number of 5th return (ext.)
             }
 
-            _binaryWriter.Write((double)_scaleFactor);    //x-scale
-            _binaryWriter.Write((double)_scaleFactor);    //y-scale
-            _binaryWriter.Write((double)_scaleFactor);    //z-scale
+            _binaryWriter.Write(_scaleFactor);    //x-scale
+            _binaryWriter.Write(_scaleFactor);    //y-scale
+            _binaryWriter.Write(_scaleFactor);    //z-scale
             // Remembered so UpdateHeader can rewrite the offsets and the six bounds, which sit
             // contiguously from here.
             _posOffsetX = _binaryWriter.BaseStream.Position;
 
-            _binaryWriter.Write((double)_offsetX);
-            _binaryWriter.Write((double)_offsetY);
-            _binaryWriter.Write((double)_offsetZ);
+            _binaryWriter.Write(_offsetX);
+            _binaryWriter.Write(_offsetY);
+            _binaryWriter.Write(_offsetZ);
 
-            _binaryWriter.Write((double)_maxX);           //max X
-            _binaryWriter.Write((double)_minX);           //min X
-            _binaryWriter.Write((double)_maxY);           //max Y
-            _binaryWriter.Write((double)_minY);           //min Y
-            _binaryWriter.Write((double)_maxZ);           //max Z
-            _binaryWriter.Write((double)_minZ);           //min Z
+            _binaryWriter.Write(_maxX);           //max X
+            _binaryWriter.Write(_minX);           //min X
+            _binaryWriter.Write(_maxY);           //max Y
+            _binaryWriter.Write(_minY);           //min Y
+            _binaryWriter.Write(_maxZ);           //max Z
+            _binaryWriter.Write(_minZ);           //min Z
 
             // No variable length records are written, so point data starts right after the header.
             // The same position serves as both header size and data offset.
@@ -452,13 +450,13 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // This must run before the stream is closed. It only patches fields in place and does
             // not change the file length.
             _binaryWriter.BaseStream.Position = _posNumberOfPoints;
-            _binaryWriter.Write((uint)_numberOfPoints);         //number of point records
+            _binaryWriter.Write(_numberOfPoints);         //number of point records
 
             //Change data to las 1.2 for using colors, cause unsafe cast to less secure data
             if (-1 != _colorInputIndex)
             {
                 // Byte 104 is the point data format ID, and byte 105 the record length.
-                _binaryWriter.BaseStream.Position = 104;
+                _binaryWriter.BaseStream.Position = LasConstants.PositionOfPointDataFormat;
                 _binaryWriter.Write((byte)2);                   //point data format ID
                 _binaryWriter.Write((ushort)26);                //point data record length
             }
@@ -467,16 +465,16 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             // before min per axis.
             _binaryWriter.BaseStream.Position = _posOffsetX;
 
-            _binaryWriter.Write((double)_offsetX);
-            _binaryWriter.Write((double)_offsetY);
-            _binaryWriter.Write((double)_offsetZ);
+            _binaryWriter.Write(_offsetX);
+            _binaryWriter.Write(_offsetY);
+            _binaryWriter.Write(_offsetZ);
 
-            _binaryWriter.Write((double)_maxX);           //max X
-            _binaryWriter.Write((double)_minX);           //min X
-            _binaryWriter.Write((double)_maxY);           //max Y
-            _binaryWriter.Write((double)_minY);           //min Y
-            _binaryWriter.Write((double)_maxZ);           //max Z
-            _binaryWriter.Write((double)_minZ);           //min Z
+            _binaryWriter.Write(_maxX);           //max X
+            _binaryWriter.Write(_minX);           //min X
+            _binaryWriter.Write(_maxY);           //max Y
+            _binaryWriter.Write(_minY);           //min Y
+            _binaryWriter.Write(_maxZ);           //max Z
+            _binaryWriter.Write(_minZ);           //min Z
         }
 
         public TypeInfo InputType
@@ -547,7 +545,7 @@ namespace Taldavex.PointCloudEngine.Codecs.Las
             {
                 _intensityInputOffset = sourceType.GetBytePackingOffsetByIndex(_intensityInputIndex);
             }
-            _classificationInputIndex = sourceType.GetIndexOfName((Identifier)"ASPRSClassification");
+            _classificationInputIndex = sourceType.GetIndexOfName((Identifier)LasConstants.ClassificationPropertyName);
             if (-1 != _classificationInputIndex)
             {
                 _classificationInputOffset = sourceType.GetBytePackingOffsetByIndex(_classificationInputIndex);
