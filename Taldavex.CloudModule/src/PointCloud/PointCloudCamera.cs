@@ -20,7 +20,7 @@ namespace Taldavex.CloudModule.PointCloud
 
         private NVDouble2D _viewportWidth;
 
-        private readonly int _horizonatlResolution;
+        private readonly int _horizontalResolution;
 
         private readonly int _verticalResolution;
 
@@ -52,7 +52,7 @@ namespace Taldavex.CloudModule.PointCloud
 
         public int HorizontalResolution
         {
-            get { return _horizonatlResolution; }
+            get { return _horizontalResolution; }
         }
 
         public int VerticalResolution
@@ -115,7 +115,7 @@ namespace Taldavex.CloudModule.PointCloud
             Viewport viewport = camera.Viewport;
             Vector2D viewportWidthAsVector2D = viewport.ViewportWidth;
             _viewportWidth = NamedValuesConverter.Vector2DToNVDouble2D(ref viewportWidthAsVector2D);
-            _horizonatlResolution = viewport.HorizontalResolution;
+            _horizontalResolution = viewport.HorizontalResolution;
             _verticalResolution = viewport.VerticalResolution;
             _imagePlane = NamedValuesConverter.PlaneToNVPlane(viewport.ImagePlane);
             _imageOrigin = NamedValuesConverter.Point3DToNVDouble3D(viewport.ImagePlane.Origin);
@@ -145,9 +145,8 @@ namespace Taldavex.CloudModule.PointCloud
             var clone = (PointCloudCamera)MemberwiseClone();
             // A new list is built so adding to or removing from either camera's plane list leaves
             // the other untouched.
-            List<NVPlane> list =
+            clone._frustumBoundaryPlanes =
                 (from p in _frustumBoundaryPlanes select (NVPlane)p.Clone()).ToList();
-            clone._frustumBoundaryPlanes = list;
             clone._viewportWidth = (NVDouble2D)_viewportWidth.Clone();
             clone._imagePlane = (NVPlane)_imagePlane.Clone();
             clone._imageOrigin = (NVDouble3D)_imageOrigin.Clone();
