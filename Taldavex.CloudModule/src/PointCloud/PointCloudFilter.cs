@@ -169,7 +169,7 @@ namespace Taldavex.CloudModule.PointCloud
                         qConstraint.IsCacheLimited = false;
                         // The cache load is capped at 200000 points; beyond that
                         // FindPointsByGridDeep reads the full cloud instead.
-                        qConstraint.PointLimit = 200000;
+                        qConstraint.PointLimit = PointCloudConstants.TwoHundredThousand;
                         qConstraint.AddFilter(union);
                         if (_pointCloudInstance.VisualizationManager != null && _pointCloudInstance.VisualizationManager.HasFilter)
                         {
@@ -1247,7 +1247,7 @@ namespace Taldavex.CloudModule.PointCloud
                         // Values of 32 and above are dropped before the filter is built. If
                         // nothing remains, no filter is applied.
                         IList<ApiEnum> values =
-                             classificationValues.Where(value => value < 32).Select(value => new ApiEnum(value)).ToList();
+                             classificationValues.Where(value => value < PointCloudConstants.NoOfASPRSClassificationTypes).Select(value => new ApiEnum(value)).ToList();
 
                         if (values.Count > 0)
                         {
@@ -1610,7 +1610,7 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     using (
                        ValueTypePropertyDataSource<CMPoint3D> dataSource =
-                           new BasicValueTypePropertyDataSource<CMPoint3D>(query, 10000)
+                           new BasicValueTypePropertyDataSource<CMPoint3D>(query, PointCloudConstants.DataSourceCacheSize)
                        )
                     {
                         if (heightType == CMHeightType.Highest)

@@ -932,11 +932,11 @@ namespace Taldavex.CloudModule.PointCloud
             // colour to the second. For example, from red 0 to red 100 the slice colours are 0, 2,
             // 4 and so on up to 100.
             var height = (maxHeight - minHeight) / 51;
-            var redChange = (((float)(secondColor.Red - firstColor.Red)) / Convert.ToDouble(50));
-            var greenChange = (((float)(secondColor.Green - firstColor.Green)) / Convert.ToDouble(50));
-            var blueChange = (((float)(secondColor.Blue - firstColor.Blue)) / Convert.ToDouble(50));
+            var redChange = (((float)(secondColor.Red - firstColor.Red)) / Convert.ToDouble(PointCloudConstants.GradientCount));
+            var greenChange = (((float)(secondColor.Green - firstColor.Green)) / Convert.ToDouble(PointCloudConstants.GradientCount));
+            var blueChange = (((float)(secondColor.Blue - firstColor.Blue)) / Convert.ToDouble(PointCloudConstants.GradientCount));
             var gradientRanges = new List<CMRgbHeightRange>(51);
-            for (int i = 0; i <= 50; i++)
+            for (int i = 0; i <= PointCloudConstants.GradientCount; i++)
             {
                 var temp = new CMRgbHeightRange();
                 temp.MinHeight = minHeight + height * i;
@@ -1015,13 +1015,13 @@ namespace Taldavex.CloudModule.PointCloud
                         // reserves 500000 points, the mid-block flush threshold, plus one buffer's
                         // worth of points, because the list can overshoot the threshold by up to
                         // one read.
-                        if (pointCount < 500000)
+                        if (pointCount < PointCloudConstants.FiveHundredThousand)
                         {
                             PointCloudPoints = new List<CMPointData>((int)pointCount);
                         }
                         else
                         {
-                            PointCloudPoints = new List<CMPointData>(500000 + _pointCloudInstance.PointBufferCapacity);
+                            PointCloudPoints = new List<CMPointData>(PointCloudConstants.FiveHundredThousand + _pointCloudInstance.PointBufferCapacity);
                         }
                     }
 
@@ -1087,7 +1087,7 @@ namespace Taldavex.CloudModule.PointCloud
                         // points have been read beyond what has already been sent, or once every
                         // block is done. The final batch, where size is 0, is the only one marked
                         // isLast.
-                        if ((pointsRead > (pointsSent + 200000)) || size == 0)
+                        if ((pointsRead > (pointsSent + PointCloudConstants.TwoHundredThousand)) || size == 0)
                         {
                             var currentResult = new DataPointEventArgs { data = PointCloudPoints };
 
@@ -1181,7 +1181,7 @@ namespace Taldavex.CloudModule.PointCloud
                     // Hands points to the listener in the middle of a block once the list holds
                     // more than 500000. This keeps the list near the capacity reserved for it,
                     // which is 500000 plus one buffer's worth of points.
-                    if (PointCloudPoints.Count > 500000)
+                    if (PointCloudPoints.Count > PointCloudConstants.FiveHundredThousand)
                     {
                         var currentResult = new DataPointEventArgs {data = PointCloudPoints};
 
