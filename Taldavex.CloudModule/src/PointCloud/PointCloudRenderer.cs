@@ -529,17 +529,17 @@ namespace Taldavex.CloudModule.PointCloud
                 var minHeight = boundingBox.Min.Z;
                 // The 0.002 margin lifts the top of the range above the highest point. Because
                 // range tests use Height < MaxHeight, this keeps the topmost points inside a band.
-                var maxheight = boundingBox.Max.Z + 0.002;
+                var maxHeight = boundingBox.Max.Z + 0.002;
                 // Works on a copy because the helper functions sort or rebuild the list. The
                 // caller's list keeps its order.
                 var tempHeightColors = heightColors.Take(heightColors.Count).ToList();
                 if (useHeight)
                 {
-                    tempHeightColors = FindValidColorHeightsWithHeight(tempHeightColors, maxheight, minHeight);
+                    tempHeightColors = FindValidColorHeightsWithHeight(tempHeightColors, maxHeight, minHeight);
                 }
                 else
                 {
-                    tempHeightColors = FindValidColorHeightsWithoutHeight(tempHeightColors, useGradient, maxheight, minHeight);
+                    tempHeightColors = FindValidColorHeightsWithoutHeight(tempHeightColors, useGradient, maxHeight, minHeight);
                 }
                 FindColorRanges(tempHeightColors, useGradient, useHeight);
             }
@@ -568,21 +568,21 @@ namespace Taldavex.CloudModule.PointCloud
                 }
                 IsGrayscale = false;
                 _isHeightRequested = false;
-                FieldDescription FieldArg = null;
+                FieldDescription requestedField = null;
 
                 switch (colorMode)
                 {
                     case CMPointColorMode.Color:
                         if (_pointCloudInstance.HasColor)
                         {
-                            FieldArg = WellKnownFields.ColorProperty;
+                            requestedField = WellKnownFields.ColorProperty;
                         }
                         break;
 
                     case CMPointColorMode.Intensity:
                         if (_pointCloudInstance.HasIntensity)
                         {
-                            FieldArg = WellKnownFields.IntensityProperty;
+                            requestedField = WellKnownFields.IntensityProperty;
                         }
                         break;
 
@@ -590,11 +590,11 @@ namespace Taldavex.CloudModule.PointCloud
                         IsGrayscale = true;
                         if (_pointCloudInstance.HasColor)
                         {
-                            FieldArg = WellKnownFields.ColorProperty;
+                            requestedField = WellKnownFields.ColorProperty;
                         }
                         else if (_pointCloudInstance.HasIntensity)
                         {
-                            FieldArg = WellKnownFields.IntensityProperty;
+                            requestedField = WellKnownFields.IntensityProperty;
                         }
                         break;
 
@@ -607,45 +607,45 @@ namespace Taldavex.CloudModule.PointCloud
                         // accepted here.
                         if (_pointCloudInstance.GetIndexOfField("Filename") > 0)
                         {
-                            FieldArg = _pointCloudInstance.FilenameField;
+                            requestedField = _pointCloudInstance.FilenameField;
                         }
                         break;
 
                     case CMPointColorMode.ASPRSClassification:
                         if (_pointCloudInstance.GetIndexOfField("ASPRSClassification") > 0)
                         {
-                            FieldArg = _pointCloudInstance.ASPRSClassificationField;
+                            requestedField = _pointCloudInstance.ASPRSClassificationField;
                         }
                         break;
                 }
 
-                IList<FieldDescription> quryInterface;
-                if (FieldArg != null)
+                IList<FieldDescription> requestedFields;
+                if (requestedField != null)
                 {
-                    quryInterface = new List<FieldDescription>
+                    requestedFields = new List<FieldDescription>
                                                       {
                                                            WellKnownFields.Location3DProperty,
-                                                          FieldArg
+                                                          requestedField
                                                      };
                 }
                 else
                 {
-                    quryInterface = new List<FieldDescription>
+                    requestedFields = new List<FieldDescription>
                                                       {
                                                           WellKnownFields.Location3DProperty
                                                      };
                 }
                 // The location field is always requested first, with at most one colour-related
                 // field after it. The readers depend on this field order.
-                _pointCloudInstance.VisualizationManager.RequestedPropertyTypes.Fields = quryInterface;
-                var fieldBufferSizes = _pointCloudInstance.VisualizationManager.RequestedPropertyTypes.Fields.Count;
+                _pointCloudInstance.VisualizationManager.RequestedPropertyTypes.Fields = requestedFields;
+                var fieldBufferCount = _pointCloudInstance.VisualizationManager.RequestedPropertyTypes.Fields.Count;
                 if (_pointCloudInstance.FieldBuffers != null)
                 {
                     _pointCloudInstance.FieldBuffers.Clear();
                 }
                 // Allocates one buffer per requested field, sized for PointBufferCapacity points
                 // of that field's packed size. Each stream read fills at most that many points.
-                for (var i = 0; i < fieldBufferSizes; i++)
+                for (var i = 0; i < fieldBufferCount; i++)
                 {
                     _pointCloudInstance.FieldBuffers.Add(new FieldBuffer(new byte[_pointCloudInstance.PointBufferCapacity * _pointCloudInstance.VisualizationManager.RequestedPropertyTypes.Fields[i].Type.GetBytePackingSize()], 0));
                 }
@@ -687,14 +687,14 @@ namespace Taldavex.CloudModule.PointCloud
                 if (_pointCloudInstance.GetIndexOfField("Filename") > 0)
                 {
                     var filenameList = _pointCloudInstance.PointCloudFiles;
-                    var numFilenames = ColorsForSourceMode.Count;
+                    var colorCount = ColorsForSourceMode.Count;
 
                     for (int i = 0, j = filenameList.Count; i < j; i++)
                     {
                         // Colours are assigned by file index and cycle through the six colours, so
                         // the seventh file reuses the first colour. Of files sharing a name in
                         // different folders, the first gives the name its colour.
-                        sourceColors.TryAdd(Path.GetFileName(filenameList[i]), ColorsForSourceMode[i % numFilenames]);
+                        sourceColors.TryAdd(Path.GetFileName(filenameList[i]), ColorsForSourceMode[i % colorCount]);
                     }
                 }
                 else
@@ -847,38 +847,38 @@ namespace Taldavex.CloudModule.PointCloud
         /// 
         /// <param name="heightColors">List of <see cref="CMRgbHeight"/> that represents different colors at various heights along the Z axis.</param>
         /// <param name="useGradient">True to use gradient method (maximum 50 gradient rings will be used), false if single colors are to be used in between the given color ranges.</param>
-        /// <param name="maxheight">Maximum height value.</param>
+        /// <param name="maxHeight">Maximum height value.</param>
         /// <param name="minHeight">Minimum height value.</param>
         /// 
         /// <returns>List of <see cref="CMRgbHeight"/> that represents different colors at various heights along the Z axis.</returns>
-        private List<CMRgbHeight> FindValidColorHeightsWithoutHeight(List<CMRgbHeight> heightColors, bool useGradient, double maxheight, double minHeight)
+        private List<CMRgbHeight> FindValidColorHeightsWithoutHeight(List<CMRgbHeight> heightColors, bool useGradient, double maxHeight, double minHeight)
         {
             var colorHeight = new List<CMRgbHeight>();
             var sizeOfHeightColors = heightColors.Count;
-            var temp = 0.0;
+            var heightStep = 0.0;
             // A single colour has nothing to blend, so it takes one band as without a gradient.
             useGradient = useGradient && sizeOfHeightColors > 1;
             if (useGradient)
             {
                 // With a gradient, the n colours become n stops that include both ends. For
                 // example, 3 colours over 0..10 give stops at 0, 5 and 10.
-                temp = (maxheight - minHeight) / (sizeOfHeightColors - 1);
+                heightStep = (maxHeight - minHeight) / (sizeOfHeightColors - 1);
             }
             else
             {
                 // Without a gradient, each colour gets an equal band and a closing stop is added
-                // at maxheight. For example, 2 colours over 0..10 give 0, 5 and 10.
-                temp = (maxheight - minHeight) / sizeOfHeightColors;
+                // at maxHeight. For example, 2 colours over 0..10 give 0, 5 and 10.
+                heightStep = (maxHeight - minHeight) / sizeOfHeightColors;
             }
 
             for (int i = 0; i < sizeOfHeightColors; i++)
             {
-                var item = new CMRgbHeight { Height = minHeight + i * temp, Rgb = heightColors[i].Rgb };
+                var item = new CMRgbHeight { Height = minHeight + i * heightStep, Rgb = heightColors[i].Rgb };
                 colorHeight.Add(item);
             }
             if (!useGradient)
             {
-                colorHeight.Add(new CMRgbHeight { Height = maxheight, Rgb = heightColors.Last().Rgb });
+                colorHeight.Add(new CMRgbHeight { Height = maxHeight, Rgb = heightColors.Last().Rgb });
             }
             return colorHeight;
         }
@@ -904,10 +904,9 @@ namespace Taldavex.CloudModule.PointCloud
                 heightRange.Rgb = heightColors[i].Rgb;
                 if (useGradient)
                 {
-                    var temp = heightColors[i];
                     // Adjacent stops with the same colour need no gradient, so that range is
                     // painted with one solid colour.
-                    if (!temp.Rgb.Equals(heightColors[i + 1].Rgb))
+                    if (!heightColors[i].Rgb.Equals(heightColors[i + 1].Rgb))
                     {
                         heightRange.GradientColors = FindGradientColors(heightColors[i].Rgb, heightColors[i + 1].Rgb, secondHeight, firstHeight);
                     }
@@ -938,11 +937,11 @@ namespace Taldavex.CloudModule.PointCloud
             var gradientRanges = new List<CMRgbHeightRange>(51);
             for (int i = 0; i <= PointCloudConstants.GradientCount; i++)
             {
-                var temp = new CMRgbHeightRange();
-                temp.MinHeight = minHeight + height * i;
-                temp.MaxHeight = temp.MinHeight + height;
-                temp.Rgb = new CMRgb { Red = (byte)(firstColor.Red + (redChange * i)), Green = (byte)(firstColor.Green + (greenChange * i)), Blue = (byte)(firstColor.Blue + (blueChange * i)) };
-                gradientRanges.Add(temp);
+                var gradientRange = new CMRgbHeightRange();
+                gradientRange.MinHeight = minHeight + height * i;
+                gradientRange.MaxHeight = gradientRange.MinHeight + height;
+                gradientRange.Rgb = new CMRgb { Red = (byte)(firstColor.Red + (redChange * i)), Green = (byte)(firstColor.Green + (greenChange * i)), Blue = (byte)(firstColor.Blue + (blueChange * i)) };
+                gradientRanges.Add(gradientRange);
             }
 
             return gradientRanges;
@@ -1036,9 +1035,9 @@ namespace Taldavex.CloudModule.PointCloud
                         // The returned list is index-aligned with BlockIds. A null entry means
                         // that block's data is not ready yet, so the block stays in BlockIds and
                         // is requested again on the next pass of the while loop.
-                        var nVBlockDataEx = VisualizationManagerCacheable.GetBlockDataList(BlockIds);
+                        var blockDataList = VisualizationManagerCacheable.GetBlockDataList(BlockIds);
 
-                        for (var i = 0; i < nVBlockDataEx.Count; ++i)
+                        for (var i = 0; i < blockDataList.Count; ++i)
                         {
                             // On cancellation, listeners still receive one final empty batch with
                             // isLast set, so they can always rely on a terminating callback.
@@ -1062,23 +1061,23 @@ namespace Taldavex.CloudModule.PointCloud
                                 return;
                             }
 
-                            if (nVBlockDataEx[i] != null)
+                            if (blockDataList[i] != null)
                             {
                                 // size counts the blocks still to be delivered. It drops only when
                                 // a block's data actually arrives, and the outer loop ends when it
                                 // reaches 0.
                                 --size;
 
-                                if (nVBlockDataEx[i].RecordCount > 0)
+                                if (blockDataList[i].RecordCount > 0)
                                 {
-                                    ReadBlockDataAndSendPoints(nVBlockDataEx[i], ref pointsRead, ref pointsSent, monitor, progress);
+                                    ReadBlockDataAndSendPoints(blockDataList[i], ref pointsRead, ref pointsSent, monitor, progress);
                                 }
 
                                 // Removes the block from both lists at the same index so they stay
                                 // aligned. The index is then stepped back so the element that
                                 // shifted into slot i is not skipped.
                                 BlockIds.RemoveAt(i);
-                                nVBlockDataEx.RemoveAt(i);
+                                blockDataList.RemoveAt(i);
                                 --i;
                             }
                         }
