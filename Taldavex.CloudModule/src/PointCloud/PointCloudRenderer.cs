@@ -326,7 +326,7 @@ namespace Taldavex.CloudModule.PointCloud
 
                 // Must run after the request flags above are set, because the choice of reader is
                 // made from those flags.
-                ValidateReadPoints();
+                SelectReadPoints();
 
                 _visualizationConstraints = new VisualizationConstraints
                                                {
@@ -1198,7 +1198,7 @@ namespace Taldavex.CloudModule.PointCloud
         /// <summary>
         /// Method to use the right read method among the kinds of reads available.
         /// </summary>
-        private void ValidateReadPoints()
+        private void SelectReadPoints()
         {
             ReadPoints = null;
             // Only the first requested kind is used, in this priority order. Height mode has no
