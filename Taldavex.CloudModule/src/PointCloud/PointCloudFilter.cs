@@ -336,8 +336,8 @@ namespace Taldavex.CloudModule.PointCloud
                 }
             }
 
-            int polyLine = concavePolygon.Count;
-            if (polyLine >= 3)
+            int vertexCount = concavePolygon.Count;
+            if (vertexCount >= 3)
             {
                 bool concaveFound = false;
                 List<KeyValuePair<int /* Concave point index */, List<int> /* List of points that are inside the triangle */>>
@@ -345,12 +345,12 @@ namespace Taldavex.CloudModule.PointCloud
                         new List<KeyValuePair<int, List<int>>>(concavePolygon.Count);
 
                 //Find concave points
-                for (int i = 0; i < polyLine; i++)
+                for (int i = 0; i < vertexCount; i++)
                 {
                     // With clockwise order, a positive cross product of the incoming and outgoing
                     // edges marks a reflex (concave) vertex.
-                    if (CloudModuleUtility.Cross(concavePolygon[i] - concavePolygon[(i - 1 + polyLine) % polyLine],
-                                          concavePolygon[(i + 1) % polyLine] - concavePolygon[i]) > 0)
+                    if (CloudModuleUtility.Cross(concavePolygon[i] - concavePolygon[(i - 1 + vertexCount) % vertexCount],
+                                          concavePolygon[(i + 1) % vertexCount] - concavePolygon[i]) > 0)
                     {
                         concaveIndexesAndListOfTrianglePoints.Add(new KeyValuePair<int, List<int>>(i, new List<int>()));
                         concaveFound = true;
@@ -414,7 +414,7 @@ namespace Taldavex.CloudModule.PointCloud
                             // Then checks the edges on the other side of the polygon, jumping k
                             // past the span the diagonal covers. The closing edge from the last
                             // vertex back to index 0 is tested too, unless the diagonal starts at 0.
-                            for (int k = 0; k < (index1 == 0 ? polyLine - 1 : polyLine); k++)
+                            for (int k = 0; k < (index1 == 0 ? vertexCount - 1 : vertexCount); k++)
                             {
                                 if (k >= index1 - 1 && k <= index2)
                                 {
@@ -423,7 +423,7 @@ namespace Taldavex.CloudModule.PointCloud
                                 else
                                 {
                                     if (CloudModuleUtility.Intersects(concavePolygon[index1], concavePolygon[index2],
-                                                               concavePolygon[k], concavePolygon[(k + 1) % polyLine]))
+                                                               concavePolygon[k], concavePolygon[(k + 1) % vertexCount]))
                                     {
                                         linesIntersect = true;
                                         break;
@@ -434,7 +434,7 @@ namespace Taldavex.CloudModule.PointCloud
 
                         if (!linesIntersect)
                         {
-                            bool breaked = false;
+                            bool cutMoved = false;
                             poly1 = concavePolygon.Take(index2 + 1).ToList().Skip(index1).ToList();
 
                             // If a later candidate vertex lies inside the piece this diagonal
@@ -446,11 +446,11 @@ namespace Taldavex.CloudModule.PointCloud
                                 {
                                     index2 = listOfIndexes[m];
                                     j = m - 1;
-                                    breaked = true;
+                                    cutMoved = true;
                                 }
                             }
 
-                            if (!breaked)
+                            if (!cutMoved)
                             {
                                 break;
                             }
@@ -1438,7 +1438,7 @@ namespace Taldavex.CloudModule.PointCloud
                         int rowNumber = (int)args;
 
                         //Create a separate deep copy for each cell planes
-                        List<CMPlane> cellPlanes = leftMostCellPlanes.ConvertAll(CMPlane => new CMPlane(CMPlane));
+                        List<CMPlane> cellPlanes = leftMostCellPlanes.ConvertAll(plane => new CMPlane(plane));
 
                         // Row r moves the top and bottom planes down by r cell heights; the two
                         // offsets change in opposite directions because the planes face opposite
@@ -1814,7 +1814,7 @@ namespace Taldavex.CloudModule.PointCloud
         private static void FindPossibleTrianglesForAConcavePoint(List<CMPoint2D> concavePolygon,
             ref List<KeyValuePair<int, List<int>>> concaveIndexesAndListOfTrianglePoints)
         {
-            int polyLine = concavePolygon.Count;
+            int vertexCount = concavePolygon.Count;
 
             for (int eachTriangle = 0; eachTriangle < concaveIndexesAndListOfTrianglePoints.Count; eachTriangle++)
             {
@@ -1823,13 +1823,13 @@ namespace Taldavex.CloudModule.PointCloud
                 int nextPoint = index + 1;
                 // Starts two vertices ahead and stops before the previous neighbour. For example,
                 // with 6 vertices and index 2 it visits 4, 5 and 0.
-                while (((nextPoint + 1) % polyLine) != ((index - 1 + polyLine) % polyLine))
+                while (((nextPoint + 1) % vertexCount) != ((index - 1 + vertexCount) % vertexCount))
                 {
                     if (
-                        CloudModuleUtility.Cross(concavePolygon[index] - concavePolygon[(index - 1 + polyLine) % polyLine],
-                                          concavePolygon[(nextPoint + 1) % polyLine] - concavePolygon[index]) < 0)
+                        CloudModuleUtility.Cross(concavePolygon[index] - concavePolygon[(index - 1 + vertexCount) % vertexCount],
+                                          concavePolygon[(nextPoint + 1) % vertexCount] - concavePolygon[index]) < 0)
                     {
-                        concaveIndexesAndListOfTrianglePoints[eachTriangle].Value.Add((nextPoint + 1) % polyLine);
+                        concaveIndexesAndListOfTrianglePoints[eachTriangle].Value.Add((nextPoint + 1) % vertexCount);
                     }
 
                     nextPoint++;
