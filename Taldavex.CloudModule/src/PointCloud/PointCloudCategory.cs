@@ -104,9 +104,7 @@ namespace Taldavex.CloudModule.PointCloud
             TypeInfo categoryTypeInfo =
                 TypeInfoFactory.GetTypeInfo(typeof(NVPrimitiveNamedValuesEx));
 
-            FieldDescription categoryFieldDescripton = CloudModuleUtility.CreateFieldDescription(fieldName);
-
-            categoryTypeInfo.AddField(categoryFieldDescripton);
+            categoryTypeInfo.AddField(CloudModuleUtility.CreateFieldDescription(fieldName));
 
             return CreateCategoryFieldExtensionForPointcloud(pntCloud, categoryTypeInfo, defaultCategoryValue, out resultFile);
         }
@@ -291,15 +289,15 @@ namespace Taldavex.CloudModule.PointCloud
 
                 // Assumes the path has a dot; without one LastIndexOf returns -1 and Remove throws
                 // ArgumentOutOfRangeException.
-                int dotExtension = fileName.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
-                string outFile = fileName.Remove(dotExtension);
+                int dotIndex = fileName.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
+                string basePath = fileName.Remove(dotIndex);
             
                 // Check the format
                 if (augmentedLocation.EndsWith(".pci", false, null))
                 {
                     if (CloudUtility.SupportedExtensionFileFormatsFilter(pointCloud, extensionType).Contains(".pcit"))
                     {
-                        augmentedLocation = outFile + ".pcit";
+                        augmentedLocation = basePath + ".pcit";
                     }
                     else
                     {
@@ -311,7 +309,7 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     if (CloudUtility.SupportedExtensionFileFormatsFilter(pointCloud, extensionType).Contains(".pcst"))
                     {
-                        augmentedLocation = outFile + ".pcst";
+                        augmentedLocation = basePath + ".pcst";
                     }
                     else
                     {
@@ -361,10 +359,10 @@ namespace Taldavex.CloudModule.PointCloud
             resultFile = string.Empty;
             
             string outFile = Path.GetFullPath(augmentedLocation);
-            int dotExtension = outFile.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
+            int dotIndex = outFile.LastIndexOf(".", StringComparison.OrdinalIgnoreCase);
             // Gives the base name; e.g. "C:\\d\\scan.pcit" becomes "C:\\d\\scan", and ".pcix" is
             // added to make "C:\\d\\scan.pcix".
-            string outputFile = outFile.Remove(dotExtension);
+            string basePath = outFile.Remove(dotIndex);
             
             // Check the format
             if (augmentedLocation.EndsWith(".pcit", false, null))
@@ -372,7 +370,7 @@ namespace Taldavex.CloudModule.PointCloud
                 List<IRPropertyContainer> fileList = new List<IRPropertyContainer>() { (IRPropertyContainer)pointCloud, (IRPropertyContainer)pointCloudExtension };
                 if (CloudUtility.SupportedAugmentedFileFormatsFilter(fileList).Contains(".pcix"))
                 {
-                    resultFile = outputFile + ".pcix";
+                    resultFile = basePath + ".pcix";
                 }
                 else
                 {
@@ -385,7 +383,7 @@ namespace Taldavex.CloudModule.PointCloud
                 List<IRPropertyContainer> fileList = new List<IRPropertyContainer>() { (IRPropertyContainer)pointCloud, (IRPropertyContainer)pointCloudExtension };
                 if (CloudUtility.SupportedAugmentedFileFormatsFilter(fileList).Contains(".pcsx"))
                 {
-                    resultFile = outputFile + ".pcsx";
+                    resultFile = basePath + ".pcsx";
                 }
                 else
                 {
