@@ -689,10 +689,9 @@ namespace Taldavex.CloudModule.PointCloud
                         projected3DPointsList.Add(CloudModuleUtility.Project2DPointsOn3DPlane(polygonsContainer, creationPoint.PointXYZD));
                     }
 
-                    PointCloudXSection instance = PointCloudXSection.Instance;
-                    booleanIntersectionFilter.Add(instance.GetExclusionBoundsFilter(projected3DPointsList,
-                                                                                    creationPoint,
-                                                                                    false));
+                    booleanIntersectionFilter.Add(PointCloudXSection.Instance.GetExclusionBoundsFilter(projected3DPointsList,
+                                                                                                       creationPoint,
+                                                                                                       false));
                 }
 
                 // The section's filter applies also when it has no exclusion bounds.
