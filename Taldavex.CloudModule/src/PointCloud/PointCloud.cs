@@ -660,7 +660,7 @@ namespace Taldavex.CloudModule.PointCloud
 
             // The collections are set to null and not just emptied, because the getters
             // rebuild only when a field is null.
-            UnIntializeCollections();
+            UnInitializeCollections();
 
             SLog.Info("Exit Close");
         }
@@ -875,9 +875,9 @@ namespace Taldavex.CloudModule.PointCloud
         }
 
         /// <summary>
-        /// UnIntialize the collections associated with the pointcloud
+        /// UnInitialize the collections associated with the pointcloud
         /// </summary>
-        private void UnIntializeCollections()
+        private void UnInitializeCollections()
         {
             if (_metadata != null)
             {
@@ -952,7 +952,7 @@ namespace Taldavex.CloudModule.PointCloud
         /// </summary>
         private List<KeyValuePair<string, string>> GetNamedValues(string prefix, INamedValues namedValues)
         {
-            var keyValuePaires = new List<KeyValuePair<string, string>>(namedValues.TypeInfo.Fields.Count);
+            var keyValuePairs = new List<KeyValuePair<string, string>>(namedValues.TypeInfo.Fields.Count);
             for (var i = 0; i < namedValues.TypeInfo.Fields.Count; i++)
             {
                 var value = namedValues.GetValueByIndex(i);
@@ -966,21 +966,21 @@ namespace Taldavex.CloudModule.PointCloud
                     var element = string.Format(CultureInfo.InvariantCulture,
                         "Min[X:{0},Y:{1},Z:{2}], Max[X:{3},Y:{4},Z:{5}]",
                         valueBox3D.Min.X, valueBox3D.Min.Y, valueBox3D.Min.Z, valueBox3D.Max.X, valueBox3D.Max.Y, valueBox3D.Max.Z);
-                    keyValuePaires.Add(new KeyValuePair<string, string>(name, element));
+                    keyValuePairs.Add(new KeyValuePair<string, string>(name, element));
                 }
                 else if (value.GetType() == typeof(NVDouble3D))
                 {
                     var valueDouble3D = (NVDouble3D)value;
                     var element = string.Format(CultureInfo.InvariantCulture,
                         "[X:{0},Y:{1},Z:{2}]", valueDouble3D.X, valueDouble3D.Y, valueDouble3D.Z);
-                    keyValuePaires.Add(new KeyValuePair<string, string>(name, element));
+                    keyValuePairs.Add(new KeyValuePair<string, string>(name, element));
                 }
                 else if (value.GetType() == typeof(NVDouble2D))
                 {
                     var valueDouble2D = (NVDouble2D)value;
                     var element = string.Format(CultureInfo.InvariantCulture,
                         "[X:{0},Y:{1}]", valueDouble2D.X, valueDouble2D.Y);
-                    keyValuePaires.Add(new KeyValuePair<string, string>(name, element));
+                    keyValuePairs.Add(new KeyValuePair<string, string>(name, element));
                 }
                 else if (typeof(NVNamedValues).IsAssignableFrom(value.GetType()))
                 {
@@ -988,22 +988,22 @@ namespace Taldavex.CloudModule.PointCloud
                     // A nested group adds a header entry with a blank value, followed by its
                     // children under an indented prefix. The prefix is fixed, so deeper levels get
                     // the same indent and not more.
-                    keyValuePaires.Add(new KeyValuePair<string, string>(name, " "));
-                    var keyValuePairs = GetNamedValues("      ", valueNVNamedValues);
-                    if (keyValuePairs.Count > 0)
+                    keyValuePairs.Add(new KeyValuePair<string, string>(name, " "));
+                    var nestedKeyValuePairs = GetNamedValues("      ", valueNVNamedValues);
+                    if (nestedKeyValuePairs.Count > 0)
                     {
-                        keyValuePaires.AddRange(keyValuePairs);
+                        keyValuePairs.AddRange(nestedKeyValuePairs);
                     }
                 }
                 else
                 {
                     // Every other value falls back to ToString, which throws if the stored value
                     // is null.
-                    keyValuePaires.Add(new KeyValuePair<string, string>(name, value.ToString()));
+                    keyValuePairs.Add(new KeyValuePair<string, string>(name, value.ToString()));
                 }
             }
 
-            return keyValuePaires;
+            return keyValuePairs;
         }
 
         /// <summary>
