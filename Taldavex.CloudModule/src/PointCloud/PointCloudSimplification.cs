@@ -134,7 +134,6 @@ namespace Taldavex.CloudModule.PointCloud
                     _exportCancellationTokenSource.Dispose();
                 }
                 _exportCancellationTokenSource = new CancellationTokenSource();
-                CancellationToken token = _exportCancellationTokenSource.Token;
 
                 try
                 {
@@ -602,7 +601,7 @@ namespace Taldavex.CloudModule.PointCloud
                         }
 
                         int j = (int)args;
-                        List<CMPlane> cellPlanes = planes.ConvertAll(newPlane => new CMPlane(newPlane));
+                        List<CMPlane> cellPlanes = planes.ConvertAll(plane => new CMPlane(plane));
                         // Moving to row j raises the top offset and lowers the bottom offset by j
                         // cells. Which direction this moves the cell depends on the plane normals
                         // set by CreatePlanesFromCellDimensions.
@@ -1015,11 +1014,11 @@ namespace Taldavex.CloudModule.PointCloud
                     for(; j<end; ++j )
                     {
                         var simplifiedPoint = simplifiedPoints[j];
-                        BitConverter.GetBytes(Convert.ToDouble(simplifiedPoint.X, CultureInfo.InvariantCulture)).CopyTo(locationValues, k);
+                        BitConverter.GetBytes(simplifiedPoint.X).CopyTo(locationValues, k);
                         k += sizeof(double);
-                        BitConverter.GetBytes(Convert.ToDouble(simplifiedPoint.Y, CultureInfo.InvariantCulture)).CopyTo(locationValues, k);
+                        BitConverter.GetBytes(simplifiedPoint.Y).CopyTo(locationValues, k);
                         k += sizeof(double);
-                        BitConverter.GetBytes(Convert.ToDouble(simplifiedPoint.Z, CultureInfo.InvariantCulture)).CopyTo(locationValues, k);
+                        BitConverter.GetBytes(simplifiedPoint.Z).CopyTo(locationValues, k);
                         k += sizeof(double);
                     }
                     fieldValues.Add(new FieldBuffer(locationValues, 0));
@@ -1067,8 +1066,8 @@ namespace Taldavex.CloudModule.PointCloud
 
                         case OptionalField.ColorIntensity:
                             {
-                                List<CMIntensityRgb> ichrgbs = pointAttributes as List<CMIntensityRgb>;
-                                if (null != ichrgbs)
+                                List<CMIntensityRgb> intensityColors = pointAttributes as List<CMIntensityRgb>;
+                                if (null != intensityColors)
                                 {
                                     byte[] intensityValues = new byte[pointsToWrite * 2];
                                     byte[] colorValues = new byte[pointsToWrite * 3];
@@ -1077,10 +1076,10 @@ namespace Taldavex.CloudModule.PointCloud
                                     //store the attributes inside byte[]s
                                     for (; t < end; ++t)
                                     {
-                                        CMIntensityRgb ichrgb = ichrgbs[t];
-                                        BitConverter.GetBytes(ichrgb.Intensity).CopyTo(intensityValues, u);
+                                        CMIntensityRgb intensityColor = intensityColors[t];
+                                        BitConverter.GetBytes(intensityColor.Intensity).CopyTo(intensityValues, u);
                                         u += sizeof(short);
-                                        var color = ichrgb.Rgb;
+                                        var color = intensityColor.Rgb;
                                         colorValues[v++] = color.Red;
                                         colorValues[v++] = color.Green;
                                         colorValues[v++] = color.Blue;
@@ -1096,7 +1095,7 @@ namespace Taldavex.CloudModule.PointCloud
                                 if (null != iclassifications)
                                 {
                                     byte[] intensityValues = new byte[pointsToWrite * 2];
-                                    byte[] classificatonValues = new byte[pointsToWrite * 4];
+                                    byte[] classificationValues = new byte[pointsToWrite * 4];
                                     int t = start;
                                     int u = 0, v = 0;
                                     //store the attributes inside byte[]s
@@ -1105,11 +1104,11 @@ namespace Taldavex.CloudModule.PointCloud
                                         CMIClassification iclassification = iclassifications[t];
                                         BitConverter.GetBytes(iclassification.Intensity).CopyTo(intensityValues, u);
                                         u += sizeof(short);
-                                        BitConverter.GetBytes(iclassification.Classification).CopyTo(classificatonValues, v);
+                                        BitConverter.GetBytes(iclassification.Classification).CopyTo(classificationValues, v);
                                         v += sizeof(uint);
                                     }
                                     fieldValues.Add(new FieldBuffer(intensityValues, 0));
-                                    fieldValues.Add(new FieldBuffer(classificatonValues, 0));
+                                    fieldValues.Add(new FieldBuffer(classificationValues, 0));
                                 }
                             }
                             break;
@@ -1119,7 +1118,7 @@ namespace Taldavex.CloudModule.PointCloud
                                 if (null != classificationColors)
                                 {
                                     byte[] intensityValues = new byte[pointsToWrite * 2];
-                                    byte[] classificatonValues = new byte[pointsToWrite * 4];
+                                    byte[] classificationValues = new byte[pointsToWrite * 4];
                                     byte[] colorValues = new byte[pointsToWrite * 3];
                                     int t = start;
                                     int u = 0, v = 0, w = 0;
@@ -1129,7 +1128,7 @@ namespace Taldavex.CloudModule.PointCloud
                                         CMICRgb classificationColor = classificationColors[t];
                                         BitConverter.GetBytes(classificationColor.Intensity).CopyTo(intensityValues, u);
                                         u += sizeof(short);
-                                        BitConverter.GetBytes(classificationColor.Classification).CopyTo(classificatonValues, v);
+                                        BitConverter.GetBytes(classificationColor.Classification).CopyTo(classificationValues, v);
                                         v += sizeof(uint);
                                         var color = classificationColor.Rgb;
                                         colorValues[w++] = color.Red;
@@ -1137,7 +1136,7 @@ namespace Taldavex.CloudModule.PointCloud
                                         colorValues[w++] = color.Blue;
                                     }
                                     fieldValues.Add(new FieldBuffer(intensityValues, 0));
-                                    fieldValues.Add(new FieldBuffer(classificatonValues, 0));
+                                    fieldValues.Add(new FieldBuffer(classificationValues, 0));
                                     fieldValues.Add(new FieldBuffer(colorValues, 0));
                                 }
                             }
