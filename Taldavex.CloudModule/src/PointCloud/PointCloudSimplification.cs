@@ -161,7 +161,7 @@ namespace Taldavex.CloudModule.PointCloud
                                     // Counting the points inside the filters needs a full query.
                                     // It is done only for large clouds, where the count decides
                                     // the grid size and whether cells are subdivided.
-                                    if (pointsToProcess > 1000000)
+                                    if (pointsToProcess > PointCloudConstants.OneMillion)
                                     {
                                         pointsToProcess = GetPointCountInFilterPlanes();
                                     }
@@ -619,13 +619,13 @@ namespace Taldavex.CloudModule.PointCloud
                             cellPlanes[2].Offset = rightPlaneOffset + k * cellSize;
 
                             bool exportedPointsInSubCells = true;
-                            if (pointsToProcess > 1000000)
+                            if (pointsToProcess > PointCloudConstants.OneMillion)
                             {
                                 // Cells still holding more than 1 million points are split again.
                                 // This matches the 1,000,000 PointLimit used by the query in
                                 // GetSimplifiedPointsAndAttributes, so no points are cut off.
                                 long pointsInSubCell = GetPointCountInFilterPlanes(cellPlanes);
-                                if (pointsInSubCell > 1000000)
+                                if (pointsInSubCell > PointCloudConstants.OneMillion)
                                 {
                                     //Further divide the cell to limit the points of boundingbox to less than 1 million
                                     CMPoint2D newBasePoint = GetNewBasePoint(cellPlanes);
@@ -777,7 +777,7 @@ namespace Taldavex.CloudModule.PointCloud
         {
             // The cloud is split into one cell per 200,000 points, rounded up. Example: 1,000,000
             // points gives 5 subdivisions.
-            int noOfSubdivisions = Convert.ToInt32(Math.Ceiling(Convert.ToDouble(pointsToProcess) / 200000));
+            int noOfSubdivisions = Convert.ToInt32(Math.Ceiling(Convert.ToDouble(pointsToProcess) / PointCloudConstants.TwoHundredThousand));
             // object.Equals boxes both doubles and compares them by value, so this branch is taken
             // only when the extents are exactly equal.
             if (object.Equals(gridHeight, gridWidth))
@@ -843,7 +843,7 @@ namespace Taldavex.CloudModule.PointCloud
             {
                 // Points are read in chunks of 10000 to count them, so the whole cell is never
                 // held in memory.
-                using (ValueTypePropertyDataSource<CMPoint3D> dataSource = new BasicValueTypePropertyDataSource<CMPoint3D>(query, 10000))
+                using (ValueTypePropertyDataSource<CMPoint3D> dataSource = new BasicValueTypePropertyDataSource<CMPoint3D>(query, PointCloudConstants.DataSourceCacheSize))
                 {
                     totalPoints = dataSource.LongCount();
                 }
@@ -872,7 +872,7 @@ namespace Taldavex.CloudModule.PointCloud
                 var queryConstraint = new PointCloudQueryConstraint
                 {
                     IsCacheLimited = false,
-                    PointLimit = 1000000
+                    PointLimit = PointCloudConstants.OneMillion
                 };
                 queryConstraint.AddFilter(intersect);
 
@@ -961,7 +961,7 @@ namespace Taldavex.CloudModule.PointCloud
             List<TOutput> queriedPoints = new List<TOutput>(0);
             using (var query = PointCloudUtility.CreateQuery(_pointCloudInstance.Properties3D, queryConstraint, queryConstraint, requiredFields))
             {
-                using (ValueTypePropertyDataSource<TOutput> dataSource = new BasicValueTypePropertyDataSource<TOutput>(query, 10000))
+                using (ValueTypePropertyDataSource<TOutput> dataSource = new BasicValueTypePropertyDataSource<TOutput>(query, PointCloudConstants.DataSourceCacheSize))
                 {
                     queriedPoints = dataSource.ToList();
                 }

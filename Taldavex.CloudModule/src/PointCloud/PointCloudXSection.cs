@@ -324,7 +324,7 @@ namespace Taldavex.CloudModule.PointCloud
                     {
                         // Points are read in blocks of 10000; the result list grows to hold the
                         // whole slice.
-                        using (ValueTypePropertyDataSource<CMPoint3D> data = new BasicValueTypePropertyDataSource<CMPoint3D>(query, 10000))
+                        using (ValueTypePropertyDataSource<CMPoint3D> data = new BasicValueTypePropertyDataSource<CMPoint3D>(query, PointCloudConstants.DataSourceCacheSize))
                         {
                             foreach (CMPoint3D point3D in data)
                             {
