@@ -599,7 +599,7 @@ namespace Taldavex.CloudModule.PointCloud
             // Up to twice the processor count of tasks run at once; for example 4 cores give 8
             // tasks, so with 20 sections the first batch starts sections 0..7.
             int taskCount = (Environment.ProcessorCount * 2);
-            List<Task> xSecGenTask = new List<Task>(taskCount);
+            List<Task> xSecGenTasks = new List<Task>(taskCount);
             int startIndex = 0;
             // endIndex is exclusive and is clamped to pointCount, so fewer sections than taskCount
             // start them all in the first batch.
@@ -627,7 +627,7 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     // The loop index is passed as the state argument rather than captured, so each
                     // task reads its own value of i.
-                    Task xSecTaskIndex = Task.Factory.StartNew((arg) =>
+                    Task xSecTask = Task.Factory.StartNew((arg) =>
                     {
                         // Tasks already queued when cancel is requested stop here before
                         // collecting any points, and finish as cancelled.
@@ -653,7 +653,7 @@ namespace Taldavex.CloudModule.PointCloud
 
                     }, i, token);
 
-                    xSecGenTask.Add(xSecTaskIndex);
+                    xSecGenTasks.Add(xSecTask);
                 }
 
                 // Everything below endIndex has been started; the next batch begins there.
@@ -664,7 +664,7 @@ namespace Taldavex.CloudModule.PointCloud
                     // if all the tasks are finished then break from the loop, else fire another task
                     if (startIndex == pointCount)
                     {
-                        Task.WaitAll(xSecGenTask.ToArray());
+                        Task.WaitAll(xSecGenTasks.ToArray());
                         if (progress != null)
                         {
                             progress.Update(1);
@@ -701,7 +701,7 @@ namespace Taldavex.CloudModule.PointCloud
                 {
                     // Blocks until at least one task has finished so that a slot frees up; passing
                     // the token lets AbortXSectionGeneration wake this wait at once.
-                    Task.WaitAny(xSecGenTask.ToArray(), token);
+                    Task.WaitAny(xSecGenTasks.ToArray(), token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -709,7 +709,7 @@ namespace Taldavex.CloudModule.PointCloud
                     // writing into polylineCollection once it has been returned.
                     try
                     {
-                        Task.WaitAll(xSecGenTask.ToArray());
+                        Task.WaitAll(xSecGenTasks.ToArray());
                     }
                     catch (AggregateException ex)
                     {
@@ -736,18 +736,18 @@ namespace Taldavex.CloudModule.PointCloud
                 }
 
                 // Check from tasks on the list which are completed and remove from the list
-                for (int i = 0; i < xSecGenTask.Count; i++)
+                for (int i = 0; i < xSecGenTasks.Count; i++)
                 {
-                    if (xSecGenTask[i].IsCompleted)
+                    if (xSecGenTasks[i].IsCompleted)
                     {
-                        if (xSecGenTask[i].IsFaulted)
+                        if (xSecGenTasks[i].IsFaulted)
                         {
                             // A faulted section is logged and its slot stays null; the other
                             // sections go on.
-                            SLog.Fatal(xSecGenTask[i].Exception.InnerException.ToString());
+                            SLog.Fatal(xSecGenTasks[i].Exception.InnerException.ToString());
                         }
 
-                        xSecGenTask.RemoveAt(i);
+                        xSecGenTasks.RemoveAt(i);
                         i--;
 
                         if (progress != null)
@@ -759,7 +759,7 @@ namespace Taldavex.CloudModule.PointCloud
                 }
 
                 // Here we fire the tasks in the iteration equal to or less than the size of number of uncompleted tasks
-                endIndex += (taskCount - xSecGenTask.Count);
+                endIndex += (taskCount - xSecGenTasks.Count);
 
                 // Clamp so the last batch never indexes past the final creation point.
                 if (endIndex > pointCount)
@@ -818,8 +818,8 @@ namespace Taldavex.CloudModule.PointCloud
 
                 // Deviation is always measured against the full, unsimplified slice, not the
                 // thinned set.
-                List<CMPointOH> XSecPointsOnPlande = CloudModuleUtility.ProjectXSecPointsOn2DPlane(point3D, xSecCreationPoint.PointXYZD);
-                CMLineDeviationStatistics nonSampleDeviation = Deviation.ComputeDeviation(XSecPointsOnPlande, polyline);
+                List<CMPointOH> xSecPointsOnPlane = CloudModuleUtility.ProjectXSecPointsOn2DPlane(point3D, xSecCreationPoint.PointXYZD);
+                CMLineDeviationStatistics nonSampleDeviation = Deviation.ComputeDeviation(xSecPointsOnPlane, polyline);
 
                 int pointCount = polyline.Sum(l => l.Count);
 
@@ -831,7 +831,7 @@ namespace Taldavex.CloudModule.PointCloud
                 if (sampleParams.IsSampled == true)
                 {
                     polyline = DouglasPeuckerAlgorithm.SamplePolyline(polyline, sampleParams.SampleParameters);
-                    CMLineDeviationStatistics sampleDeviation = Deviation.ComputeDeviation(XSecPointsOnPlande, polyline);
+                    CMLineDeviationStatistics sampleDeviation = Deviation.ComputeDeviation(xSecPointsOnPlane, polyline);
 
                     pointCount = polyline.Sum(l => l.Count);
 
