@@ -134,9 +134,9 @@ namespace Taldavex.CloudModule.PointCloud
             // Checked ignoring case, so ".E57" or ".SDB" is copied to a temporary name too.
             if (sourceExtension.Equals(".sdb", StringComparison.OrdinalIgnoreCase) || sourceExtension.Equals(".e57", StringComparison.OrdinalIgnoreCase))
             {
-                const int asciiCode = 127;
+                const int maxAsciiCode = 127;
                 // PCE can't deal with non-standard characters in file names, so let's copy the cloud into a standard named folder temporarily
-                isRenamed = source.Any(c => c > asciiCode);
+                isRenamed = source.Any(c => c > maxAsciiCode);
 
                 if (isRenamed)
                 {
@@ -167,7 +167,7 @@ namespace Taldavex.CloudModule.PointCloud
                 }
 
                 pntCloud = CloudUtility.Open(renamedFile, specs);
-                monitor = CloudUtility.SaveAs(pntCloud, ((IRPropertyContainer)pntCloud).PropertyType.Fields, output).Monitor;
+                monitor = CloudUtility.SaveAs(pntCloud, pntCloud.PropertyType.Fields, output).Monitor;
 
                 if (monitor != null)
                 {
