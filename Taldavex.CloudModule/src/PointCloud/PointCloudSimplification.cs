@@ -134,7 +134,6 @@ namespace Taldavex.CloudModule.PointCloud
                     _exportCancellationTokenSource.Dispose();
                 }
                 _exportCancellationTokenSource = new CancellationTokenSource();
-                CancellationToken token = _exportCancellationTokenSource.Token;
 
                 try
                 {
@@ -162,7 +161,7 @@ namespace Taldavex.CloudModule.PointCloud
                                     // Counting the points inside the filters needs a full query.
                                     // It is done only for large clouds, where the count decides
                                     // the grid size and whether cells are subdivided.
-                                    if (pointsToProcess > 1000000)
+                                    if (pointsToProcess > PointCloudConstants.OneMillion)
                                     {
                                         pointsToProcess = GetPointCountInFilterPlanes();
                                     }
@@ -602,7 +601,7 @@ namespace Taldavex.CloudModule.PointCloud
                         }
 
                         int j = (int)args;
-                        List<CMPlane> cellPlanes = planes.ConvertAll(newPlane => new CMPlane(newPlane));
+                        List<CMPlane> cellPlanes = planes.ConvertAll(plane => new CMPlane(plane));
                         // Moving to row j raises the top offset and lowers the bottom offset by j
                         // cells. Which direction this moves the cell depends on the plane normals
                         // set by CreatePlanesFromCellDimensions.
@@ -620,13 +619,13 @@ namespace Taldavex.CloudModule.PointCloud
                             cellPlanes[2].Offset = rightPlaneOffset + k * cellSize;
 
                             bool exportedPointsInSubCells = true;
-                            if (pointsToProcess > 1000000)
+                            if (pointsToProcess > PointCloudConstants.OneMillion)
                             {
                                 // Cells still holding more than 1 million points are split again.
                                 // This matches the 1,000,000 PointLimit used by the query in
                                 // GetSimplifiedPointsAndAttributes, so no points are cut off.
                                 long pointsInSubCell = GetPointCountInFilterPlanes(cellPlanes);
-                                if (pointsInSubCell > 1000000)
+                                if (pointsInSubCell > PointCloudConstants.OneMillion)
                                 {
                                     //Further divide the cell to limit the points of boundingbox to less than 1 million
                                     CMPoint2D newBasePoint = GetNewBasePoint(cellPlanes);
@@ -778,7 +777,7 @@ namespace Taldavex.CloudModule.PointCloud
         {
             // The cloud is split into one cell per 200,000 points, rounded up. Example: 1,000,000
             // points gives 5 subdivisions.
-            int noOfSubdivisions = Convert.ToInt32(Math.Ceiling(Convert.ToDouble(pointsToProcess) / 200000));
+            int noOfSubdivisions = Convert.ToInt32(Math.Ceiling(Convert.ToDouble(pointsToProcess) / PointCloudConstants.TwoHundredThousand));
             // object.Equals boxes both doubles and compares them by value, so this branch is taken
             // only when the extents are exactly equal.
             if (object.Equals(gridHeight, gridWidth))
@@ -844,7 +843,7 @@ namespace Taldavex.CloudModule.PointCloud
             {
                 // Points are read in chunks of 10000 to count them, so the whole cell is never
                 // held in memory.
-                using (ValueTypePropertyDataSource<CMPoint3D> dataSource = new BasicValueTypePropertyDataSource<CMPoint3D>(query, 10000))
+                using (ValueTypePropertyDataSource<CMPoint3D> dataSource = new BasicValueTypePropertyDataSource<CMPoint3D>(query, PointCloudConstants.DataSourceCacheSize))
                 {
                     totalPoints = dataSource.LongCount();
                 }
@@ -873,7 +872,7 @@ namespace Taldavex.CloudModule.PointCloud
                 var queryConstraint = new PointCloudQueryConstraint
                 {
                     IsCacheLimited = false,
-                    PointLimit = 1000000
+                    PointLimit = PointCloudConstants.OneMillion
                 };
                 queryConstraint.AddFilter(intersect);
 
@@ -962,7 +961,7 @@ namespace Taldavex.CloudModule.PointCloud
             List<TOutput> queriedPoints = new List<TOutput>(0);
             using (var query = PointCloudUtility.CreateQuery(_pointCloudInstance.Properties3D, queryConstraint, queryConstraint, requiredFields))
             {
-                using (ValueTypePropertyDataSource<TOutput> dataSource = new BasicValueTypePropertyDataSource<TOutput>(query, 10000))
+                using (ValueTypePropertyDataSource<TOutput> dataSource = new BasicValueTypePropertyDataSource<TOutput>(query, PointCloudConstants.DataSourceCacheSize))
                 {
                     queriedPoints = dataSource.ToList();
                 }
@@ -1015,11 +1014,11 @@ namespace Taldavex.CloudModule.PointCloud
                     for(; j<end; ++j )
                     {
                         var simplifiedPoint = simplifiedPoints[j];
-                        BitConverter.GetBytes(Convert.ToDouble(simplifiedPoint.X, CultureInfo.InvariantCulture)).CopyTo(locationValues, k);
+                        BitConverter.GetBytes(simplifiedPoint.X).CopyTo(locationValues, k);
                         k += sizeof(double);
-                        BitConverter.GetBytes(Convert.ToDouble(simplifiedPoint.Y, CultureInfo.InvariantCulture)).CopyTo(locationValues, k);
+                        BitConverter.GetBytes(simplifiedPoint.Y).CopyTo(locationValues, k);
                         k += sizeof(double);
-                        BitConverter.GetBytes(Convert.ToDouble(simplifiedPoint.Z, CultureInfo.InvariantCulture)).CopyTo(locationValues, k);
+                        BitConverter.GetBytes(simplifiedPoint.Z).CopyTo(locationValues, k);
                         k += sizeof(double);
                     }
                     fieldValues.Add(new FieldBuffer(locationValues, 0));
@@ -1067,8 +1066,8 @@ namespace Taldavex.CloudModule.PointCloud
 
                         case OptionalField.ColorIntensity:
                             {
-                                List<CMIntensityRgb> ichrgbs = pointAttributes as List<CMIntensityRgb>;
-                                if (null != ichrgbs)
+                                List<CMIntensityRgb> intensityColors = pointAttributes as List<CMIntensityRgb>;
+                                if (null != intensityColors)
                                 {
                                     byte[] intensityValues = new byte[pointsToWrite * 2];
                                     byte[] colorValues = new byte[pointsToWrite * 3];
@@ -1077,10 +1076,10 @@ namespace Taldavex.CloudModule.PointCloud
                                     //store the attributes inside byte[]s
                                     for (; t < end; ++t)
                                     {
-                                        CMIntensityRgb ichrgb = ichrgbs[t];
-                                        BitConverter.GetBytes(ichrgb.Intensity).CopyTo(intensityValues, u);
+                                        CMIntensityRgb intensityColor = intensityColors[t];
+                                        BitConverter.GetBytes(intensityColor.Intensity).CopyTo(intensityValues, u);
                                         u += sizeof(short);
-                                        var color = ichrgb.Rgb;
+                                        var color = intensityColor.Rgb;
                                         colorValues[v++] = color.Red;
                                         colorValues[v++] = color.Green;
                                         colorValues[v++] = color.Blue;
@@ -1096,7 +1095,7 @@ namespace Taldavex.CloudModule.PointCloud
                                 if (null != iclassifications)
                                 {
                                     byte[] intensityValues = new byte[pointsToWrite * 2];
-                                    byte[] classificatonValues = new byte[pointsToWrite * 4];
+                                    byte[] classificationValues = new byte[pointsToWrite * 4];
                                     int t = start;
                                     int u = 0, v = 0;
                                     //store the attributes inside byte[]s
@@ -1105,11 +1104,11 @@ namespace Taldavex.CloudModule.PointCloud
                                         CMIClassification iclassification = iclassifications[t];
                                         BitConverter.GetBytes(iclassification.Intensity).CopyTo(intensityValues, u);
                                         u += sizeof(short);
-                                        BitConverter.GetBytes(iclassification.Classification).CopyTo(classificatonValues, v);
+                                        BitConverter.GetBytes(iclassification.Classification).CopyTo(classificationValues, v);
                                         v += sizeof(uint);
                                     }
                                     fieldValues.Add(new FieldBuffer(intensityValues, 0));
-                                    fieldValues.Add(new FieldBuffer(classificatonValues, 0));
+                                    fieldValues.Add(new FieldBuffer(classificationValues, 0));
                                 }
                             }
                             break;
@@ -1119,7 +1118,7 @@ namespace Taldavex.CloudModule.PointCloud
                                 if (null != classificationColors)
                                 {
                                     byte[] intensityValues = new byte[pointsToWrite * 2];
-                                    byte[] classificatonValues = new byte[pointsToWrite * 4];
+                                    byte[] classificationValues = new byte[pointsToWrite * 4];
                                     byte[] colorValues = new byte[pointsToWrite * 3];
                                     int t = start;
                                     int u = 0, v = 0, w = 0;
@@ -1129,7 +1128,7 @@ namespace Taldavex.CloudModule.PointCloud
                                         CMICRgb classificationColor = classificationColors[t];
                                         BitConverter.GetBytes(classificationColor.Intensity).CopyTo(intensityValues, u);
                                         u += sizeof(short);
-                                        BitConverter.GetBytes(classificationColor.Classification).CopyTo(classificatonValues, v);
+                                        BitConverter.GetBytes(classificationColor.Classification).CopyTo(classificationValues, v);
                                         v += sizeof(uint);
                                         var color = classificationColor.Rgb;
                                         colorValues[w++] = color.Red;
@@ -1137,7 +1136,7 @@ namespace Taldavex.CloudModule.PointCloud
                                         colorValues[w++] = color.Blue;
                                     }
                                     fieldValues.Add(new FieldBuffer(intensityValues, 0));
-                                    fieldValues.Add(new FieldBuffer(classificatonValues, 0));
+                                    fieldValues.Add(new FieldBuffer(classificationValues, 0));
                                     fieldValues.Add(new FieldBuffer(colorValues, 0));
                                 }
                             }
