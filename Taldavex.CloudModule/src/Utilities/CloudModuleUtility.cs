@@ -67,12 +67,12 @@ namespace Taldavex.CloudModule.Utilities
                     elementaryValuesEx = new NVElementaryNamedValuesEx();
                     elementaryValuesEx.AddField(LeicaGeosystems.PointCloudEngine.WellKnownFields.TransformGeneral, localTransform);
                 }
-                var clouds3D = new NVAggregateMemberSpecification
+                var memberSpecification = new NVAggregateMemberSpecification
                 {
                     Container = (IRPropertyContainer) cloud.Key,
                     AggregatedProperties = elementaryValuesEx,
                 };
-                aggregatedMemberSpec.Add(clouds3D);
+                aggregatedMemberSpec.Add(memberSpecification);
             }
             
             IList<FieldDescription> excludedProperties = new[] {LeicaGeosystems.PointCloudEngine.WellKnownFields.Location3DProperty};
@@ -108,10 +108,10 @@ namespace Taldavex.CloudModule.Utilities
             // points to the right of the direction from point1 to point2. For (0,0) to (1,0) the
             // normal is (0,-1,0) and the offset is 0.
             var lineVector = new CMPoint3D {X = point2.X - point1.X, Y = point2.Y - point1.Y, Z = 0.0};
-            var unzVector = new CMPoint3D {X = 0, Y = 0, Z = 1.0};
+            var unitZVector = new CMPoint3D {X = 0, Y = 0, Z = 1.0};
             // If point1 and point2 coincide, the cross product is a zero vector and Normalize
             // returns NaN components.
-            CMPoint3D perpendicularVector = Normalize(Cross(lineVector, unzVector));
+            CMPoint3D perpendicularVector = Normalize(Cross(lineVector, unitZVector));
             // OffSet is the dot product of one of the two points and the normal vector
             return new CMPlane
             {
@@ -677,25 +677,25 @@ namespace Taldavex.CloudModule.Utilities
             {
                 NVTransformEx nvTransformEx = null;
 
-                var rotationTranslationFieldDescription = pointCloudTransform.Value;
+                var transformation = pointCloudTransform.Value;
                 // A default CMTransformations is stored as a null transform, so that cloud is
                 // added to the group without any transform field.
-                if (!rotationTranslationFieldDescription.Equals(new CMTransformations()))
+                if (!transformation.Equals(new CMTransformations()))
                 {
                     nvTransformEx = new NVTransformEx();
                     // A scale of 1 is the identity and is not written. A scale of 0 is also left
                     // out and treated as "not set".
-                    if (1.0 != rotationTranslationFieldDescription.ScaleFactor &&
-                        0.0 != rotationTranslationFieldDescription.ScaleFactor)
+                    if (1.0 != transformation.ScaleFactor &&
+                        0.0 != transformation.ScaleFactor)
                     {
                         nvTransformEx.AddField(LeicaGeosystems.PointCloudEngine.WellKnownFields.ScaleTransform,
-                            rotationTranslationFieldDescription.ScaleFactor);
+                            transformation.ScaleFactor);
                     }
 
                     // The rotation is written only if at least one angle is nonzero. The angles
                     // are passed directly as axis-angle values, in the unit
                     // AxisAngleToNVQuaternion expects.
-                    var rotationVector = rotationTranslationFieldDescription.Rotation;
+                    var rotationVector = transformation.Rotation;
                     if (!rotationVector.Equals(new CMPoint3D()))
                     {
                         // X Axis rotationMatrix
@@ -719,7 +719,7 @@ namespace Taldavex.CloudModule.Utilities
                         nvTransformEx.AddField(LeicaGeosystems.PointCloudEngine.WellKnownFields.RotationQuaternionTransform, rotation);
                     }
 
-                    var translationVector = rotationTranslationFieldDescription.Translation;
+                    var translationVector = transformation.Translation;
                     // A zero translation is left out. A transform with only a translation still
                     // gets a non-null NVTransformEx.
                     if (!translationVector.Equals(new CMPoint3D()))
@@ -763,9 +763,9 @@ namespace Taldavex.CloudModule.Utilities
             // far are disposed also when an open or the build fails.
             try
             {
-                foreach (var p in pointCloudFiles)
+                foreach (var pointCloudFile in pointCloudFiles)
                 {
-                    clouds.Add(PointCloudUtility.Open(p.Key), p.Value);
+                    clouds.Add(PointCloudUtility.Open(pointCloudFile.Key), pointCloudFile.Value);
                 }
                 using (IRProperties3D pcg = BuildPointCloudGroup(destinationFile, clouds))
                 {
@@ -778,9 +778,9 @@ namespace Taldavex.CloudModule.Utilities
             finally
             {
                 // Dispose cloud objects
-                foreach (var c3 in clouds)
+                foreach (var cloud in clouds)
                 {
-                    c3.Key.Dispose();
+                    cloud.Key.Dispose();
                 }
             }
             return isPcgCreated;
@@ -1043,22 +1043,22 @@ namespace Taldavex.CloudModule.Utilities
                     // reported under the shorter label "Pce".
                     if (String.Compare("LeicaGeosystems.PointCloudEngine", referencedAssembly.Name, StringComparison.InvariantCulture) == 0)
                     {
-                        var pce = String.Format("{0}:{1}", "Pce",referencedAssembly.Version);
-                        frameworkPluginVersions.Add(pce);
+                        var pceVersion = String.Format("{0}:{1}", "Pce",referencedAssembly.Version);
+                        frameworkPluginVersions.Add(pceVersion);
                     }
                     if (String.Compare("log4net", referencedAssembly.Name, StringComparison.InvariantCulture) == 0)
                     {
-                        var log = String.Format("{0}:{1}", referencedAssembly.Name, referencedAssembly.Version);
-                        frameworkPluginVersions.Add(log);
+                        var log4netVersion = String.Format("{0}:{1}", referencedAssembly.Name, referencedAssembly.Version);
+                        frameworkPluginVersions.Add(log4netVersion);
                     }
                 }
 
                 // Both native libraries are looked up in the application base directory.
                 // FileVersionInfo.GetVersionInfo throws FileNotFoundException if either file is
                 // absent, so includeDependencies requires them to be deployed.
-                var mpir = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libmpfr-4.dll"));
-                var mpirVersion = String.Format("{0}:{1}", "libmpfr-4.dll", mpir.FileVersion);
-                frameworkPluginVersions.Add(mpirVersion);
+                var mpfr = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libmpfr-4.dll"));
+                var mpfrVersion = String.Format("{0}:{1}", "libmpfr-4.dll", mpfr.FileVersion);
+                frameworkPluginVersions.Add(mpfrVersion);
 
                 var gmp = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libgmp-10.dll"));
                 var gmpVersion = String.Format("{0}:{1}", "libgmp-10.dll", gmp.FileVersion);
@@ -1259,7 +1259,7 @@ namespace Taldavex.CloudModule.Utilities
                             // The third point is the edge's midpoint moved 1 unit horizontally,
                             // perpendicular to the cross-section direction. This gives a plane
                             // that contains the edge and extends out of the section.
-                            CMPoint3D pPointOutside = new CMPoint3D
+                            CMPoint3D pointOutside = new CMPoint3D
                             {
                                 X = (previousPoint.X + currentPoint.X) / 2.0 + 1 * Math.Sin(crossSectionDirection),
                                 Y = (previousPoint.Y + currentPoint.Y) / 2.0 - 1 * Math.Cos(crossSectionDirection),
@@ -1267,7 +1267,7 @@ namespace Taldavex.CloudModule.Utilities
                             };
 
                             // Normal must be towards outside the boundary . 
-                            CMPlane pPlane = ObliquePlane(previousPoint, currentPoint, pPointOutside, true, 0.0);
+                            CMPlane plane = ObliquePlane(previousPoint, currentPoint, pointOutside, true, 0.0);
 
                             // The vertex two steps ahead stands in for the polygon's interior. If
                             // the normal points away from it, the whole plane equation is negated,
@@ -1276,13 +1276,13 @@ namespace Taldavex.CloudModule.Utilities
                             var extraSidepoint = list[(i + 2) % noOfPointsInList];
                             extraSidepoint = extraSidepoint - previousPoint;
                             //Check whether normal is in the obtuse angle towards extrapoint. If it is not change the normal direction from down to upSince gradient should be -tive for down normal.
-                            if ((pPlane.Normal.X * extraSidepoint.X + pPlane.Normal.Y * extraSidepoint.Y + pPlane.Normal.Z * extraSidepoint.Z) < 0.0)
+                            if ((plane.Normal.X * extraSidepoint.X + plane.Normal.Y * extraSidepoint.Y + plane.Normal.Z * extraSidepoint.Z) < 0.0)
                             {
-                                pPlane.Normal = pPlane.Normal * -1; // switch sign
-                                pPlane.Offset = pPlane.Offset * -1;
+                                plane.Normal = plane.Normal * -1; // switch sign
+                                plane.Offset = plane.Offset * -1;
                             }
 
-                            listOfBoundingPlaneForExceededSection.Add(pPlane);
+                            listOfBoundingPlaneForExceededSection.Add(plane);
                         }
                         // create filter from boundaries
                         boundaryFilterUnion.Add(CreateFilterHalfSpaces(listOfBoundingPlaneForExceededSection));
