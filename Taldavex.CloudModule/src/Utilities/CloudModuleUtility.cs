@@ -69,7 +69,7 @@ namespace Taldavex.CloudModule.Utilities
                 }
                 var memberSpecification = new NVAggregateMemberSpecification
                 {
-                    Container = (IRPropertyContainer) cloud.Key,
+                    Container = cloud.Key,
                     AggregatedProperties = elementaryValuesEx,
                 };
                 aggregatedMemberSpec.Add(memberSpecification);
@@ -374,7 +374,7 @@ namespace Taldavex.CloudModule.Utilities
                 planesList.Add(PlanePerpendicularToXy(boundariesList[0], boundariesList[1]));
             }
             // Add min height, if specified
-            if (2.2250738585072014e-308 != creationPoint.MinHeight && Double.MinValue != creationPoint.MinHeight)
+            if (PointCloudConstants.MinPositiveDouble != creationPoint.MinHeight && Double.MinValue != creationPoint.MinHeight)
             {
                 planesList.Add(PlaneParallelToXy(true, creationPoint.PointXYZD.Z + creationPoint.MinHeight));
             }
@@ -1110,7 +1110,7 @@ namespace Taldavex.CloudModule.Utilities
             // created with the third argument false.
             var typeInfo = TypeInfoFactory.GetTypeInfo(typeof(ApiEnum));
             // Max value for 255 values. Negative values are not allowed
-            typeInfo.MaxValue = 255;
+            typeInfo.MaxValue = PointCloudConstants.MaxCategoryFieldValue;
             return new FieldDescription(new Identifier(fieldName), typeInfo, false);
         }
 
@@ -1173,7 +1173,7 @@ namespace Taldavex.CloudModule.Utilities
                 foreach (var element in document.Elements("pointCloudGroup").Elements("pointClouds").Elements("pointCloud").Elements("location"))
                 {
                     // Get paths in sequence
-                    var cloudpath = element.Value.ToString().Split('/');
+                    var cloudpath = element.Value.Split('/');
                     // The first segment is the drive. A mismatch on any entry stops processing of
                     // all remaining entries, but the file is still saved with the entries
                     // converted so far.
