@@ -73,8 +73,7 @@ namespace Taldavex.CloudModule.MultiStation
                     {
                         // Stations without scans get no entries in the info or path maps, so those
                         // maps can skip indices.
-                        string log = string.Format("There are No scans for the Station:{0}", stationIndex);
-                        SLog.Error(log);
+                        SLog.Error(string.Format("There are No scans for the Station:{0}", stationIndex));
                     }
                 }
             }

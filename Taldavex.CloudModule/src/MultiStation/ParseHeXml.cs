@@ -88,8 +88,7 @@ namespace Taldavex.CloudModule.MultiStation
                             {
                                 // Stations without three coordinates are dropped, so their scans
                                 // further down will not match any id.
-                                string log = string.Format("Northing, easting and OrthogonalHeight are not present for the station: '{0}' in the HeXML file: {1}", station.StationId, heXmlFilePath);
-                                SLog.Error(log);
+                                SLog.Error(string.Format("Northing, easting and OrthogonalHeight are not present for the station: '{0}' in the HeXML file: {1}", station.StationId, heXmlFilePath));
                             }
                         }
                         // Runs only after all stations are read, since scans are attached by
@@ -98,8 +97,7 @@ namespace Taldavex.CloudModule.MultiStation
                     }
                     else
                     {
-                        string log = string.Format("Survey Element is not found in the HexagonLandXML namespace in the file: {0}", heXmlFilePath);
-                        SLog.Error(log);
+                        SLog.Error(string.Format("Survey Element is not found in the HexagonLandXML namespace in the file: {0}", heXmlFilePath));
                     }
                 }
             }
@@ -112,22 +110,22 @@ namespace Taldavex.CloudModule.MultiStation
             }
         }
 
-        private void ParseHexagonLandXml(XElement rootElement, XNamespace landXMlNamespace)
+        private void ParseHexagonLandXml(XElement rootElement, XNamespace heXmlNamespace)
         {
             // Finding Hexagon LandXML element with out any prefix
             XNamespace hexaLandXmlNamespace = null;
 
             // Matches on local name only, so the namespace is taken from whatever element carries
             // that name.
-            IEnumerable<string> hexaLandXmlName = from e in rootElement.Elements()
+            IEnumerable<string> hexaLandXmlNamespaces = from e in rootElement.Elements()
                                                   where e.Name.LocalName.ToString(CultureInfo.InvariantCulture) == "HexagonLandXML"
                                                   select e.Attribute("xmlns").Value;
 
             // Zero matches also end up here, so a file without HexagonLandXML is logged as having
             // more than one and gets no scans.
-            if (hexaLandXmlName.Count() == 1)
+            if (hexaLandXmlNamespaces.Count() == 1)
             {
-                hexaLandXmlNamespace = hexaLandXmlName.First();
+                hexaLandXmlNamespace = hexaLandXmlNamespaces.First();
             }
             else
             {
@@ -143,7 +141,7 @@ namespace Taldavex.CloudModule.MultiStation
                 if (surveyElement != null)
                 {
                     List<string> panoramicImageFiles = GetPanoramicImageFiles();
-                    int totalScanes = 0;
+                    int totalScans = 0;
                     IEnumerable<XElement> instrumentSetupElements = surveyElement.Elements(hexaLandXmlNamespace + "InstrumentSetup");
                     foreach (XElement insSetup in instrumentSetupElements)
                     {
@@ -168,7 +166,7 @@ namespace Taldavex.CloudModule.MultiStation
                                 string scanName = scanElement.Attribute("name").Value;
                                 // DocFileRef is looked up in the outer document namespace, not the
                                 // HexagonLandXML one.
-                                XElement docFileRefElement = scanElement.Element(landXMlNamespace + "DocFileRef");
+                                XElement docFileRefElement = scanElement.Element(heXmlNamespace + "DocFileRef");
                                 if (docFileRefElement != null)
                                 {
                                     string docName = docFileRefElement.Attribute("name").Value;
@@ -180,18 +178,17 @@ namespace Taldavex.CloudModule.MultiStation
                                     // mapping step may overwrite later.
                                     Scan scan = new Scan { ScanName = scanName, ScanFilePath = scanFilePath, PanoramaImageInfo = new PanoramaImageInfo { PanoImageFilePath = string.Empty } };
                                     _stationsDataSource[stationIndex].Scans.Add(scan);
-                                    totalScanes++;
+                                    totalScans++;
                                 }
                                 else
                                 {
-                                    string log = string.Format("DocFileRef element is empty for the scan: '{0}' in the HeXML file: {1}", scanName, _heXMLFilePath);
-                                    SLog.Error(log);
+                                    SLog.Error(string.Format("DocFileRef element is empty for the scan: '{0}' in the HeXML file: {1}", scanName, _heXMLFilePath));
                                 }
                             }
                         }
                     }
 
-                    MapPanoramaImagesToScans(panoramicImageFiles, totalScanes);
+                    MapPanoramaImagesToScans(panoramicImageFiles, totalScans);
                 }
             }
         }

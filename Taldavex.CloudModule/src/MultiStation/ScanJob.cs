@@ -220,14 +220,14 @@ namespace Taldavex.CloudModule.MultiStation
             {
                 if (null != StationScansSelectionMap && StationScansSelectionMap.Count > 0)
                 {
-                    List<int> selStations = StationScansSelectionMap.Where(stationScans => (stationScans.Value.Count > 0))
+                    List<int> selectedStations = StationScansSelectionMap.Where(stationScans => (stationScans.Value.Count > 0))
                         .Select(stationScans => stationScans.Key).ToList();
-                    if (selStations.Count > 0)
+                    if (selectedStations.Count > 0)
                     {
-                        // scansCount is above zero here because every station in selStations has
+                        // scansCount is above zero here because every station in selectedStations has
                         // at least one selected scan, so the division below is safe.
                         int scansCount = 0;
-                        foreach (int stationIndex in selStations)
+                        foreach (int stationIndex in selectedStations)
                         {
                             List<string> scanNames = new List<string>();
                             StationScansSelectionMap.TryGetValue(stationIndex, out scanNames);
@@ -242,7 +242,7 @@ namespace Taldavex.CloudModule.MultiStation
                             progress.Update(total);
                         }
                         Dictionary<string, CMTransformations> filesTransformation = new Dictionary<string, CMTransformations>();
-                        foreach (int stationIndex in selStations)
+                        foreach (int stationIndex in selectedStations)
                         {
                             CMTransformations transformation = new CMTransformations();
                             // Without an explicit placement, the station's survey position is used
@@ -429,10 +429,10 @@ namespace Taldavex.CloudModule.MultiStation
         private List<string> GetScanFilePaths(int stationIndex, List<string> scanNames)
         {
             List<string> scanFilePaths = new List<string>();
-            List<string> size = GetScans(stationIndex);
+            List<string> stationScanNames = GetScans(stationIndex);
             foreach (string scan in scanNames)
             {
-                int index = size.IndexOf(scan);
+                int index = stationScanNames.IndexOf(scan);
                 if (-1 != index)
                 {
                     List<string> scanFilePathList = new List<string>();
