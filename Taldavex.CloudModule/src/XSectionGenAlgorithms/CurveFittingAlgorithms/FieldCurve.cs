@@ -214,19 +214,19 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
 
         private void SetElevationValues(List<CMPointOH> points)
         {
-            long numPixels = points.Count;
+            long numPoints = points.Count;
             for (int i = 0; i < _gridRows; i++)
             {
                 for (int j = 0; j < _gridCols; j++)
                 {
-                    var temp = 0.0;
-                    for (int k = 0; k < numPixels; k++)
+                    var elevation = 0.0;
+                    for (int k = 0; k < numPoints; k++)
                     {
                         // Each point contributes 1 / sqrt(d² + s²), where d is the distance from
                         // the cell centre and s is the field strength. The strength keeps the term
                         // finite when a point sits on a cell centre. For example, with s = 0.5, d
                         // = 0 gives 2 and d = 1.2 gives 1 / 1.3, about 0.769.
-                        temp = temp +
+                        elevation = elevation +
                                (1.0 / Math.Sqrt(((_grid[i, j].X - points[k].SideOffset) *
                                                  (_grid[i, j].X - points[k].SideOffset))
                                                 +
@@ -234,7 +234,7 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
                                                  (_grid[i, j].Y - points[k].Height))
                                                 + (_fieldStrength * _fieldStrength)));
                     }
-                    _grid[i, j].Elevation = temp;
+                    _grid[i, j].Elevation = elevation;
                 }
             }
         }
@@ -272,9 +272,9 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
             // The horizontal offset is passed first and the vertical offset second. Inside the
             // callee, the first table dimension therefore spans 2 * the vertical offset + 1, which
             // matches n1 below.
-            double[,] fixedContributions = GetFixedContriButionsForRectangularCurve(offsetHori, offsetVert);
-            int numPixels = points.Count;
-            for (int i = 0; i < numPixels; i++)
+            double[,] fixedContributions = GetFixedContributionsForRectangularCurve(offsetHori, offsetVert);
+            int numPoints = points.Count;
+            for (int i = 0; i < numPoints; i++)
             {
                 //while calculating the index which cell the given point lies in, we should use +1 
                 //everywhere since we are starting from 1 and not from 0.
@@ -342,17 +342,17 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
             }
         }
 
-        private double[,] GetFixedContriButionsForRectangularCurve(int offsetVert, int offsetHori)
+        private double[,] GetFixedContributionsForRectangularCurve(int offsetHori, int offsetVert)
         {
-            // The table is (2 * offsetHori + 1) by (2 * offsetVert + 1), centred on the point's
+            // The table is (2 * offsetVert + 1) by (2 * offsetHori + 1), centred on the point's
             // cell. For example, offsets 1 and 2 give a 3 by 5 table with the centre at [1, 2].
-            var fixedContributions = new double[(2 * offsetHori) + 1, (2 * offsetVert) + 1];
-            for (int i = 0; i <= 2 * offsetHori; i++)
+            var fixedContributions = new double[(2 * offsetVert) + 1, (2 * offsetHori) + 1];
+            for (int i = 0; i <= 2 * offsetVert; i++)
             {
-                for (int j = 0; j <= 2 * offsetVert; j++)
+                for (int j = 0; j <= 2 * offsetHori; j++)
                 {
-                    fixedContributions[i, j] = (1.0 / Math.Sqrt(((i - offsetHori) * (i - offsetHori) * (_delta * _delta))
-                                                               + ((j - offsetVert) * (j - offsetVert) * (_delta * _delta))
+                    fixedContributions[i, j] = (1.0 / Math.Sqrt(((i - offsetVert) * (i - offsetVert) * (_delta * _delta))
+                                                               + ((j - offsetHori) * (j - offsetHori) * (_delta * _delta))
                                                            + (_fieldStrength * _fieldStrength)));
                 }
             }
@@ -380,8 +380,8 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
             }
 
             double[,] fixedContributions = GetFixedContributionsForCircularCurve(offset);
-            long numPixels = points.Count;
-            for (int i = 0; i < numPixels; i++)
+            long numPoints = points.Count;
+            for (int i = 0; i < numPoints; i++)
             {
                 //while calculating the index which cell the given point lies in, we should use +1 
                 //everywhere since we are starting from 1 and not from 0.
@@ -457,10 +457,10 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
             {
                 for (int j = 0; j <= dim; j++)
                 {
-                    double temp = Math.Sqrt(((i - offset) * (i - offset)) + ((j - offset) * (j - offset))) * _delta;
-                    if (temp <= range)
+                    double distance = Math.Sqrt(((i - offset) * (i - offset)) + ((j - offset) * (j - offset))) * _delta;
+                    if (distance <= range)
                     {
-                        fixedContributions[i, j] = (1.0 / Math.Sqrt((temp * temp) + (_fieldStrength * _fieldStrength)));
+                        fixedContributions[i, j] = (1.0 / Math.Sqrt((distance * distance) + (_fieldStrength * _fieldStrength)));
                     }
                     else
                     {
@@ -781,16 +781,16 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
         private List<Pixel> GetTotalNeighboringPixels(Pixel current)
         {
             List<Pixel> neighbors = new List<Pixel>();
-            List<Pixel> verticalNeibours = GetVerticalNeighboringPixels(current);
-            if (verticalNeibours.Count > 0)
+            List<Pixel> verticalNeighbours = GetVerticalNeighboringPixels(current);
+            if (verticalNeighbours.Count > 0)
             {
-                neighbors.AddRange(verticalNeibours);
+                neighbors.AddRange(verticalNeighbours);
             }
 
-            List<Pixel> horiZontalNeighbours = GetHorizontalNeighboringPixels(current);
-            if (horiZontalNeighbours.Count > 0)
+            List<Pixel> horizontalNeighbours = GetHorizontalNeighboringPixels(current);
+            if (horizontalNeighbours.Count > 0)
             {
-                neighbors.AddRange(horiZontalNeighbours);
+                neighbors.AddRange(horizontalNeighbours);
             }
 
             List<Pixel> diagonalNeighbours = GetDiagonalNeighboringPixels(current);
@@ -892,11 +892,11 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
                 if (!_grid[endPixel.Row, endPixel.Col].Traversed)
                 {
                     var list = new List<Pixel>();
-                    var segment = endPixel;
-                    list.Add(segment);
-                    _grid[segment.Row, segment.Col].Traversed = true;
+                    var current = endPixel;
+                    list.Add(current);
+                    _grid[current.Row, current.Col].Traversed = true;
 
-                    var neighbors = GetTotalNeighboringPixels(segment);
+                    var neighbors = GetTotalNeighboringPixels(current);
 
                     while (neighbors.Count > 0)
                     {
@@ -910,7 +910,7 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
                         {
                             // we need to traverse in the right order into this neighbor with only one neighbor;
                             // with three or more (a thick ridge or a junction) an axial one is taken first too
-                            if (neighbors.First().Row == segment.Row || neighbors.First().Col == segment.Col)
+                            if (neighbors.First().Row == current.Row || neighbors.First().Col == current.Col)
                             {
                                 next = neighbors.First();
                             }
@@ -921,8 +921,8 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
                         }
                         list.Add(next);
                         _grid[next.Row, next.Col].Traversed = true;
-                        segment = next;
-                        neighbors = GetTotalNeighboringPixels(segment);
+                        current = next;
+                        neighbors = GetTotalNeighboringPixels(current);
                     }
 
                     segments.Add(list);
@@ -1024,24 +1024,24 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
                         Pixel sortStart = first.First();
                         Pixel sortEnd = last.Last();
                         //first from start
-                        double temp = Math.Sqrt((sortStart.Row - start.Row) * (sortStart.Row - start.Row) +
-                                                (sortStart.Col - start.Col) * (sortStart.Col - start.Col));
-                        var segmentValue = new Segment { Distance = temp, Index = i, ToEnd = false, FromEnd = false };
+                        double distance = Math.Sqrt((sortStart.Row - start.Row) * (sortStart.Row - start.Row) +
+                                                    (sortStart.Col - start.Col) * (sortStart.Col - start.Col));
+                        var segmentValue = new Segment { Distance = distance, Index = i, ToEnd = false, FromEnd = false };
                         values.Add(segmentValue);
                         //second from start
-                        temp = Math.Sqrt((sortStart.Row - end.Row) * (sortStart.Row - end.Row) +
-                                         (sortStart.Col - end.Col) * (sortStart.Col - end.Col));
-                        segmentValue = new Segment { Distance = temp, Index = i, ToEnd = true, FromEnd = false };
+                        distance = Math.Sqrt((sortStart.Row - end.Row) * (sortStart.Row - end.Row) +
+                                             (sortStart.Col - end.Col) * (sortStart.Col - end.Col));
+                        segmentValue = new Segment { Distance = distance, Index = i, ToEnd = true, FromEnd = false };
                         values.Add(segmentValue);
                         //first from end
-                        temp = Math.Sqrt((sortEnd.Row - start.Row) * (sortEnd.Row - start.Row) +
-                                         (sortEnd.Col - start.Col) * (sortEnd.Col - start.Col));
-                        segmentValue = new Segment { Distance = temp, Index = i, ToEnd = false, FromEnd = true };
+                        distance = Math.Sqrt((sortEnd.Row - start.Row) * (sortEnd.Row - start.Row) +
+                                             (sortEnd.Col - start.Col) * (sortEnd.Col - start.Col));
+                        segmentValue = new Segment { Distance = distance, Index = i, ToEnd = false, FromEnd = true };
                         values.Add(segmentValue);
                         //second from end
-                        temp = Math.Sqrt((sortEnd.Row - end.Row) * (sortEnd.Row - end.Row) +
-                                         (sortEnd.Col - end.Col) * (sortEnd.Col - end.Col));
-                        segmentValue = new Segment { Distance = temp, Index = i, ToEnd = true, FromEnd = true };
+                        distance = Math.Sqrt((sortEnd.Row - end.Row) * (sortEnd.Row - end.Row) +
+                                             (sortEnd.Col - end.Col) * (sortEnd.Col - end.Col));
+                        segmentValue = new Segment { Distance = distance, Index = i, ToEnd = true, FromEnd = true };
                         values.Add(segmentValue);
                     }
                 }
@@ -1163,18 +1163,16 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
             _gridRows += 2;
             _gridCols += 2;
 
-            var grid = GetGrid(xMin, yMin);
-
-            return grid;
+            return GetGrid(xMin, yMin);
         }
 
         private List<List<CMPointOH>> GetPolylineFromMajorRidgePoints()
         {
             var segments = new List<List<Pixel>>();
-            var temp = GetPixelsWithNeighbors();
-            var zeroPixels = temp[0];
-            var onePixels = temp[1];
-            var twoPixels = temp[2];
+            var pixelsWithNeighbors = GetPixelsWithNeighbors();
+            var zeroPixels = pixelsWithNeighbors[0];
+            var onePixels = pixelsWithNeighbors[1];
+            var twoPixels = pixelsWithNeighbors[2];
 
             // Isolated ridge cells become one-point segments.
             foreach (var item in zeroPixels)
