@@ -36,21 +36,21 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms
             }
             // This is the angle at point2, from the law of cosines. If it is obtuse, the foot of
             // the perpendicular falls beyond point2.
-            double a1 = Math.Acos((c * c + b * b - a * a) / (2 * c * b));
-            if (a1 > (Math.PI / 2d))
+            double angleAtPoint2 = Math.Acos((c * c + b * b - a * a) / (2 * c * b));
+            if (angleAtPoint2 > (Math.PI / 2d))
             {
                 return false;
             }
             // This is the angle at point1. Both angles must be at most 90° for the foot to lie
             // within the segment.
-            var a2 = Math.Acos((c * c + a * a - b * b) / (2 * c * a));
-            if (a2 > (Math.PI / 2d))
+            var angleAtPoint1 = Math.Acos((c * c + a * a - b * b) / (2 * c * a));
+            if (angleAtPoint1 > (Math.PI / 2d))
             {
                 return false;
             }
             // This is the perpendicular distance, because the height is a*sin(angle at point1).
             // For example, with a=5 and the angle at 30°, the distance is 2.5.
-            distance = (a == 0) ? 0 : a * Math.Sin(a2);
+            distance = (a == 0) ? 0 : a * Math.Sin(angleAtPoint1);
             return true;
         }
         /// <summary>

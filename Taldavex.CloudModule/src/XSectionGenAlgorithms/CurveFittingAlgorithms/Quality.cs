@@ -48,13 +48,13 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
 					CMPointOH a = multiple[i][index], 
 							  b = multiple[i][index + 1], 
 							  c = multiple[i][index + 2];
-					bool foundDeletingPositioin = false;
+					bool foundDeletingPosition = false;
 					list.Add(a);
 					// Walks forward while each triple is collinear, so a run of points on one line
 					// collapses to its first point.
 					while(AreOnSameLine(a, b, c))
 					{
-						foundDeletingPositioin = true;
+						foundDeletingPosition = true;
 						// Stops one triple before the end so that index + 2 stays inside the list.
 						if (index >= jCount - 3)
 						{
@@ -68,7 +68,7 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.CurveFittingAlgorithms
 					}
 					// Resumes after the run; the loop increment then moves past the last checked
 					// start point.
-					if (foundDeletingPositioin) j = index;
+					if (foundDeletingPosition) j = index;
 				}
 				// Copies the last points the triple loop cannot reach, so lists of fewer than
 				// three points come back unchanged.

@@ -222,14 +222,14 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.TriangulationAlgorithms
         //get indexes of the neighbours of current node within the current radius
         private List<int> FindIndexesOfNeighbours(CMPoint3D currentNode)
         {
-            var radius = _radius * _radius;
+            var squaredRadius = _radius * _radius;
             List<int> indexes = new List<int>();
             for (int index = 0; index <= _endIndexToProcess; index++)
             {
-                double distance = CMPoint3D.SquaredDistance(currentNode, _inputPoints[index]);
+                double squaredDistance = CMPoint3D.SquaredDistance(currentNode, _inputPoints[index]);
                 // Points at distance zero, such as the node itself, are included too, so points
                 // on an end of the line are consumed as well; the scoring skips them.
-                if (distance < radius)
+                if (squaredDistance < squaredRadius)
                 {
                     indexes.Add(index);
                 }
@@ -253,25 +253,23 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.TriangulationAlgorithms
         /// <returns>an index of input points with the minimum elevation than all the points in the collection</returns>
         private static int IndexOfPointWithMinElevation(List<CMPoint3D> points)
         {
-            int rootINdex = -1;
+            int rootIndex = -1;
             if (points != null && points.Count > 0)
             {
-                rootINdex = 0;
+                rootIndex = 0;
                 double minZ = points[0].Z;
-                CMPoint3D tempPoint;
                 int pointsCount = points.Count;
                 for (int i = 1; i < pointsCount; i++)
                 {
                     // The strict comparison keeps the first index among equal minimum elevations.
                     if (minZ > points[i].Z)
                     {
-                        tempPoint = points[i];
-                        minZ = tempPoint.Z;
-                        rootINdex = i;
+                        minZ = points[i].Z;
+                        rootIndex = i;
                     }
                 }
             }
-            return rootINdex;
+            return rootIndex;
         }
 
         /// <summary>

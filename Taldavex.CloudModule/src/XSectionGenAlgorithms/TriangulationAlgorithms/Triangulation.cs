@@ -50,9 +50,8 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.TriangulationAlgorithms
                 List<PIPoint3d> vertices = new List<PIPoint3d>(vertexCount);
                 for (int i = 0; i < vertexCount; i++)
                 {
-                    CMPoint3D temp = crossSectionPoints[i];
-                    PIPoint3d tempPoint = new PIPoint3d() { X = temp.X, Y = temp.Y, Z = temp.Z };
-                    vertices.Add(tempPoint);
+                    CMPoint3D point = crossSectionPoints[i];
+                    vertices.Add(new PIPoint3d() { X = point.X, Y = point.Y, Z = point.Z });
                 }
 
                 // With 3 or fewer points no triangulation is attempted, and the points are
@@ -96,20 +95,17 @@ namespace Taldavex.CloudModule.XSectionGenAlgorithms.TriangulationAlgorithms
                             d = -side1 / ((yzPlane.Normal.X * (vertex2.X - vertex1.X)) + (yzPlane.Normal.Y * (vertex2.Y - vertex1.Y)) + (yzPlane.Normal.Z * (vertex2.Z - vertex1.Z)));
                             // Rounding to 5 decimals lets the same shared edge, cut from two
                             // adjacent triangles, produce equal points for Distinct to merge.
-                            CMPoint3D temp = CMPoint3D.Round(((vertex2 - vertex1) * d) + vertex1, 5);
-                            intersections.Add(temp);
+                            intersections.Add(CMPoint3D.Round(((vertex2 - vertex1) * d) + vertex1, 5));
                         }
                         if ((side2 * side3) < 0)
                         {
                             d = -side2 / ((yzPlane.Normal.X * (vertex3.X - vertex2.X)) + (yzPlane.Normal.Y * (vertex3.Y - vertex2.Y)) + (yzPlane.Normal.Z * (vertex3.Z - vertex2.Z)));
-                            CMPoint3D temp = CMPoint3D.Round(((vertex3 - vertex2) * d) + vertex2, 5);
-                            intersections.Add(temp);
+                            intersections.Add(CMPoint3D.Round(((vertex3 - vertex2) * d) + vertex2, 5));
                         }
                         if ((side3 * side1) < 0)
                         {
                             d = -side3 / ((yzPlane.Normal.X * (vertex1.X - vertex3.X)) + (yzPlane.Normal.Y * (vertex1.Y - vertex3.Y)) + (yzPlane.Normal.Z * (vertex1.Z - vertex3.Z)));
-                            CMPoint3D temp = CMPoint3D.Round(((vertex1 - vertex3) * d) + vertex3, 5);
-                            intersections.Add(temp);
+                            intersections.Add(CMPoint3D.Round(((vertex1 - vertex3) * d) + vertex3, 5));
                         }
                     }
 
