@@ -12,25 +12,25 @@ namespace Taldavex.CloudModule.DataHolders
         /// The constructor parameter order differs from the property order; section fills
         /// SectionKey.
         /// </summary>
-        public CMCrossSecCreationPoint(CMPointXYZD PointXYZD, double corridorWidth, double maxLeft, double maxRight, double minHeight,
+        public CMCrossSecCreationPoint(CMPointXYZD pointXYZD, double corridorWidth, double maxLeft, double maxRight, double minHeight,
             List<CMExclusionBounds> exclusionBounds, double section)
         {
-            _PointXYZD = PointXYZD;
+            _pointXYZD = pointXYZD;
             _exclusionBounds = exclusionBounds;
             _sectionKey = section;
-            _corridWidth = corridorWidth;
+            _corridorWidth = corridorWidth;
             _maxLeft = maxLeft;
             _maxRight = maxRight;
             _minHeight = minHeight;
 
         }
 
-        private CMPointXYZD _PointXYZD;
+        private CMPointXYZD _pointXYZD;
 
         public CMPointXYZD PointXYZD
         {
-            get { return _PointXYZD; }
-            set { _PointXYZD = value; }
+            get { return _pointXYZD; }
+            set { _pointXYZD = value; }
         }
         private double _sectionKey;
 
@@ -39,12 +39,12 @@ namespace Taldavex.CloudModule.DataHolders
             get { return _sectionKey; }
             set { _sectionKey = value; }
         }
-        private double _corridWidth;
+        private double _corridorWidth;
 
         public double CorridorWidth
         {
-            get { return _corridWidth; }
-            set { _corridWidth = value; }
+            get { return _corridorWidth; }
+            set { _corridorWidth = value; }
         }
 
         /// <summary>

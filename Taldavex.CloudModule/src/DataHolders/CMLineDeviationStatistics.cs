@@ -10,7 +10,7 @@ namespace Taldavex.CloudModule.DataHolders
         {
             _maxDeviation = maxDeviation;
             _meanDeviation = meanDeviation;
-            _rMSDeviation = rootMeanSquareDeviation;
+            _rootMeanSquareDeviation = rootMeanSquareDeviation;
         }
 
         private double _maxDeviation;
@@ -29,12 +29,12 @@ namespace Taldavex.CloudModule.DataHolders
             set { _meanDeviation = value; }
         }
 
-        private double _rMSDeviation;
+        private double _rootMeanSquareDeviation;
 
         public double RootMeanSquareDeviation
         {
-            get { return _rMSDeviation; }
-            set { _rMSDeviation = value; }
+            get { return _rootMeanSquareDeviation; }
+            set { _rootMeanSquareDeviation = value; }
         }
     }
 }

@@ -79,13 +79,12 @@ namespace Taldavex.CloudModule.DataHolders
         /// </summary>
         public static CMPoint3D Round(CMPoint3D point, int digits)
         {
-            CMPoint3D roundedPoint = new CMPoint3D()
+            return new CMPoint3D()
             {
                 X = Math.Round(point.X, digits),
                 Y = Math.Round(point.Y, digits),
                 Z = Math.Round(point.Z, digits)
             };
-            return roundedPoint;
         }
         /// <summary>
         /// Sorts by descending X and ignores Y and Z, so points with the same X compare equal even

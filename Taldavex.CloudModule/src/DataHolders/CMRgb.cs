@@ -32,8 +32,8 @@ namespace Taldavex.CloudModule.DataHolders
             if (obj.GetType() != GetType())
                 return false;
 
-            CMRgb point = (CMRgb)obj;
-            return (point.Red == Red) && (point.Green == Green) && (point.Blue == Blue);
+            CMRgb rgb = (CMRgb)obj;
+            return (rgb.Red == Red) && (rgb.Green == Green) && (rgb.Blue == Blue);
         }
 
         /// <summary>
