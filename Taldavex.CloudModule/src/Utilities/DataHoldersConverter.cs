@@ -14,14 +14,14 @@ namespace Taldavex.CloudModule.Utilities
 		/// <summary>
 		/// Converts thr bounding box to a Box3D from the LGS.Geometry.
 		/// </summary>
-		/// <param name="CMBoundingBox">Bounding box to be converted.</param>
+		/// <param name="boundingBox">Bounding box to be converted.</param>
 		/// <returns>Box3D equivalent to the input bounding box.</returns>
-		public static Box3D CMBoundingBoxToBox3D(CMBoundingBox CMBoundingBox)
+		public static Box3D CMBoundingBoxToBox3D(CMBoundingBox boundingBox)
 		{
 			// Copies Min and Max field by field; no reordering is done, so a box whose Min exceeds
 			// Max stays that way.
-			Point3D min = new Point3D() { X = CMBoundingBox.Min.X, Y = CMBoundingBox.Min.Y, Z = CMBoundingBox.Min.Z };
-			return new Box3D(min, new Point3D() { X = CMBoundingBox.Max.X, Y = CMBoundingBox.Max.Y, Z = CMBoundingBox.Max.Z });
+			Point3D min = new Point3D() { X = boundingBox.Min.X, Y = boundingBox.Min.Y, Z = boundingBox.Min.Z };
+			return new Box3D(min, new Point3D() { X = boundingBox.Max.X, Y = boundingBox.Max.Y, Z = boundingBox.Max.Z });
 		}
 
 		/// <summary>
